@@ -120,7 +120,7 @@ namespace MxScout.Core
 		};
 
 		/// <summary>The live view modes: (the 'mode' value, its label, its tooltip).</summary>
-		public static readonly (string mode, string label, string tip)[] ViewModes = new (string, string, string)[]
+		public static readonly (string Mode, string Label, string Tip)[] ViewModes = new (string, string, string)[]
 		{
 			("", "Normal (as the camera sends it)", "The camera's normal live picture, exactly as set up in the camera."),
 			("simple", "Full Image (uncorrected)", "The whole fisheye picture with no correction - everything the lens sees."),

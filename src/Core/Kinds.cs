@@ -4,6 +4,8 @@ namespace MxScout.Core
 
     public enum NavKind { Folder, Layout }
 
+    public enum ViewMode { Live, Playback }
+
     public enum ParamKind { Choice, Range, Text }
 
     /// <summary>

@@ -3,14 +3,9 @@ using System.Collections.Generic;
 
 namespace MxScout.Core
 {
-    // One JPEG frame inside an MXF movie. Offset/Length point into the original MXF byte array.
-    public struct MxFrame
-    {
-        public int Offset, Length;
-        public long Ts;     // timestamp in microseconds, -1 if unknown
-        public bool Key;    // restart point: frame carries both DQT and SOF
-    }
-    public struct MxAudio { public int Offset, Length; public long Ts; }
+    // MxFrame (Player.cs) is one JPEG frame inside an MXF movie: Offset/Length point into the
+    // original MXF byte array, Ts in microseconds (-1 if unknown), Key when it carries DQT and SOF.
+    // MxAudio (Audio.cs) locates one audio block the same way.
 
     // Timestamp/keyframe index built from the raw MXF bytes.
     public class MxIndex

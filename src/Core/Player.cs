@@ -17,6 +17,7 @@ namespace MxScout.Core
         /// Distinct from Error: the live link is down but recording on the camera continues.
         /// </summary>
         Recording,         // the tile is reconnecting while the recording on the camera keeps running
+        Available,         // a sighting only, with nothing to act on; the watcher ignores it
     }
 
     /// <summary>

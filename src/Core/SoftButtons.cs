@@ -228,7 +228,7 @@ public static class SoftButtons
     {
         var list = new List<SoftButton>();
         // Only sections whose names contain "button" or "softb" (in any case) are read.
-        foreach (var section in Readdress.Parse(cfg).Where(x => Regex.IsMatch(x.Section, @"button|softb", RegexOptions.IgnoreCase)))
+        foreach (var section in Readdress.Parse(cfg).Where(x => Regex.IsMatch(x.Name, @"button|softb", RegexOptions.IgnoreCase)))
         {
             // Group key=value by the number in the key (softbut1, SoftButton1, button1name...), keeping order.
             var bySlot = new SortedDictionary<int, Dictionary<string, string>>();

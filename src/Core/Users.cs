@@ -168,6 +168,16 @@ namespace MxScout.Core
             return g != null && (g.AllCameras || g.CameraIds.Contains(cam.Id));
         }
 
+        /// <summary>May the current user see this layout or folder? Groups have no layout list, so
+        /// a layout needs one camera the group may see, and a folder such a layout below it.</summary>
+        public static bool CanSeeLayout(string nodeId)
+        {
+            var node = ConfigStore.Config.FindNode(nodeId);
+            if (!Enabled || node == null) return true;
+            if (node.IsFolder) return System.Linq.Enumerable.Any(node.Children, c => CanSeeLayout(c.Id));
+            return System.Linq.Enumerable.Any(ConfigStore.Config.AssignedCameras(node), CanSee);
+        }
+
         /// <summary>Say no (and leave a line in the access log) when the current user may not do this.</summary>
         public static bool Check(Perm r, string what)
         {

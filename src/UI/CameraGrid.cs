@@ -507,7 +507,7 @@ namespace MxScout.UI
                 int existing = ids.IndexOf(camId);
                 // In a flow grid a new camera is inserted and pushes later ones on. Otherwise it
                 // replaces the slot.
-                if (Layout.Grid == GridMode.Flow && existing < 0) ids.Insert(tile.Slot, camId);
+                if (Layout.Grid == GridMode.Auto && existing < 0) ids.Insert(tile.Slot, camId);
                 else
                 {
                     // If the camera already sits in another slot, that slot takes the displaced
@@ -517,7 +517,7 @@ namespace MxScout.UI
                 }
             }
             // Flow layouts never keep blank ids; fixed layouts keep them as empty slots.
-            if (Layout.Grid == GridMode.Flow) ids.RemoveAll(string.IsNullOrEmpty);
+            if (Layout.Grid == GridMode.Auto) ids.RemoveAll(string.IsNullOrEmpty);
             Rebuild();
             LayoutEdited?.Invoke();
         }

@@ -343,7 +343,7 @@ public partial class MainForm : Form
                     // the end.
                     if (clip) _bar.TimelineView.ZoomToFit(bestStart, best);
                     else _bar.TimelineView.ZoomToFit(best.AddMinutes(-10), best);
-                    _grid.PlaybackRequest(at, 0, ignoreCooldown: true);
+                    _grid.PlaybackRequest(at, 0, false);
                 }));
             }
             catch { }

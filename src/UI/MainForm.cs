@@ -48,7 +48,7 @@ namespace MxScout.UI
                 case "replay": _grid.SetActive(tile); InstantReplay(60); break;
                 case "home": _ptz.HomeFor(tile); break;
                 case "interface": OpenInterface(tile.Camera); break;
-                case "restart": SaveAndRestart(tile.Camera, keep: true); break;
+                case "restart": SaveAndRestart(tile.Camera, save: true); break;
                 case "events": new CameraEventsForm(_tips, tile.Camera).Show(this); break;
                 case "lastevent": new CameraEventsForm(_tips, tile.Camera) { PlayFirst = true }.Show(this); break;
                 case "audio":
