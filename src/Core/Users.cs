@@ -273,7 +273,7 @@ namespace MxScout.Core
 
         private static int _fails;
 
-        private static DateTime _waitUntil = DateTime.MinValue;
+        private static DateTime _waitUntil = DateTime.Now;    // not MinValue: WaitSeconds casts the gap to int, which overflows on that span
 
         /// <summary>Log in as the configured automatic account, if that still exists and is switched on.</summary>
         public static bool AutoLogIn()
