@@ -479,7 +479,9 @@ namespace MxScout.Core
             string key = Net.NormalizeMac(d.Mac);
             if (IsIgnored(key, d.Ip)) return;
 
-            // An existing entry is replaced by the newer sighting.
+            // An existing entry is replaced by the newer sighting, also one kept under the IP
+            // before the MAC was known.
+            if (key.Length > 0) { FoundDevice was; _pending.TryRemove(d.Ip, out was); }
             _pending[key.Length > 0 ? key : d.Ip] = d;
             if (PendingChanged != null) PendingChanged();
         }

@@ -149,7 +149,7 @@ namespace MxScout.Core
                 if (taken.Contains(ip)) continue;
                 // An address counts as free only if it isn't in the in-use list and nothing
                 // answers an ARP/MAC lookup for it.
-                if (Net.GetMac(IPAddress.Parse(ip)) != null) continue;    // something already has it
+                if (Net.GetMac(IPAddress.Parse(ip)).Length > 0) continue;    // something already has it
                 return ip;
             }
             return "";
