@@ -329,7 +329,6 @@ namespace MxScout.UI
                 new ToolStripSeparator(), _stNet, new ToolStripSeparator(), _stUser, _stClock
             });
             _statusTips.Attach(_statusBar);
-            _statusBar.ShowItemToolTips = true;
             _stNet.ToolTipText = "Video data arriving from all cameras right now (live mode).";
         }
 

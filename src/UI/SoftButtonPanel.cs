@@ -144,7 +144,7 @@ namespace MxScout.UI
                     Width = w, Height = Dpi.S(27), Tint = SoftButtons.ParseColor(b.Color),
                     Margin = new Padding(0, 0, 0, Dpi.S(3))
                 };
-                btn.Click += (s2, e2) => RunButton(sb);
+                btn.Click += (s2, e2) => { if (!(e2 is MouseEventArgs me) || me.Button == MouseButtons.Left) RunButton(sb); };   // a right-click opens the menu only
                 btn.MouseUp += (s2, e2) => { if (e2.Button == MouseButtons.Right) ButtonMenu(sb, btn); };
                 _tips.SetToolTip(btn, b.Name + "\n" + SoftButtons.Describe(b.Command) + (b.Confirm ? "\n(asks before running)" : "") +
                     (b.FromCamera ? "\n\n• = one of the camera's OWN softbuttons (defined in its Admin Menu > Softbuttons)."
