@@ -75,7 +75,7 @@ namespace MxScout.UI
                 // With no tab selected, or before discovery has finished, the browser opens the
                 // camera's root page instead.
                 var path = _tabs.SelectedTab != null && _pathOf.TryGetValue(_tabs.SelectedTab, out var p) ? p : "/";
-                try { System.Diagnostics.Process.Start(_cam.WebUrl(path)); } catch { }
+                try { Browser.Open(_cam.WebUrl(path)); } catch { }
             };
             // The timer is stopped by disposing it when the window closes, so a tick cannot read
             // into a closed form.

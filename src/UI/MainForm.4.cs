@@ -187,7 +187,7 @@ public partial class MainForm : Form
         try
         {
             var url = CameraProxy.UrlFor(cam, "/");
-            Process.Start(url);
+            Browser.Open(url);
             _stCamera.Text = "Opened " + cam.Display + " (" + cam.Host + ")"
                 + " in your browser, logged in. The address shown, "
                 + url.Replace("http://", "").TrimEnd('/') + ", is MxScout on this PC relaying to the camera.";
@@ -197,7 +197,7 @@ public partial class MainForm : Form
     private void OpenDirect(Camera cam)
     {
         var url = cam.WebUrl("/");
-        try { Process.Start(url); _stCamera.Text = "Opened " + url + " - the browser will ask for the camera's login."; }
+        try { Browser.Open(url); _stCamera.Text = "Opened " + url + " - the browser will ask for the camera's login."; }
         catch (Exception ex) { MessageBox.Show(this, "Couldn't open " + url + ": " + ex.Message, "Camera Interface"); }
     }
     private void ShowPending()

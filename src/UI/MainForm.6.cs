@@ -28,7 +28,7 @@ namespace MxScout.UI
         /// <summary>The release notes live on the release page.</summary>
         void ShowNotes()
         {
-            try { Process.Start(Updater.PageUrl); _stCamera.Text = "Release notes opened in your browser: " + Updater.PageUrl; }
+            try { Browser.Open(Updater.PageUrl); _stCamera.Text = "Release notes opened in your browser: " + Updater.PageUrl; }
             catch (Exception ex) { _stCamera.Text = "Couldn't open the release notes (" + Updater.PageUrl + "): " + ex.Message; }
         }
 

@@ -122,7 +122,7 @@ namespace MxScout.UI
                 OnUi(() =>
                 {
                     // If no address answers, hit stays null and the camera root is opened.
-                    try { System.Diagnostics.Process.Start(CameraProxy.UrlFor(cam, hit ?? "/")); }
+                    try { Browser.Open(CameraProxy.UrlFor(cam, hit ?? "/")); }
                     catch (Exception ex) { MessageBox.Show(this, "Couldn't open the camera's page: " + ex.Message, "Camera"); }
                     _stCamera.Text = cam.Display + ": opened " + (hit == null ? "the camera's start page" : which == "admin" ? "the Admin Menu" : which == "setup" ? "the Setup Menu" : hit) + " in your browser.";
                 });

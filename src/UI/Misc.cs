@@ -8,6 +8,15 @@ using System.Windows.Forms;
 using MxScout.Core;
 
 namespace MxScout.UI {
+    /// <summary>Opens a web page in the browser. Mono's Process.Start(url) finds no browser on
+    /// Linux, so there the desktop's xdg-open is started by name.</summary>
+    public static class Browser {
+        public static void Open(string url) {
+            if (Environment.OSVersion.Platform == PlatformID.Unix) Process.Start("xdg-open", "\"" + url + "\"");
+            else Process.Start(url);
+        }
+    }
+
     public class CameraPropertiesForm : DialogBase {
         private TextBox _name = new TextBox { Width = Dpi.S(340) };
         private TextBox _host = new TextBox { Width = Dpi.S(200) };
@@ -137,7 +146,7 @@ namespace MxScout.UI {
             tips.SetToolTip(webBtn, "Open the camera's own web interface in your browser (for settings MxScout doesn't cover).");
             testBtn.Click += delegate { TestLogin(); };
             // Errors from starting the browser, such as a bad URL or no handler, are ignored.
-            webBtn.Click += delegate { try { Process.Start(CameraApi.BaseUrl(_host.Text.Trim(), (int)_port.Value)); } catch { } };
+            webBtn.Click += delegate { try { Browser.Open(CameraApi.BaseUrl(_host.Text.Trim(), (int)_port.Value)); } catch { } };
             var row = new FlowLayoutPanel { AutoSize = true };
             row.Controls.Add(testBtn); row.Controls.Add(webBtn); row.Controls.Add(_test);
             Wide(row);

@@ -480,7 +480,7 @@ namespace MxScout.UI
             {
                 if (_list.SelectedItems.Count == 0) return;
                 var d = (FoundDevice)_list.SelectedItems[0].Tag;
-                try { System.Diagnostics.Process.Start(CameraApi.BaseUrl(d.Ip, d.Port)); } catch { }
+                try { Browser.Open(CameraApi.BaseUrl(d.Ip, d.Port)); } catch { }
             });
             ms.Items.Add(new ToolStripSeparator());
             ms.Items.Add("Remove from this list", Icons.Get("delete", Dpi.S(16)), (_, __) =>

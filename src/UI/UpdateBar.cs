@@ -77,7 +77,7 @@ namespace MxScout.UI
                         if (MessageBox.Show(FindForm(), "MxScout can't update itself here: this Windows account may not change the folder it runs from.\n\n" +
                                 "Download the new version from the release page and install it by hand (or ask an administrator)?\n\n" + Updater.PageUrl,
                                 "Update", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
-                            try { System.Diagnostics.Process.Start(Updater.PageUrl); } catch { }
+                            try { Browser.Open(Updater.PageUrl); } catch { }
                     }
                     else if (res == "Cancelled.") { Say("Update cancelled - MxScout " + info.Version + " is still available.", Icons.Ink); _install.Text = "Install and Restart"; }
                     else Say("The update didn't work: " + res, Icons.Bad);
