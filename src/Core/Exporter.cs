@@ -76,9 +76,10 @@ namespace MxScout.Core
             var outp = new List<RecMinute>();
             foreach (RecBlock b in ac.Blocks())
             {
-                // Blocks are assumed to come oldest first. A block last written before from can't
-                // hold any wanted minute.
-                if (b.LastWrite < from) continue;
+                // Blocks are assumed to come oldest first. A block's folder is last written when its
+                // last minute begins, so only one last written over 2 minutes before from (as in
+                // Coverage) can't hold any wanted minute.
+                if (b.LastWrite < from.AddMinutes(-2)) continue;
                 foreach (RecMinute m in ac.MinutesOf(b))
                 {
                     // Overlap only: a minute ending exactly at from, or starting exactly at to, is
