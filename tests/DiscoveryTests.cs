@@ -152,6 +152,8 @@ namespace MxScout.Tests
             using (StandIn.Start("198.18.0.11", name: "Cam1", mac: "00:03:C5:00:00:11"))
             {
                 var lan = Net.ListNetworks().Single(n => n.AdapterName == "lan0");
+                // A scan just before leaves an unanswered ARP lookup for .250: it is still free.
+                Assert.Null(new Discovery().CheckSingle("198.18.0.250", 80, CancellationToken.None));
                 string free = Readdress.SuggestFree(lan, new[] { "198.18.0.11" }, CancellationToken.None);
                 Assert.Equal("198.18.0.250", free);
 

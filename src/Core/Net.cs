@@ -166,11 +166,11 @@ namespace MxScout.Core
             try
             {
                 // The first line of /proc/net/arp is the column header. The fourth column holds
-                // the hardware address.
+                // the hardware address; flags 0x0 mark a lookup nothing answered (00:00:00:00:00:00).
                 foreach (var line in System.IO.File.ReadAllLines("/proc/net/arp").Skip(1))
                 {
                     var c = line.Split(new char[0], StringSplitOptions.RemoveEmptyEntries);
-                    if (c.Length >= 4 && c[0] == ip.ToString()) return NormalizeMac(c[3]);
+                    if (c.Length >= 4 && c[0] == ip.ToString() && c[2] != "0x0") return NormalizeMac(c[3]);
                 }
             }
             catch { }
