@@ -421,6 +421,9 @@ namespace MxScout.UI
                 (d.RecordingShare.Length > 0 ? $"\nCamera records to: {d.RecordingShare}" : "");
             if (isNew)
             {
+                // Another scan gives new objects: the earlier row for the same address is replaced, not repeated.
+                var dup = _list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Tag is FoundDevice o && !o.IsRecording && o.Ip == d.Ip && o.Port == d.Port);
+                if (dup != null) _list.Items.Remove(dup);
                 _list.Items.Add(row);
                 // Pre-tick new MOBOTIX cameras; the rest start unticked.
                 row.Checked = known == null && d.IsMobotix;
@@ -672,6 +675,7 @@ namespace MxScout.UI
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
                 foreach (var d in devs)
                 {
+                    string oldU = d.User, oldP = d.Password;
                     d.User = dlg.User;
                     d.Password = dlg.Password;
                     d.State = DeviceState.Checking;
@@ -680,8 +684,8 @@ namespace MxScout.UI
                     var dev = d;
                     new Thread(() =>
                     {
-                        var disc = _disc ?? new Discovery();
-                        string oldU = dev.User, oldP = dev.Password;
+                        // A fresh one: turning the factory login off on the scan's own would stop later adds trying it.
+                        var disc = new Discovery();
                         // The factory login is turned off so the check tests only the credentials
                         // just typed.
                         disc.TryFactoryLogin = false;   // keep what the user typed

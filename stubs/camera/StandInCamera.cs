@@ -51,7 +51,7 @@ namespace StandInCamera
             string[] modes = { "normal", "simple", "lenscorr_l11", "lenscorr_l22", "surround", "panorama", "pano_dbl", "pano_focus", "pip" };
             Def("ethernet", "ip_address", Ip, "(IPv4 address)", "IP Address", "Ethernet Interface", "The camera's fixed address. Takes effect after a reboot.");
             Def("ethernet", "netmask", "255.255.255.0", "(IPv4 address)", "Network Mask", "Ethernet Interface", "Subnet mask.");
-            Def("ethernet", "gateway", "198.18.0.1", "(IPv4 address)", "Default Gateway", "Ethernet Interface", "Router address.");
+            Def("ethernet", "gateway", "198.18.0.1", "(IPv4 address or empty)", "Default Gateway", "Ethernet Interface", "Router address.");
             Def("ethernet", "dhcp", "off", "on, off", "DHCP", "Ethernet Interface", "Get the address from a DHCP server.", "Enabled", "Disabled");
             Def("general", "camera_name", name, "(text)", "Camera Name", "General", "Shown in the picture and in recordings.");
             Def("eventcontrol", "arming", "enable", "enable, disable", "Arming", "Arming", "Events are stored only while armed.", "Enabled", "Disabled");
@@ -97,7 +97,7 @@ namespace StandInCamera
             if (parts.Length == 2 && long.TryParse(parts[0], out long lo) && long.TryParse(parts[1], out long hi))
                 return long.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out long n) && n >= lo && n <= hi ? null : "value '" + v + "' is not a number in " + p.Spec;
             if (p.Spec.StartsWith("(IPv4"))
-                return IPAddress.TryParse(v, out var a) && v.Split('.').Length == 4 && a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? null : "'" + v + "' is not an IPv4 address";
+                return v.Length == 0 && p.Spec.Contains("or empty") ? null : IPAddress.TryParse(v, out var a) && v.Split('.').Length == 4 && a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? null : "'" + v + "' is not an IPv4 address";
             if (!p.Spec.StartsWith("(") && !p.Spec.Split(',').Select(x => x.Trim()).Contains(v)) return "'" + v + "' is not one of: " + p.Spec;
             return null;
         }
