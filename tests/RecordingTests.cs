@@ -197,11 +197,15 @@ namespace MxScout.Tests
                 Assert.InRange(sink.Samples.Count, (m.End - t).TotalSeconds * 8000 - 1000, (m.End - t).TotalSeconds * 8000 + 1000);
                 Assert.InRange(Crossings(sink.Samples, 0, 8000), 1900, 2100);
                 Assert.True(sink.Samples.Take(8000).Max(x => Math.Abs((int)x)) > 8000);
-                // faster than normal: silence, and what was queued is dropped
+                // at 2x the tone sounds twice as high; above 4x silence, and what was queued is dropped
                 int had = sink.Samples.Count, flushes = sink.Flushes;
                 p.Frame(t.AddSeconds(-1), 2);
                 p.Source.Pump(sink, 1f);
-                Assert.Equal((had, flushes + 1), (sink.Samples.Count, sink.Flushes));
+                Assert.InRange(Crossings(sink.Samples, had, 4000), 3800, 4200);
+                had = sink.Samples.Count;
+                p.Frame(t, 8);
+                p.Source.Pump(sink, 1f);
+                Assert.Equal((had, flushes + 2), (sink.Samples.Count, sink.Flushes));
             }
         }
 

@@ -159,9 +159,10 @@ namespace MxScout.Core
             return null;
         }
 
-        // ---- sound: the loaded minute's, while playing forwards at normal speed ----
+        // ---- sound: the loaded minute's, while playing forwards at 1x to 4x (faster sounds higher) ----
         DateTime _soundAt = DateTime.MinValue;     // the time of the next sample to write
         readonly short[] _chunk = new short[640];  // 80 ms at 8 kHz
+        short[] _read = new short[640];            // the recording's samples behind one chunk (speed x more)
 
         public bool HasSound { get { var lm = _loaded; return lm != null && lm.HasAudio; } }
 
@@ -174,17 +175,17 @@ namespace MxScout.Core
 
         public void Pump(IAudioSink sink, float gain)
         {
-            LoadedMinute lm; DateTime at; double speed;
-            lock (_lock) { lm = _loaded; at = _want; speed = _speed; }
-            if (lm == null || !lm.HasAudio || speed != 1)
+            LoadedMinute lm; DateTime at; double speed; bool scrubbing;
+            lock (_lock) { lm = _loaded; at = _want; speed = _speed; scrubbing = _scrubbing; }
+            if (lm == null || !lm.HasAudio || speed < 1 || speed > 4 || scrubbing)
             {
-                // paused, fast or backwards: no sound, and nothing old left playing
+                // paused, above 4x, backwards or dragging: no sound, and nothing old left playing
                 if (_soundAt != DateTime.MinValue) { sink.Flush(); _soundAt = DateTime.MinValue; }
                 return;
             }
             // What the device plays now lies QueuedMs behind what was written; more than half a second
             // away from the picture (a jump, or the first pump) starts the sound again at the picture.
-            DateTime heard = _soundAt.AddMilliseconds(-sink.QueuedMs);
+            DateTime heard = _soundAt.AddMilliseconds(-sink.QueuedMs * speed);
             if (_soundAt == DateTime.MinValue || Math.Abs((heard - at).TotalSeconds) > 0.5)
             {
                 sink.Flush(); _soundAt = at;
@@ -192,11 +193,14 @@ namespace MxScout.Core
             // About 320 ms is kept queued, as for live sound.
             while (sink.QueuedMs < 320 && _soundAt < lm.Minute.End)
             {
-                Array.Clear(_chunk, 0, _chunk.Length);     // ReadAudio leaves samples it has none for untouched
-                lm.ReadAudio(_soundAt, _chunk, _chunk.Length);
+                int n = (int)(_chunk.Length * speed);
+                if (_read.Length < n) _read = new short[n];
+                Array.Clear(_read, 0, n);                  // ReadAudio leaves samples it has none for untouched
+                lm.ReadAudio(_soundAt, _read, n);
+                for (int i = 0; i < _chunk.Length; i++) _chunk[i] = _read[(int)(i * speed)];   // every speed-th sample: faster is higher
                 Sound.Scale(_chunk, _chunk.Length, gain);
                 sink.Write(_chunk, _chunk.Length);
-                _soundAt = _soundAt.AddSeconds(_chunk.Length / (double)LoadedMinute.AudioRate);
+                _soundAt = _soundAt.AddSeconds(n / (double)LoadedMinute.AudioRate);
             }
         }
 
