@@ -382,7 +382,7 @@ namespace MxScout.UI
                 i = (int)(t * Math.Max(1.0, ix.Fps));
             // Once the time passes the last frame, playback stops, and the cached clip stays ready
             // for Play or Save.
-            if (i >= _clip.FrameCount) { StopPlay(); _status.Text = "End of event. Play again or save it."; return; }
+            if (i >= _clip.FrameCount || t >= ix.Duration) { StopPlay(); _status.Text = "End of event. Play again or save it."; return; }
             // The same frame is not decoded again. Frame 0 and an empty picture box are redrawn so
             // the first picture always appears.
             if (i == _clipFrame && _pic.Image != null && i != 0) return;

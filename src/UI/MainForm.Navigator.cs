@@ -190,7 +190,7 @@ namespace MxScout.UI
                         // the node with the remembered id.
                         if (n.Id == selId) toSelect = fn;
                     }
-                    else if (ConfigStore.Config.AssignedCameras(n).Any(Users.CanSee))
+                    else
                     {
                         if (Users.Enabled && Users.Current != null && !Users.CanSeeLayout(n.Id)) continue;
                         if (_filter.Text.Trim().Length > 0 && !Matches(n.Name) &&

@@ -45,6 +45,8 @@ namespace MxScout.UI
             tips.SetToolTip(test, "Plays a one-second beep straight to the sound card.\nHeard it: the PC side works - the problem is the camera's sound.\nNot heard: check Windows' volume mixer and which speaker / headphones Windows uses, then click Reconnect Sound Device.");
             tips.SetToolTip(fix, "Closes and opens the Windows sound output again, so it goes to the current default speaker or headphones (e.g. after plugging in headphones, a USB or Bluetooth speaker, or a monitor with speakers).");
 
+            // The window is shown modeless (Show), where a DialogResult button alone does not close it.
+            close.Click += (s, e) => Close();
             // An empty string from the sound calls means success; any other text is an error to
             // show.
             test.Click += (s, e) => { string err = Sound.PlayTestTone(); if (err.Length > 0) MessageBox.Show(this, err, Text); };
