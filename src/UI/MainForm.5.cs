@@ -70,13 +70,15 @@ namespace MxScout.UI
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
+            // ActiveControl stops at a SplitContainer; the control with the focus lies below it.
+            Control focused = ActiveControl; while (focused is ContainerControl cc && cc.ActiveControl != null) focused = cc.ActiveControl;
             // While text is being edited, shortcut keys go to the edit control.
-            bool typing = ActiveControl is TextBoxBase ||
-                (ActiveControl as TreeView)?.SelectedNode?.IsEditing == true ||
-                ActiveControl is DateTimePicker;
+            bool typing = focused is TextBoxBase ||
+                (focused as TreeView)?.SelectedNode?.IsEditing == true ||
+                focused is DateTimePicker;
             // Lists and trees keep their own Ctrl+A.
             if (!typing && keyData == (Keys.Control | Keys.A) &&
-                !(ActiveControl is ListView) && !(ActiveControl is TreeView)) {
+                !(focused is ListView) && !(focused is TreeView)) {
                 _grid.SelectAll(); return true;
             }
             // Esc returns the way in: restore a maximized tile first, then leave full screen
@@ -86,7 +88,7 @@ namespace MxScout.UI
             }
             // Home is reserved as the PTZ home-preset shortcut when no text field has focus
             if (!typing && keyData == Keys.Home &&
-                !(ActiveControl is ListView) && !(ActiveControl is TreeView) &&
+                !(focused is ListView) && !(focused is TreeView) &&
                 _grid.ActiveTile?.Camera != null) { _ptz.HomeFor(_grid.ActiveTile); return true; }
             if (!typing && _mode == ViewMode.Playback) {
                 switch (keyData) {
