@@ -43,7 +43,7 @@ namespace MxScout.Tests
             using (var digest = StandIn.Start("198.18.0.16", digest: true))
                 foreach (var s in new[] { basic, digest })
                 {
-                    var live = Watch(s, "meinsm", profile, 4500);
+                    var live = Watch(s, "meinsm", profile, 7000);   // the rate is measured over 2 s once the stream runs
                     Assert.Equal(("Live", new Size(320, 240)), (live.Status, live.Size));
                     Assert.InRange(live.Fps, 4.0, 6.0);
                     Assert.Equal("Wrong password - right-click > Camera Properties", Watch(s, "wrong", profile, 2500).Status);
