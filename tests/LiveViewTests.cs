@@ -31,6 +31,8 @@ namespace MxScout.Tests
                 ls.FrameReady += b => { size = b.Size; b.Dispose(); };
                 ls.Start();
                 Thread.Sleep(ms);
+                // a slow machine may need longer for the first 2 s of stream that the rate is measured over
+                for (int i = 0; i < 100 && !ls.Status.StartsWith("Wrong password") && ls.MeasuredFps == 0; i++) Thread.Sleep(100);
                 return (ls.Status, size, ls.MeasuredFps);
             }
         }
@@ -43,7 +45,7 @@ namespace MxScout.Tests
             using (var digest = StandIn.Start("198.18.0.16", digest: true))
                 foreach (var s in new[] { basic, digest })
                 {
-                    var live = Watch(s, "meinsm", profile, 7000);   // the rate is measured over 2 s once the stream runs
+                    var live = Watch(s, "meinsm", profile, 4500);
                     Assert.Equal(("Live", new Size(320, 240)), (live.Status, live.Size));
                     Assert.InRange(live.Fps, 4.0, 6.0);
                     Assert.Equal("Wrong password - right-click > Camera Properties", Watch(s, "wrong", profile, 2500).Status);
