@@ -195,8 +195,9 @@ namespace MxScout.Tests
                 Assert.Equal("198.18.0.11", healedTo);
 
                 // One pass of the minute sweep, as Start's timer runs it (the timers themselves
-                // would go on running through the other tests).
-                typeof(CameraWatcher).GetMethod("SweepTick", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                // would go on running through the other tests); again while a window test's own sweep is busy.
+                var sweep = typeof(CameraWatcher).GetMethod("SweepTick", BindingFlags.NonPublic | BindingFlags.Static);
+                for (int i = 0; i < 150 && CameraWatcher.Pending.Count == 0; i++) { sweep.Invoke(null, null); Thread.Sleep(200); }
                 var pending = Assert.Single(CameraWatcher.Pending);
                 Assert.Equal(("198.18.0.12", "Cam2", DeviceState.Ready), (pending.Ip, pending.Name, pending.State));
             }
