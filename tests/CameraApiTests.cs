@@ -12,10 +12,7 @@ namespace MxScout.Tests
         public CameraApiTests()
         {
             // settings and the password store (Secrets) live under a temporary HOME
-            var home = Path.Combine(Path.GetTempPath(), "mxscout-capi-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            TempHome.Fresh("capi");
         }
 
         static Camera Cam(StandIn s, string user = "admin", string pw = "meinsm")

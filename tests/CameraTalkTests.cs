@@ -18,10 +18,7 @@ namespace MxScout.Tests
         public CameraTalkTests()
         {
             // settings, presets and the password store (Secrets) live under a temporary HOME
-            _home = Path.Combine(Path.GetTempPath(), "mxscout-talk-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(_home);
-            Environment.SetEnvironmentVariable("HOME", _home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, ".config"));
+            _home = TempHome.Fresh("talk");
         }
 
         static Camera Cam(StandIn s, string user = "admin", string pw = "meinsm")

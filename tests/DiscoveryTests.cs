@@ -16,9 +16,7 @@ namespace MxScout.Tests
         // A settings folder and configuration repository of its own, never the real ones.
         internal static string FreshHome()
         {
-            string home = Path.Combine(Path.GetTempPath(), "mxdisc-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            string home = TempHome.Fresh("disc");
             Assert.StartsWith(home, ConfigStore.Folder);
             ConfigStore.Load();
             ConfigStore.Config.Settings.ConfigRepoFolder = Path.Combine(home, "repo");

@@ -21,10 +21,7 @@ namespace MxScout.Tests
         [Fact]  // J3: "never" doesn't lock; with 1 idle minute and no input the timer locks MxScout, and logging in carries on
         public void IdleTimer_LocksAfterTheIdleMinutes()
         {
-            var home = Path.Combine(Path.GetTempPath(), "mxscout-idle-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            TempHome.Fresh("idle");
             ConfigStore.Load();
             var cfg = ConfigStore.Config;
             cfg.FirstRunDone = true; cfg.LastVersionSeen = "1.17.0"; cfg.Settings.AutoUpdate = false;

@@ -16,10 +16,7 @@ namespace MxScout.Tests
         public LiveViewTests()
         {
             // the password store (Secrets) lives under a temporary HOME
-            var home = Path.Combine(Path.GetTempPath(), "mxscout-live-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            TempHome.Fresh("live");
         }
 
         /// <summary>Runs a LiveStream for a few seconds: its status, the last frame's size and the measured rate.</summary>

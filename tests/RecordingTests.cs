@@ -23,10 +23,7 @@ namespace MxScout.Tests
         public RecordedCamera()
         {
             // the password store (Secrets) and the settings live under a temporary HOME
-            Home = Path.Combine(Path.GetTempPath(), "mxscout-rec-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Home);
-            Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, ".config"));
+            Home = TempHome.Fresh("rec");
             Dir = Path.Combine(Home, "recordings");
             Cam = StandIn.Start("198.18.0.17", name: "Yard", record: Dir);
             Ask("/control/control?set&section=eventcontrol&event_timer=0");
@@ -55,8 +52,7 @@ namespace MxScout.Tests
         public RecordingTests(RecordedCamera fx)
         {
             _fx = fx;
-            Environment.SetEnvironmentVariable("HOME", fx.Home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(fx.Home, ".config"));
+            TempHome.Use(fx.Home);
         }
 
         Camera FolderCamera() => new Camera { Kind = "folder", Name = "Yard", RecordingFolder = _fx.CamDir, RecordingFolderManual = true, SourcePath = _fx.CamDir };

@@ -17,10 +17,7 @@ namespace MxScout.Tests
         public SoundTests()
         {
             // the password store (Secrets) lives under a temporary HOME
-            var home = Path.Combine(Path.GetTempPath(), "mxscout-sound-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            var home = TempHome.Fresh("sound");
             // Run on its own (without stubs/test.sh) the file is named here: Mono's setenv reaches the
             // stand-in's getenv, which reads it when a device opens.
             _wav = Environment.GetEnvironmentVariable("MXSCOUT_WAVE_OUT");

@@ -59,4 +59,22 @@ namespace MxScout.Tests
             _proc = null;
         }
     }
+
+    /// <summary>A temporary HOME (settings, password store, Desktop) for this test process from now on.</summary>
+    public static class TempHome
+    {
+        public static string Fresh(string tag)
+        {
+            string home = Path.Combine(Path.GetTempPath(), "mxscout-" + tag + "-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(home);
+            Use(home);
+            return home;
+        }
+
+        public static void Use(string home)
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+        }
+    }
 }
