@@ -195,6 +195,7 @@ namespace MxScout.Tests
                 // One pass of the minute sweep, as Start's timer runs it (the timers themselves
                 // would go on running through the other tests); again while a window test's own sweep is busy.
                 var sweep = typeof(CameraWatcher).GetMethod("SweepTick", BindingFlags.NonPublic | BindingFlags.Static);
+                CameraWatcher.Pending.ForEach(CameraWatcher.Remove);   // what earlier tests' cameras left there
                 for (int i = 0; i < 150 && CameraWatcher.Pending.Count == 0; i++) { sweep.Invoke(null, null); Thread.Sleep(200); }
                 var pending = Assert.Single(CameraWatcher.Pending);
                 Assert.Equal(("198.18.0.12", "Cam2", DeviceState.Ready), (pending.Ip, pending.Name, pending.State));
