@@ -11,46 +11,31 @@ namespace MxScout.UI
     /// thread and calls in from there; every call is passed to the window's own thread, and calls
     /// that come after the user closed the window are dropped - the job itself carries on.
     /// </summary>
-    public class StageProgress : Form
+    public class StageProgress : DialogBase
     {
         private readonly List<Label> _marks = new List<Label>();
         private readonly List<Label> _details = new List<Label>();
         private readonly Label _result = new Label { AutoSize = true, MaximumSize = Dpi.Sz(520, 0), Padding = Dpi.Pad(0, 8, 0, 0), UseMnemonic = false };
-        private readonly Button _close = new Button { Text = "Hide", AutoSize = true, MinimumSize = Dpi.Sz(90, 30), DialogResult = DialogResult.Cancel };
 
-        private StageProgress(string title, string[] stages)
+        private StageProgress(string title, string[] stages) : base(title)
         {
-            Text = title;
-            Icon = Icons.AppIcon();
-            Font = new Font("Segoe UI", Dpi.Pt(9f));
-            AutoScaleMode = AutoScaleMode.None;
-            FormBorderStyle = FormBorderStyle.FixedDialog;
-            MaximizeBox = MinimizeBox = false;
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.CenterParent;
-            AutoSize = true;
-            AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            var body = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, AutoSize = true, Padding = Dpi.Pad(12) };
-            body.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            body.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
+            // Only one button: Hide (Cancel's place), which reads Close once the job is over.
+            Buttons.Controls.Remove(OkButton);
+            AcceptButton = null;
+            CancelBtn.Text = "Hide";
             foreach (string s in stages)
             {
                 var mark = new Label { Text = "○", AutoSize = true, ForeColor = Color.Gray, Font = new Font(Font.FontFamily, Dpi.Pt(10f), FontStyle.Bold), Padding = Dpi.Pad(0, 0, 6, 0) };
                 var name = new Label { Text = s, AutoSize = true, MaximumSize = Dpi.Sz(480, 0), UseMnemonic = false, Padding = Dpi.Pad(0, 2, 0, 0) };
                 var detail = new Label { AutoSize = true, MaximumSize = Dpi.Sz(480, 0), ForeColor = Color.DimGray, UseMnemonic = false, Visible = false };
-                body.Controls.Add(mark); body.Controls.Add(name);
-                body.Controls.Add(new Label { AutoSize = true, Text = "" }); body.Controls.Add(detail);
+                Body.Controls.Add(mark); Body.Controls.Add(name);
+                Body.Controls.Add(new Label { AutoSize = true, Text = "" }); Body.Controls.Add(detail);
                 _marks.Add(mark); _details.Add(detail);
             }
-            body.SetColumnSpan(_result, 2);
-            body.Controls.Add(_result);
-            var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = Dpi.Pad(10, 4, 10, 10) };
-            buttons.Controls.Add(_close);
-            Controls.Add(body);
-            Controls.Add(buttons);
-            CancelButton = _close;
+            Body.SetColumnSpan(_result, 2);
+            Body.Controls.Add(_result);
             // Closing before the end only hides the steps; the job doesn't stop half way.
-            _close.Click += (s, e) => Close();
+            CancelBtn.Click += (s, e) => Close();
         }
 
         /// <summary>Opens the window over the opener, which becomes its Owner.</summary>
@@ -76,7 +61,7 @@ namespace MxScout.UI
             {
                 _result.Text = (ok ? "✔ " : "✖ ") + text;
                 _result.ForeColor = ok ? Icons.Ok : Icons.Bad;
-                _close.Text = "Close";
+                CancelBtn.Text = "Close";
             });
         }
 
