@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Threading;
 using MxScout.Core;
 using Xunit;
 
@@ -71,10 +73,16 @@ namespace MxScout.Tests
                 Assert.Equal(new[] { true, false, true }, ConfigRepo.History(cam).Select(v => v.NewVersion));
                 Assert.Equal(new[] { daily.File, first.File }, ConfigRepo.Versions(cam).Select(v => v.File));
 
-                // A change this program notes as its own is no warning.
+                // A change this program notes as its own is no warning...
                 ChangeOutside(cam.Host, "jpeg", "quality=80");
+                Thread.Sleep(1000 - DateTime.Now.Millisecond);   // the own change and its version in one second
                 ChangeGuard.NoteOwnChange(ChangeGuard.KeyOf(cam));
                 Assert.Empty(ChangeGuard.Check(cam.Host, 80, "admin", "meinsm"));
+
+                // ...but an outside change after the version kept after it is, though the history keeps whole seconds.
+                Assert.True(ConfigRepo.Snapshot(cam, "after changing jpeg", out _).NewVersion);
+                ChangeOutside(cam.Host, "jpeg", "quality=90");
+                Assert.Contains("jpeg / quality:  80 -> 90", Assert.Single(ChangeGuard.Check(cam.Host, 80, "admin", "meinsm")));
             }
         }
     }

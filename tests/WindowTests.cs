@@ -254,11 +254,12 @@ namespace MxScout.Tests
                     Assert.NotNull(cfg);
                     Assert.Contains("quality=60", cfg);
                     var r = RunJob((o, done) => CameraJobs.Restore(o, cam, cfg.Replace("quality=60", "quality=42"), "a test file", done));
-                    Assert.Equal((true, "✔✔✔✔✔"), r);
+                    Assert.Equal((true, "✔✔✔✔✔✔"), r);
                     Assert.Equal("42", Quality(cam));
+                    Assert.Equal("after restoring a test file", ConfigRepo.Versions(cam)[0].Reason);   // a version after it
 
                     r = RunJob((o, done) => CameraJobs.Restore(o, cam, "just some text", "a wrong file", done));
-                    Assert.Equal((false, "✔✔✖○○"), r);
+                    Assert.Equal((false, "✔✔✖○○○"), r);
                     Assert.Equal("42", Quality(cam));
                 });
         }

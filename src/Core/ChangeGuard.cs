@@ -80,9 +80,10 @@ namespace MxScout.Core
                 if (cam.Mac.Length == 0) cam.Mac = CameraApi.ReadInfo(host, port, user, pass).Mac;
                 var newest = ConfigRepo.Versions(cam).FirstOrDefault();
                 if (newest == null) return warnings;
-                // Our own change since the newest version explains any difference.
+                // Our own change since the newest version explains any difference. The history keeps
+                // whole seconds, so only an own change in a later second than the newest version counts.
                 DateTime own;
-                lock (_own) if (_own.TryGetValue(KeyOf(host, port), out own) && own >= newest.When) return warnings;
+                lock (_own) if (_own.TryGetValue(KeyOf(host, port), out own) && own >= newest.When.AddSeconds(1)) return warnings;
                 string err;
                 var now = CameraConfig.DownloadConfig(cam, out err);
                 if (now == null) return warnings;

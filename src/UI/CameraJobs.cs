@@ -53,7 +53,8 @@ namespace MxScout.UI
                 "Back up the current settings (configuration repository)",
                 "Write " + sourceLabel + " into the camera and store it",
                 "Restart the camera so every setting applies",
-                "Wait for the camera to answer again");
+                "Wait for the camera to answer again",
+                "Keep a version of the restored settings (configuration repository)");
             Run(sp, cam, "restore its settings", done, () =>
             {
                 sp.Start(2, "");
@@ -62,8 +63,16 @@ namespace MxScout.UI
                 ChangeGuard.NoteOwnChange(ChangeGuard.KeyOf(cam));
                 if (err.Length > 0) { sp.Fail(2, err.Split('\n')[0]); return "The camera didn't take the configuration: " + err.Split('\n')[0]; }
                 sp.Done(2, "Written and stored.");
-                if (!rebootNeeded) { sp.Skip(3, ""); sp.Skip(4, ""); return ""; }
-                return RestartAndWait(sp, cam, 3);
+                if (!rebootNeeded) { sp.Skip(3, ""); sp.Skip(4, ""); }
+                else { string res = RestartAndWait(sp, cam, 3); if (res.Length > 0) return res; }
+                // Like the apply in Camera Settings: a version after the change, so the restored
+                // settings don't count as changed outside MxScout.
+                sp.Start(5, "");
+                ConfigVersion snap = ConfigRepo.Snapshot(cam, "after restoring " + sourceLabel, out err);
+                if (snap != null) sp.Done(5, snap.NewVersion
+                    ? string.Format("New version {0} - {1} setting(s) differ from before.", snap.Hash, snap.Changes) : "Saved.");
+                else sp.Fail(5, err);
+                return "";
             }, "Restored from " + sourceLabel + ".");
         }
 
