@@ -2,7 +2,9 @@
 # STAND-IN for the update server (the real feed is a latest.json on the internet, read by
 # src/Core/Updater.cs). It builds the program as a newer version, writes a latest.json for it and
 # serves both on 127.0.0.1, so that Help > Check for Updates, the offer bar and Install can be
-# tried here. The real src/ is not touched: a copy of it is built with the version changed.
+# tried here. The real src/ is not touched: a copy of it is built as a release of these sources is
+# made, with every literal of the current version (Program.Version, the title, About, the update
+# check, the user agents, the project's <Version>) changed to the new one.
 #
 # Usage:
 #   stubs/updatefeed.sh [--build-only | --serve-only] [VERSION]      (VERSION default 1.18.0)
@@ -40,7 +42,9 @@ build() {
     tmp=$(mktemp -d /tmp/mxscout-feed.XXXXXX)
     trap 'rm -rf "$tmp"' EXIT
     (cd "$src" && tar --exclude=./bin --exclude=./obj -cf - .) | (cd "$tmp" && tar -xf -)
-    sed -i -E 's/(public const string Version = ")[^"]*"/\1'"$ver"'"/' "$tmp/Program.cs"
+    local cur
+    cur=$(sed -nE 's/.*public const string Version = "([^"]*)".*/\1/p' "$tmp/Program.cs")
+    [ -n "$cur" ] && grep -rlF "$cur" "$tmp" | xargs -r sed -i "s/\b${cur//./\\.}\b/$ver/g"
     grep -q "public const string Version = \"$ver\"" "$tmp/Program.cs" \
         || { echo "updatefeed: no 'public const string Version' in Program.cs" >&2; exit 1; }
     echo "updatefeed: building version $ver from a copy of $src ..." >&2

@@ -353,8 +353,20 @@ namespace MxScout.Tests
                         check.PerformClick();
                         WaitFor(() => bar.Visible, 20, "the offer bar");
                         Assert.Contains(All(bar).OfType<Label>(), l => l.Text.Contains("MxScout 1.18.0 is available"));
+
+                        // A user who may not change MxScout's settings can't install it from the bar: refused and logged.
+                        var settings = ConfigStore.Config.Settings;
+                        Users.Ensure();
+                        var watch = new UserGroup { Id = "watch", Name = "Watch", Rights = { "Live", "Playback" } };
+                        var eve = new UserAccount { Name = "eve", GroupId = watch.Id };
+                        Users.SetPassword(eve, "pw");
+                        settings.Groups.Add(watch); settings.Users.Add(eve); settings.UsersEnabled = true;
+                        Assert.Equal("", Users.LogIn("eve", "pw"));
+                        All(bar).OfType<Button>().First(b => b.Text == "Install and Restart").PerformClick();
+                        Assert.Contains(All(bar).OfType<Label>(), l => l.Text.StartsWith("Not allowed for eve"));
+                        Assert.Contains("REFUSED  eve  install an update", File.ReadAllText(Users.LogFile));
                     }
-                    finally { Environment.SetEnvironmentVariable("MXSCOUT_UPDATE_URL", null); }
+                    finally { Environment.SetEnvironmentVariable("MXSCOUT_UPDATE_URL", null); Users.LogOff("test"); ConfigStore.Config.Settings.UsersEnabled = false; }
                 });
         }
 

@@ -13,12 +13,13 @@ namespace MxScout.UI
     public partial class MainForm : Form
     {
         /// <summary>
-        /// The answer to an update check: an offer goes to the update bar at the top. When the user
-        /// asked and there is none, the status line that said "Checking for updates..." says why.
+        /// The answer to an update check: an offer goes to the update bar at the top, for a user who
+        /// may change MxScout's settings. When the user asked and there is none, the status line that
+        /// said "Checking for updates..." says why.
         /// </summary>
         void OnUpdateChecked(UpdateInfo info, bool asked)
         {
-            if (info != null) _updateBar.Offer(info);
+            if (info != null && Users.Can(Perm.AppSettings)) _updateBar.Offer(info);
             if (!asked) return;
             _stCamera.Text = info != null ? "MxScout " + info.Version + " is available - see the bar at the top of the window."
                 : Updater.LastError.Length > 0 ? "Update check: " + Updater.LastError

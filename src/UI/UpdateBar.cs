@@ -35,7 +35,12 @@ namespace MxScout.UI
             tips.SetToolTip(_install, "Download the new version, check it, put it in place of this one and restart MxScout. Your settings, layouts and cameras stay as they are.");
             tips.SetToolTip(_notes, "What changed in the new version.");
             tips.SetToolTip(_later, "Hide this bar. MxScout offers the update again at the next check.");
-            _install.Click += (s, e) => { if (_cts != null) _cts.Cancel(); else Install(); };
+            _install.Click += (s, e) =>
+            {
+                if (_cts != null) _cts.Cancel();
+                else if (Users.Check(Perm.AppSettings, "install an update")) Install();
+                else Say("Not allowed for " + Users.Who + ": needs the right \"" + Users.NameOf(Perm.AppSettings) + "\".", Icons.Bad);
+            };
             _notes.Click += (s, e) => MessageBox.Show(FindForm(), _info.Notes.Length > 0 ? _info.Notes : "No notes came with this version - see " + Updater.PageUrl,
                 "What's New in MxScout " + _info.Version, MessageBoxButtons.OK, MessageBoxIcon.Information);
             _later.Click += (s, e) => Visible = false;
