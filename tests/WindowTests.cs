@@ -162,6 +162,17 @@ namespace MxScout.Tests
 
                     Assert.True(grid.AddCamera(cfg.Cameras[0].Id));
                     Assert.Equal(new[] { cfg.Cameras[0].Id }, yard.CameraIds);
+                    int room = 0;   // width to spare past the prompt: under Mono this dialog of Wide rows once opened 24 px wide
+                    Reply(d =>
+                    {
+                        if (!(d is InputDialog) || d.Text != "Custom Grid") return false;
+                        room = d.ClientSize.Width - All(d).OfType<Label>().First().PreferredWidth;
+                        All(d).OfType<TextBox>().First().Text = "3x2";
+                        return Click(d, "OK");
+                    });
+                    Menu(f, "Layout", "Grid", "Custom...").PerformClick();
+                    Assert.True(room > 0, "Custom Grid opened narrower than its prompt");
+                    Assert.Equal((GridMode.Fixed, 3, 2), (yard.Grid, yard.Columns, yard.Rows));
                     Menu(f, "Layout", "Grid", "2 x 2").PerformClick();
                     Assert.Equal((GridMode.Fixed, 2, 2), (yard.Grid, yard.Columns, yard.Rows));
                     Assert.Equal(4, grid.Tiles.Count);

@@ -299,8 +299,16 @@ namespace MxScout.UI
 
         /// <summary>
         /// The span is set before adding, so the control takes a whole row instead of one cell.
+        /// Mono leaves a spanning control out of the AutoSize column widths, so Body is also held at
+        /// least as wide as the control: its set width (read before the table narrows it) or its
+        /// preferred width in the dialog's font, whichever is more.
         /// </summary>
-        protected void Wide(Control c) { Body.SetColumnSpan(c, 2); Body.Controls.Add(c); }
+        protected void Wide(Control c)
+        {
+            int w = c.Width;
+            Body.SetColumnSpan(c, 2); Body.Controls.Add(c);
+            Body.MinimumSize = new Size(Math.Max(Body.MinimumSize.Width, Math.Max(w, c.PreferredSize.Width) + c.Margin.Horizontal + Body.Padding.Horizontal), 0);
+        }
     }
 
     /// <summary>
