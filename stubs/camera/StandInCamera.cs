@@ -386,7 +386,7 @@ namespace StandInCamera
                     if (nums.TryGetValue("zoomrel", out int zr)) Zoom += zr;
                     Zoom = Math.Max(1000, Math.Min(zmax, Zoom));
                     nums.TryGetValue("x", out int x); nums.TryGetValue("y", out int y);
-                    if (r.Has("moverel")) { PanX += x; PanY += y; }
+                    if (r.Has("moverel")) { PanX -= x; PanY += y; }   // its x runs opposite to the picture (Ptz.Move)
                     else if (r.Has("x") && r.Has("y"))
                     {
                         // center on a point of the full picture (pixels); pan is in 1280x960 scene units
