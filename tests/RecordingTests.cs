@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using MxScout.Core;
 using MxScout.UI;
 using Xunit;
@@ -316,6 +317,23 @@ namespace MxScout.Tests
             Assert.InRange(ix.Frames.Count / ix.Duration, 3, 4.5);
             // the sound covers the clip: 8000 A-law samples a second
             Assert.InRange(ix.Audio.Sum(x => x.Length) / 8000.0, ix.Duration - 1, ix.Duration + 1);
+
+            // the events window saves the selected event's clip though the camera stored a newer one since the listing
+            string dir = Directory.CreateDirectory(Path.Combine(_fx.Home, "saved")).FullName;
+            ConfigStore.Config.Settings.ExportFolder = dir;
+            WindowTests.OnUi(() =>
+            {
+                var f = new CameraEventsForm(new ToolTip(), LiveCamera("camera"));
+                f.Show();
+                Func<string> status = () => WindowTests.All(f).OfType<Label>().Single().Text;
+                WindowTests.WaitFor(() => status().StartsWith("Events 1-"), 30, "the events list");
+                WindowTests.All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(i => i.Text == time + "\nUC").Selected = true;
+                _fx.Ask("/control/rcontrol?action=trigger&event=NEW");
+                WindowTests.Reply(d => d != f && WindowTests.Click(d, "Save"));
+                WindowTests.Click(f, "Save as MXG...");
+                WindowTests.WaitFor(() => status().StartsWith("Saved"), 30, "the saved event");
+            });
+            Assert.Equal(clip, File.ReadAllBytes(Path.Combine(dir, "Yard event " + time.Replace(' ', '-').Replace(':', '-') + ".mxg")));
         }
     }
 }

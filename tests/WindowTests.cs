@@ -27,7 +27,7 @@ namespace MxScout.Tests
             t.Start();
         }
 
-        static void OnUi(Action body)
+        internal static void OnUi(Action body)
         {
             Exception err = null;
             using (var done = new ManualResetEventSlim())
@@ -44,14 +44,14 @@ namespace MxScout.Tests
 
         static void Pump(int ms) { var end = DateTime.Now.AddMilliseconds(ms); while (DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(15); } }
 
-        static void WaitFor(Func<bool> cond, int seconds, string what)
+        internal static void WaitFor(Func<bool> cond, int seconds, string what)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!cond()) { Assert.True(DateTime.Now < end, "timed out waiting for " + what); Application.DoEvents(); Thread.Sleep(20); }
         }
 
         /// <summary>Answers the next window that handle accepts (a dialog or message box) once it shows.</summary>
-        static void Reply(Func<Form, bool> handle)
+        internal static void Reply(Func<Form, bool> handle)
         {
             var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (s, e) =>
@@ -62,8 +62,8 @@ namespace MxScout.Tests
             timer.Start();
         }
 
-        static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
-        static bool Click(Form f, string text)
+        internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+        internal static bool Click(Form f, string text)
         {
             var b = All(f).OfType<Button>().FirstOrDefault(x => x.Text.Replace("&", "") == text);
             b?.PerformClick();

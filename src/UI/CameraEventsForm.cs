@@ -41,7 +41,7 @@ namespace MxScout.UI
 
         int _page;          // offset of the first listed event: 0 = the newest
         int _loadGen;       // bumps on refresh/paging so stale background work is dropped
-        int _clipFor = -1;  // offset the playing _clip is for
+        string _clipFor;    // label (time and name) of the event the playing _clip is for
         MxpegClip _clip;    // current event clip (downloaded once per event)
         int _clipFrame;
         DateTime _playStart;
@@ -124,6 +124,19 @@ namespace MxScout.UI
             return "/control/event.jpg?sequence=head&offset=" + (-offset) + rest;
         }
 
+        /// <summary>The listed event's offset now: each event the camera stored since the listing moves
+        /// it one further back, so it is looked for from its listed offset on by its label (the time and
+        /// name its evtinfo gives). -1 when the camera no longer stores it.</summary>
+        int Locate(int off, string label)
+        {
+            for (int o = off; ; o++)
+            {
+                var mi = CameraApi.Get(_cam.Host, _cam.Port, EventPath(o, "&output=evtinfo"), _cam.User, _pass, 6000, 4 * 1024 * 1024);
+                if (!mi.Ok || string.IsNullOrEmpty(mi.Text)) return -1;
+                if (LabelFor(CameraApi.HtmlToText(mi.Text).Trim(), o) == label) return o;
+            }
+        }
+
         // ---- asking the camera for its events ----
         void LoadPage()
         {
@@ -173,7 +186,7 @@ namespace MxScout.UI
                         if (gen != _loadGen) { thumb.Dispose(); return; }
                         _thumbs.Images.Add(thumb);
                         // The image was added just before, so its index is Count - 1. Tag holds
-                        // the offset that every later request for this event uses.
+                        // the offset it was listed at, where later requests look for it (Locate).
                         _list.Items.Add(new ListViewItem(label, _thumbs.Images.Count - 1) { Tag = off, ToolTipText = info });
                         _status.Text = string.Format("Reading events... {0}", _list.Items.Count);
                     }));
@@ -270,15 +283,18 @@ namespace MxScout.UI
             UpdateButtons();
             int? off = SelectedOffset;
             if (!off.HasValue) return;
+            string label = _list.SelectedItems[0].Text;
             // Selecting a different event stops playback of the old clip. Selecting the playing
             // event again lets it carry on.
-            if (_playTimer.Enabled && _clipFor != off.Value) StopPlay();
+            if (_playTimer.Enabled && _clipFor != label) StopPlay();
             _info.Text = (_list.SelectedItems[0].ToolTipText ?? "").Replace("\n", "\r\n");
             if (_info.Text.Length == 0) _info.Text = "(The camera gave no details for this event.)";
             int o = off.Value;
             new Thread(delegate()
             {
-                var hr = CameraApi.Get(_cam.Host, _cam.Port, EventPath(o, "&quality=85&error=empty"),
+                int at = Locate(o, label);
+                if (at < 0) return;
+                var hr = CameraApi.Get(_cam.Host, _cam.Port, EventPath(at, "&quality=85&error=empty"),
                     _cam.User, _pass, 10000, 4 * 1024 * 1024);
                 if (!IsJpeg(hr)) return;
                 Bitmap bmp;
@@ -300,8 +316,10 @@ namespace MxScout.UI
 
         // ---- the event clip: the pictures around the alarm, downloaded as .mxg ----
         /// <summary>Downloads one event's stored clip (output=mxg) from the camera.</summary>
-        byte[] FetchClip(int off, out string why)
+        byte[] FetchClip(int off, string label, out string why)
         {
+            why = "The camera no longer stores this event.";
+            if ((off = Locate(off, label)) < 0) return null;
             var r = CameraApi.Get(_cam.Host, _cam.Port, EventPath(off, "&output=mxg"), _cam.User, _pass, 60000, 256 * 1024 * 1024);
             why = "";
             // Any body under 100 bytes counts as no clip.
@@ -319,16 +337,17 @@ namespace MxScout.UI
             int? off = SelectedOffset;
             if (!off.HasValue) return;
             int o = off.Value;
-            // The clip for this offset is already downloaded, so it restarts from frame 0 without
-            // fetching it again.
-            if (_clip != null && _clipFor == o) { StartTimer(); return; }
+            string label = _list.SelectedItems[0].Text;
+            // The clip for this event is already downloaded, so it restarts from frame 0 without
+            // fetching it again. It is known by its label, as offsets move on with new events.
+            if (_clip != null && _clipFor == label) { StartTimer(); return; }
 
             _status.Text = "Downloading the event from the camera...";
             _play.Enabled = false;
             new Thread(delegate()
             {
                 string why;
-                byte[] bytes = FetchClip(o, out why);
+                byte[] bytes = FetchClip(o, label, out why);
                 MxpegClip clip = null;
                 if (bytes != null) { try { clip = new MxpegClip(bytes, bytes.Length); } catch { } }
                 BeginInvokeSafe(new Action(delegate
@@ -341,7 +360,7 @@ namespace MxScout.UI
                     // The user selected another event during the download, so the clip is not kept
                     // or played.
                     if (SelectedOffset != o) return;
-                    _clip = clip; _clipFor = o;
+                    _clip = clip; _clipFor = label;
                     // The duration shows as at least 1 s, so very short clips don't read "0 s".
                     _status.Text = string.Format("Playing: {0} pictures, {1:0} s.", clip.FrameCount, Math.Max(1, clip.Index.Duration));
                     StartTimer();
@@ -401,9 +420,10 @@ namespace MxScout.UI
             int? off = SelectedOffset;
             if (!off.HasValue) return;
             int o = off.Value;
+            string label = _list.SelectedItems[0].Text;
             // The file name tag is built from the label's first line. For example, "Event 3"
             // becomes "Event-3".
-            string tag = Regex.Replace(_list.SelectedItems[0].Text.Split('\n')[0], @"[^0-9A-Za-z]+", "-").Trim('-');
+            string tag = Regex.Replace(label.Split('\n')[0], @"[^0-9A-Za-z]+", "-").Trim('-');
             // Characters that Windows forbids in file names are replaced in the camera's name.
             string baseName = Regex.Replace(_cam.Display, @"[\\/:*?""<>|]+", "_") + " event " + tag;
             string folder = ConfigStore.Config.Settings.ExportFolder;
@@ -427,7 +447,7 @@ namespace MxScout.UI
                     try
                     {
                         string why;
-                        byte[] bytes = FetchClip(o, out why);
+                        byte[] bytes = FetchClip(o, label, out why);
                         if (bytes == null) throw new InvalidOperationException(why);
                         if (!mp4) File.WriteAllBytes(target, bytes);
                         else
