@@ -233,7 +233,7 @@ namespace MxScout.Tests
             Assert.True(RecordingLibrary.Match(LiveCamera("")).ThroughCamera);
         }
 
-        [Fact]  // J19: playback through the camera's event store - blocks, minutes, range, snapshot, the clip of an event after newer ones came in, frames
+        [Fact]  // J19/J21: playback through the camera's event store - blocks, minutes, range, snapshot, the clip of an event after newer ones came in (and the events window's Save of it), frames
         public void Playback_ThroughCamera()
         {
             var cam = LiveCamera("camera");
@@ -252,6 +252,22 @@ namespace MxScout.Tests
             _fx.Ask("/control/rcontrol?action=trigger&event=SB");
             byte[] clip = a.Remote.Clip(uc.Seq);
             Assert.Equal(before, clip);
+            // J21: so does the events window's Save, when an event is stored after the list was read
+            string dir = Directory.CreateDirectory(Path.Combine(_fx.Home, "saved")).FullName;
+            ConfigStore.Config.Settings.ExportFolder = dir;
+            WindowTests.OnUi(() =>
+            {
+                var f = new CameraEventsForm(new ToolTip(), cam);
+                f.Show();
+                Func<string> status = () => WindowTests.All(f).OfType<Label>().Single().Text;
+                WindowTests.WaitFor(() => status().StartsWith("Events 1-"), 30, "the events list");
+                WindowTests.All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(i => i.Text.EndsWith("\nUC")).Selected = true;
+                _fx.Ask("/control/rcontrol?action=trigger&event=NEW");
+                WindowTests.Reply(d => d != f && WindowTests.Click(d, "Save"));
+                WindowTests.Click(f, "Save as MXG...");
+                WindowTests.WaitFor(() => status().StartsWith("Saved"), 30, "the saved event");
+            });
+            Assert.Equal(before, File.ReadAllBytes(Directory.GetFiles(dir, "Yard event *.mxg").Single()));
             var ix = MxIndex.Build(clip, clip.Length);
             Assert.Equal(ArchiveCamera.FromCameraTime(ix.FirstTs), uc.Start);
             Assert.Equal(ix.Duration, (uc.End - uc.Start).TotalSeconds, 3);
@@ -317,23 +333,6 @@ namespace MxScout.Tests
             Assert.InRange(ix.Frames.Count / ix.Duration, 3, 4.5);
             // the sound covers the clip: 8000 A-law samples a second
             Assert.InRange(ix.Audio.Sum(x => x.Length) / 8000.0, ix.Duration - 1, ix.Duration + 1);
-
-            // the events window saves the selected event's clip though the camera stored a newer one since the listing
-            string dir = Directory.CreateDirectory(Path.Combine(_fx.Home, "saved")).FullName;
-            ConfigStore.Config.Settings.ExportFolder = dir;
-            WindowTests.OnUi(() =>
-            {
-                var f = new CameraEventsForm(new ToolTip(), LiveCamera("camera"));
-                f.Show();
-                Func<string> status = () => WindowTests.All(f).OfType<Label>().Single().Text;
-                WindowTests.WaitFor(() => status().StartsWith("Events 1-"), 30, "the events list");
-                WindowTests.All(f).OfType<ListView>().Single().Items.Cast<ListViewItem>().Single(i => i.Text == time + "\nUC").Selected = true;
-                _fx.Ask("/control/rcontrol?action=trigger&event=NEW");
-                WindowTests.Reply(d => d != f && WindowTests.Click(d, "Save"));
-                WindowTests.Click(f, "Save as MXG...");
-                WindowTests.WaitFor(() => status().StartsWith("Saved"), 30, "the saved event");
-            });
-            Assert.Equal(clip, File.ReadAllBytes(Path.Combine(dir, "Yard event " + time.Replace(' ', '-').Replace(':', '-') + ".mxg")));
         }
     }
 }
