@@ -239,6 +239,7 @@ namespace MxScout.Tests
                     Assert.NotEmpty(ConfigRepo.History(cam));             // the backup before
 
                     SetQuality(cam, "55");
+                    ChangeGuard.NoteOwnChange(ChangeGuard.KeyOf(cam));    // as MxScout's own, so the guard doesn't ask about it
                     r = RunJob((o, done) => CameraJobs.StoreAndRestart(o, cam, false, true, done));
                     Assert.Equal((true, "✔✔–✔✔"), r);
                     Assert.Equal("77", Quality(cam));                     // not stored: gone with the restart
