@@ -32,8 +32,7 @@ namespace MxScout.UI
                 Body.Controls.Add(new Label { AutoSize = true, Text = "" }); Body.Controls.Add(detail);
                 _marks.Add(mark); _details.Add(detail);
             }
-            Body.SetColumnSpan(_result, 2);
-            Body.Controls.Add(_result);
+            Wide(_result);
             // Closing before the end only hides the steps; the job doesn't stop half way.
             CancelBtn.Click += (s, e) => Close();
         }
