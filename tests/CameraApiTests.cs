@@ -74,12 +74,32 @@ namespace MxScout.Tests
         {
             using (var s = StandIn.Start("198.18.0.11"))
             {
-                string url = CameraProxy.UrlFor(Cam(s), "/admin/index.html");
+                var before = Cam(s);
+                before.Port = 8080;                            // a relay started before the port was changed in settings
+                CameraProxy.UrlFor(before);
+                var cam = Cam(s);
+                cam.Id = before.Id;
+                string url = CameraProxy.UrlFor(cam, "/admin/index.html");
                 var r = CameraApi.GetUrl(url, 10000);         // no login of its own
                 Assert.True(r.Ok, r.Status + " " + r.Error);
                 string relay = url.Substring(0, url.IndexOf("/admin/"));
                 Assert.Contains("href=\"" + relay + "/control/camerainfo\"", r.Text);
                 Assert.DoesNotContain("http://" + s.Ip, r.Text);
+
+                // Another web page (a foreign Origin) or another host name is refused; the relay's own page is served.
+                int port = new Uri(url).Port;
+                Func<string, string> statusOf = headers =>
+                {
+                    using (var c = new System.Net.Sockets.TcpClient("127.0.0.1", port))
+                    {
+                        var req = System.Text.Encoding.ASCII.GetBytes("GET /control/camerainfo HTTP/1.1\r\n" + headers + "\r\n\r\n");
+                        c.GetStream().Write(req, 0, req.Length);
+                        return new StreamReader(c.GetStream()).ReadLine();
+                    }
+                };
+                Assert.Equal("HTTP/1.1 403 Forbidden", statusOf("Host: 127.0.0.1:" + port + "\r\nOrigin: http://example.test"));
+                Assert.Equal("HTTP/1.1 403 Forbidden", statusOf("Host: example.test:" + port));
+                Assert.Equal("HTTP/1.1 200 OK", statusOf("Host: 127.0.0.1:" + port + "\r\nOrigin: " + relay));
             }
         }
     }

@@ -25,16 +25,16 @@ namespace MxScout.Core
         {
             // AddOrUpdate may run either factory more than once when two callers race, so a proxy
             // can be built and never stored. An existing proxy is reused only while it is running
-            // and still matches the camera's host and login.
+            // and still matches the camera's host, port and login.
             var proxy = _byCamera.AddOrUpdate(cam.Id, id => new CameraProxy(cam), (id, old) =>
-                (old._stopped || old._auth != MakeAuth(cam) || old._cam.Host != cam.Host) ? Replace(old, cam) : old);
+                (old._stopped || old._auth != MakeAuth(cam) || old._cam.Host != cam.Host || old._cam.Port != cam.Port) ? Replace(old, cam) : old);
             // Every handed-out URL counts as use, so the idle timer does not stop a proxy the user
             // is about to open.
             proxy._lastUse = DateTime.Now;
             return proxy.BaseUrl + (path.StartsWith("/") ? path : "/" + path);
         }
 
-        /// <summary>This proxy follows current settings: replace it when address/login changed (otherwise
+        /// <summary>This proxy follows current settings: replace it when address/port/login changed (otherwise
         /// requests keep going to the old address and fail).</summary>
         private static CameraProxy Replace(CameraProxy old, Camera cam)
         {
@@ -123,12 +123,15 @@ namespace MxScout.Core
                     var req = new StringBuilder();
                     req.Append(lines[0]).Append("\r\n");
                     long contentLen = 0;
+                    string host = null, origin = null;
                     for (int i = 1; i < lines.Length; i++)
                     {
                         var line = lines[i];
                         if (line.Length == 0) continue;
                         int c = line.IndexOf(':');
                         var name = c > 0 ? line.Substring(0, c).Trim().ToLowerInvariant() : "";
+                        if (name == "host") host = line.Substring(c + 1).Trim();
+                        if (name == "origin") origin = line.Substring(c + 1).Trim();
                         if (name == "host" || name == "authorization" || name == "connection" || name == "proxy-connection"
                             || name == "keep-alive" || name == "accept-encoding" || name == "origin" || name == "referer")
                             continue;   // rewrite host/login; keep it simple (no compression); drop things that aren't the camera's
@@ -136,6 +139,17 @@ namespace MxScout.Core
                         // forwarded beyond bytes already read.
                         if (name == "content-length") long.TryParse(line.Substring(c + 1).Trim(), out contentLen);
                         req.Append(line).Append("\r\n");
+                    }
+                    // The relay attaches the saved login, so it serves only requests addressed to
+                    // itself (Host is its own 127.0.0.1:port, not some name that resolves here) and,
+                    // when they carry an Origin, only those from its own pages. Any other web page
+                    // is refused.
+                    if (!string.Equals(host, "127.0.0.1:" + Port, StringComparison.OrdinalIgnoreCase)
+                        || (origin != null && !string.Equals(origin, BaseUrl, StringComparison.OrdinalIgnoreCase)))
+                    {
+                        var refused = Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
+                        browser.Write(refused, 0, refused.Length);
+                        return;
                     }
                     // The port is left out of Host for 80 or unset, matching what a browser sends
                     // to the camera directly.
