@@ -163,6 +163,9 @@ namespace MxScout.Core
                     using (var cam = new TcpClient())
                     {
                         cam.Connect(_cam.Host, _cam.Port <= 0 ? 80 : _cam.Port);
+                        // A camera that stops answering mid-request ends the read instead of
+                        // holding this thread and both sockets forever.
+                        cam.ReceiveTimeout = 30000;
                         var camStream = cam.GetStream();
                         // Latin-1 maps every byte 0-255 to one char and back, so header bytes pass
                         // through unchanged.
