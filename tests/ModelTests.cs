@@ -46,6 +46,9 @@ namespace MxScout.Tests
             File.WriteAllText(ConfigStore.FilePath, "<AppConfig><Cam");
             ConfigStore.Load();
             Assert.Equal(7, ConfigStore.Config.Settings.FpsSingle);
+            File.Delete(ConfigStore.FilePath);            // a save stopped after deleting the main file: no first run
+            ConfigStore.Load();
+            Assert.Equal((false, 7), (ConfigStore.IsFirstRun, ConfigStore.Config.Settings.FpsSingle));
         }
 
         [Fact]   // J2: --reset-users switches log-in off and keeps the accounts

@@ -15,8 +15,9 @@ namespace MxScout.Core {
         public static string FilePath { get { return Path.Combine(Folder, "MxScout.xml"); } }
 
         public static void Load() {
-            // First run is only "no main file"; a lone .bak is not considered.
-            IsFirstRun = !File.Exists(FilePath);
+            // First run is "no main file and no .bak": a save stopped between deleting the main
+            // file and moving the new one in leaves only the .bak, which is then read below.
+            IsFirstRun = !File.Exists(FilePath) && !File.Exists(FilePath + ".bak");
             if (IsFirstRun) { Config = new AppConfig(); return; }
             try { Config = ReadFile(FilePath); }
             catch { try { Config = ReadFile(FilePath + ".bak"); } catch { Config = new AppConfig(); } }
