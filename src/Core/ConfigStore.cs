@@ -26,8 +26,8 @@ namespace MxScout.Core {
         static AppConfig ReadFile(string path) { var ser = new XmlSerializer(typeof(AppConfig)); using (var fs = File.OpenRead(path)) return (AppConfig)ser.Deserialize(fs); }
 
         public static void NotifyChanged(string what) {
-            // A throwing subscriber must not stop the save from being scheduled.
-            try { if (Changed != null) Changed(what); } catch { }
+            // A throwing subscriber must stop neither the other subscribers nor the save.
+            foreach (Action<string> h in Changed?.GetInvocationList() ?? new Delegate[0]) { try { h(what); } catch { } }
             ScheduleSave();
         }
 
