@@ -159,7 +159,7 @@ namespace MxScout.Tests
                 var job = new Readdress.Job
                 {
                     CamIp = "198.18.0.11", User = "admin", Pass = "meinsm", NewIp = free, NewMask = "255.255.255.0",
-                    NewGateway = "198.18.0.1", CamName = "Cam1", CamMac = "00:03:C5:00:00:11", WaitNewSeconds = 40,
+                    CamName = "Cam1", CamMac = "00:03:C5:00:00:11", WaitNewSeconds = 40,   // no new gateway given
                     Confirm = p => { shown = p; return true; }
                 };
                 Assert.Equal("", job.Run(CancellationToken.None));
@@ -167,6 +167,7 @@ namespace MxScout.Tests
                 var change = Assert.Single(shown);
                 Assert.Equal(("ethernet", "ip_address", "198.18.0.11", free), (change.Section, change.Key, change.Old, change.New));
                 Assert.Equal("Cam1", CameraApi.ReadInfo(free, 80, "admin", "meinsm").Name);
+                Assert.Contains("Gateway: 198.18.0.1\n", CameraApi.Get(free, 80, "/control/camerainfo", "admin", "meinsm", 5000, 65536).Text);   // kept
                 Assert.True(File.Exists(job.BackupFile));
                 Assert.Equal("", ChangeGuard.BusyWith("198.18.0.11"));
             }

@@ -103,9 +103,8 @@ namespace MxScout.Core
                 plan.Add(new SettingChange { Section = addr.Name, Key = mask.Key, Old = mask.Value, New = newMask });
             var gw = kvs.FirstOrDefault(kv => Regex.IsMatch(kv.Key, "gateway|router|gw",
                                                             RegexOptions.IgnoreCase));
-            // A null gateway leaves the gateway alone. An empty string is still written as the new
-            // value.
-            if (gw.Key != null && newGateway != null && gw.Value.Trim() != newGateway)
+            // Like the mask, a gateway left empty leaves the camera's gateway alone.
+            if (gw.Key != null && !string.IsNullOrEmpty(newGateway) && gw.Value.Trim() != newGateway)
                 plan.Add(new SettingChange { Section = addr.Name, Key = gw.Key, Old = gw.Value, New = newGateway });
             return plan;
         }
