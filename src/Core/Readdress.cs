@@ -212,6 +212,7 @@ namespace MxScout.Core
                 // never throws.
                 try { _done.Set(); } catch { }
                 try { _helper?.WaitForExit(8000); } catch { }
+                try { _helper?.Dispose(); } catch { }
                 try { _done.Dispose(); } catch { }
             }
         }
