@@ -316,8 +316,11 @@ namespace MxScout.Core
             foreach (var c in due)
             {
                 // Backoff: the first retry is due 30s later, the second 120s later, and every
-                // retry after that 300s later.
-                int tries = _hunt[c.Id].Item2 + 1;
+                // retry after that 300s later. The sweep may have moved the camera meanwhile and
+                // taken its entry away; it is then not rescheduled.
+                System.ValueTuple<System.DateTime, int> h;
+                if (!_hunt.TryGetValue(c.Id, out h)) continue;
+                int tries = h.Item2 + 1;
                 _hunt[c.Id] = new System.ValueTuple<System.DateTime, int>(
                     System.DateTime.Now.AddSeconds(tries == 1 ? 30 : tries == 2 ? 120 : 300), tries);
                 if (tries == 1)
