@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using MxScout.Core;
@@ -83,6 +84,15 @@ namespace MxScout.Tests
                 Assert.True(ConfigRepo.Snapshot(cam, "after changing jpeg", out _).NewVersion);
                 ChangeOutside(cam.Host, "jpeg", "quality=90");
                 Assert.Contains("jpeg / quality:  80 -> 90", Assert.Single(ChangeGuard.Check(cam.Host, 80, "admin", "meinsm")));
+
+                // The daily check goes on past a camera whose history can't be written.
+                var broken = new Camera { Name = "Broken", Host = cam.Host, Mac = "00:03:C5:00:00:98", User = "admin", PasswordProtected = cam.PasswordProtected };
+                var next = new Camera { Name = "Next", Host = cam.Host, Mac = "00:03:C5:00:00:99", User = "admin", PasswordProtected = cam.PasswordProtected };
+                Directory.CreateDirectory(ConfigRepo.FolderFor(broken));
+                File.WriteAllText(Path.Combine(ConfigRepo.FolderFor(broken), "versions"), "");   // a file where its versions folder goes
+                ConfigStore.Config.Cameras.AddRange(new[] { broken, next });
+                ConfigRepo.AutoTick();
+                Assert.Single(ConfigRepo.History(next));
             }
         }
     }

@@ -257,8 +257,14 @@ namespace MxScout.Core
                     // Cameras with a change in progress under their key are skipped, so a
                     // half-applied change is not recorded as an outside change.
                     if (ChangeGuard.BusyWith(ChangeGuard.KeyOf(cam)).Length > 0) continue;
-                    var v = Snapshot(cam, "daily check", out _);
-                    if (v != null && v.NewVersion && v.Reason.Contains("outside")) ChangedOutside?.Invoke(cam, v);
+                    // One camera's failure (e.g. its history can't be written) must not stop the
+                    // check of the cameras after it.
+                    try
+                    {
+                        var v = Snapshot(cam, "daily check", out _);
+                        if (v != null && v.NewVersion && v.Reason.Contains("outside")) ChangedOutside?.Invoke(cam, v);
+                    }
+                    catch { }
                 }
             }
             catch { }
