@@ -166,16 +166,21 @@ namespace MxScout.Core
             // a folder the user picked - used as given
             if (!string.IsNullOrWhiteSpace(cam.RecordingFolder) && cam.Kind == "folder")
             {
+                ArchiveCamera m;
                 lock (_lock)
                 {
                     // Created once per folder path and reused; a rescan does not rebuild these
                     // entries.
-                    if (!_manual.TryGetValue(cam.RecordingFolder, out var m))
-                    {
-                        m = MakeCam(new DirectoryInfo(cam.RecordingFolder));
-                        _manual[cam.RecordingFolder] = m;
-                    }
-                    return m;
+                    if (_manual.TryGetValue(cam.RecordingFolder, out m)) return m;
+                }
+                // The folder is read outside the lock: on a share that is offline this can take
+                // minutes, and every reader of the camera list waits on the lock.
+                m = MakeCam(new DirectoryInfo(cam.RecordingFolder));
+                lock (_lock)
+                {
+                    // A caller that got here first keeps its entry, so all callers share one.
+                    if (!_manual.ContainsKey(cam.RecordingFolder)) _manual[cam.RecordingFolder] = m;
+                    return _manual[cam.RecordingFolder];
                 }
             }
             // Recording-only cameras get nothing past this point, neither a folder match nor
