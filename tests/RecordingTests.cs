@@ -206,6 +206,19 @@ namespace MxScout.Tests
             }
         }
 
+        [Fact]  // J19: a frame with a restart marker after each block, where a block's last code ends before its marker's byte
+        public void Playback_FrameWithRestartMarkers()
+        {
+            // 16x8 gray, quantizer all 1, a 5-bit DC code for size 11 and a 9-bit end of block, a restart every block;
+            // both blocks are 0400007F: DC +1024 (white), end of block, 1-bits to the byte
+            string h = "FFD8FFDB004300" + string.Concat(Enumerable.Repeat("01", 64)) + "FFC0000B080008001001011100"
+                + "FFC4001400000000000100000000000000000000000B" + "FFC40014100000000000000000010000000000000000"
+                + "FFDD00040001FFDA0008010100003F00" + "0400007FFFD00400007FFFD9";
+            byte[] b = Enumerable.Range(0, h.Length / 2).Select(i => Convert.ToByte(h.Substring(i * 2, 2), 16)).ToArray();
+            Bitmap got = new MxpegClip(b, b.Length).GetFrame(0, 0, false);
+            Assert.Equal((255, 255), (got.GetPixel(4, 4).G, got.GetPixel(12, 4).G));
+        }
+
         [Fact]  // J19: which recordings a camera plays - its folder, its clips, its own folder found by the library scan, or through the camera
         public void Match_FolderClipsLiveAndThroughCamera()
         {

@@ -444,9 +444,10 @@ namespace MxScout.Core
                 {
                     _nb = 0; _bits = 0;                      // byte-align; Fill zero-pads if we ran past
                     // At a restart interval, the bit buffer is discarded to realign on a byte
-                    // boundary. The RSTn marker, which Fill stopped at, is skipped and the DC
-                    // predictors are zeroed, as restart markers require.
-                    if (_marker && _pos + 1 < _end && _d[_pos] == 0xFF && (_d[_pos + 1] & 0xF8) == 0xD0) { _pos += 2; _marker = false; }
+                    // boundary. The RSTn marker, where Fill stopped or where the interval's last
+                    // bytes ended before Fill reached it, is skipped and the DC predictors are
+                    // zeroed, as restart markers require.
+                    if (_pos + 1 < _end && _d[_pos] == 0xFF && (_d[_pos + 1] & 0xF8) == 0xD0) { _pos += 2; _marker = false; }
                     foreach (var sc in scomps) sc.Pred = 0;
                     rstCount = 0;
                 }
