@@ -296,9 +296,11 @@ namespace MxScout.Core
             // columns.
             int mbw = (width + 8 * hm - 1) / (8 * hm), mbh = (height + 8 * vm - 1) / (8 * vm);
             if (!ValidGeometry(width, height, comps, hm, vm, mbw, mbh)) { Reset(); return; }
-            // Planes are reallocated only when the size or component count changes. Otherwise the
-            // previous image survives for partial frames.
-            if (width != Width || height != Height || _comps == null || _comps.Length != n)
+            // Planes are reallocated only when the size, component count or sampling factors change.
+            // Otherwise the previous image survives for partial frames.
+            bool sameSampling = _comps != null && _comps.Length == n;
+            for (int i = 0; sameSampling && i < n; i++) sameSampling = _comps[i].H == comps[i].H && _comps[i].V == comps[i].V;
+            if (width != Width || height != Height || !sameSampling)
             {
                 Width = width; Height = height; MbW = mbw; MbH = mbh; _hmax = hm; _vmax = vm;
                 for (int i = 0; i < n; i++)
