@@ -98,9 +98,9 @@ public static class SoftButtons
             q.Add(Uri.EscapeDataString(m.Groups[1].Value) + "=" + Uri.EscapeDataString(v));
         }
         // The string is padded with spaces so a lone word at either end still has whitespace on
-        // both sides. Words inside name=value pairs do not match. For example, "video2 x=1" yields
-        // x=1&video2.
-        foreach (Match m in Regex.Matches(" " + pars + " ", @"(?<=\s)([\w\-]+)(?=\s)"))
+        // both sides. The name=value pairs are blanked first, so words inside them, also inside a
+        // quoted value, do not match. For example, "video2 x=1" yields x=1&video2.
+        foreach (Match m in Regex.Matches(" " + Regex.Replace(pars ?? "", @"([\w\-\.]+)=(""[^""]*""|\S*)", " ") + " ", @"(?<=\s)([\w\-]+)(?=\s)"))
             q.Add(Uri.EscapeDataString(m.Groups[1].Value));
         return string.Join("&", q);
     }
