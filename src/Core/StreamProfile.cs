@@ -338,7 +338,7 @@ namespace MxScout.Core
         {
             // Skip part headers down to the blank line that ends them.
             int contentLength = -1;
-            bool sawHeader = false;
+            bool sawHeader = false, inJpeg = false;
             // At most 64 lines are read, so a stream with endless headers cannot hold the reader
             // here.
             for (int guard = 0; guard < 64; guard++)
@@ -349,7 +349,7 @@ namespace MxScout.Core
                 // skipped.
                 if (line.Length == 0) { if (!sawHeader) continue; break; }
                 // Bytes become chars one for one, so a line starting with 0xFF is image data.
-                if (line[0] == 0xFF) break;     // camera skipped the header block: a JPEG already
+                if (line[0] == 0xFF) { inJpeg = true; break; }     // camera skipped the header block: a JPEG already
                 sawHeader = true;
                 int colon = line.IndexOf(':');
                 if (colon > 0 && line.Substring(0, colon).Trim().Equals("Content-Length", StringComparison.OrdinalIgnoreCase))
@@ -374,6 +374,8 @@ namespace MxScout.Core
             {
                 int prev = -1, b;
                 bool started = false;
+                // A JPEG that began on the line just read goes on from that line's bytes.
+                if (inJpeg && _line.Length > 1 && _line.GetBuffer()[1] == 0xD8) { _line.WriteTo(ms); started = true; prev = _line.GetBuffer()[_line.Length - 1]; }
                 while ((b = _s.ReadByte()) >= 0)
                 {
                     if (!started)
@@ -392,12 +394,16 @@ namespace MxScout.Core
             }
         }
 
+        private readonly System.IO.MemoryStream _line = new System.IO.MemoryStream();   // the bytes ReadLine last took, line end included
+
         private string ReadLine()
         {
             var sb = new System.Text.StringBuilder();
             int b;
+            _line.SetLength(0);
             while ((b = _s.ReadByte()) >= 0)
             {
+                _line.WriteByte((byte)b);
                 if (b == '\n')
                 {
                     if (sb.Length > 0 && sb[sb.Length - 1] == '\r') sb.Length--;
