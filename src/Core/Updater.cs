@@ -388,7 +388,9 @@ namespace MxScout.Core
                     if (File.Exists(ExePath + ".old")) File.Delete(ExePath + ".old");
                     TryDelete(ExePath + ".new");
                 }
-                catch (UnauthorizedAccessException) { break; } // Program Files etc. - nothing we can do, and not worth spinning for
+                // Right after an update the old exe still running is also "access denied", so only
+                // then is it retried.
+                catch (UnauthorizedAccessException) when (!Program.JustUpdated) { break; } // Program Files etc. - nothing we can do, and not worth spinning for
                 catch { Thread.Sleep(300); continue; }
                 // Leaves the loop on success.
                 break;
