@@ -21,10 +21,11 @@ namespace MxScout.Core
 		/// </summary>
 		private static readonly Regex CamFolder = new Regex(@"^\d{1,3}_\d{1,3}_\d{1,3}_\d{1,3}$");
 		/// <summary>
-		/// Counts every reported source across all calls; Find compares it before and after a path
-		/// only to tell whether that path gave anything, so the absolute value carries no meaning.
+		/// Counts every reported source across all calls on this thread; Find compares it before and
+		/// after a path only to tell whether that path gave anything, so the absolute value carries no
+		/// meaning. Per thread, so a Find running on another thread doesn't change it meanwhile.
 		/// </summary>
-		private static int _count;
+		[ThreadStatic] private static int _count;
 
 		private static bool IsNumberDir(string name)
 		{
@@ -66,8 +67,8 @@ namespace MxScout.Core
 					if (!Directory.Exists(path)) { scannedNothing.Add(path + " (can't be opened)"); continue; }
 					int before = _count;
 					FromFolder(new DirectoryInfo(path), found, 0, ct);
-					// Uses the shared counter, so a source reported meanwhile by another Find
-					// running in parallel would hide an empty path.
+					// The counter is this thread's, so a source reported meanwhile by another Find
+					// running in parallel doesn't hide an empty path.
 					if (_count == before) { scannedNothing.Add(path); } // nothing was found at this location
 				}
 				catch (Exception ex) { scannedNothing.Add(path + " (" + ex.Message + ")"); }
@@ -84,7 +85,7 @@ namespace MxScout.Core
 
 		private static void Report(FoundDevice d, Action<FoundDevice> found)
 		{
-			// Incremented atomically because Find may run on several threads at once.
+			// The count is per thread (see _count), so the atomic increment is only a safeguard.
 			Interlocked.Increment(ref _count);
 			found(d);
 		}
@@ -213,6 +214,7 @@ namespace MxScout.Core
 				// throwing.
 				var bmp = clip.GetFrame(0, 640, false);
 				if (bmp == null) { return null; }
+				using (bmp)
 				using (var ms = new MemoryStream())
 				{
 					bmp.Save(ms, ImageFormat.Jpeg);
