@@ -310,6 +310,7 @@ public class LiveAudio : IAudioSource
             }
             catch (WebException wx) when ((wx.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.Unauthorized)
             {
+                wx.Response.Close();   // frees the refused request's connection
                 if (_run != me) break;
                 // The first 401 switches between basic and digest login and retries at once, with
                 // no 3 s wait.
@@ -318,7 +319,7 @@ public class LiveAudio : IAudioSource
                 Status = "the camera refused the login for sound (401). The picture uses the same name and password - "
                     + "check that this camera user may hear audio (camera > Admin Menu > Group Access Control Lists).";
             }
-            catch (Exception e) { if (_run == me) Status = e is WebException we ? CameraApi.Friendly(we) : e.Message; }
+            catch (Exception e) { (e as WebException)?.Response?.Close(); if (_run == me) Status = e is WebException we ? CameraApi.Friendly(we) : e.Message; }
             // After any error or end of stream the reader waits 3 s before reconnecting, but stops
             // within 100 ms once detached.
             for (int i = 0; i < 30 && _run == me; i++) Thread.Sleep(100);   // wait 3 s, checking every 100 ms for Detach
