@@ -296,9 +296,11 @@ namespace MxScout.Core
             // columns.
             int mbw = (width + 8 * hm - 1) / (8 * hm), mbh = (height + 8 * vm - 1) / (8 * vm);
             if (!ValidGeometry(width, height, comps, hm, vm, mbw, mbh)) { Reset(); return; }
-            // Planes are reallocated only when the size or component count changes. Otherwise the
-            // previous image survives for partial frames.
-            if (width != Width || height != Height || _comps == null || _comps.Length != n)
+            // Planes are reallocated only when the size, component count or sampling factors change.
+            // Otherwise the previous image survives for partial frames.
+            bool sameSampling = _comps != null && _comps.Length == n;
+            for (int i = 0; sameSampling && i < n; i++) sameSampling = _comps[i].H == comps[i].H && _comps[i].V == comps[i].V;
+            if (width != Width || height != Height || !sameSampling)
             {
                 Width = width; Height = height; MbW = mbw; MbH = mbh; _hmax = hm; _vmax = vm;
                 for (int i = 0; i < n; i++)
@@ -444,9 +446,10 @@ namespace MxScout.Core
                 {
                     _nb = 0; _bits = 0;                      // byte-align; Fill zero-pads if we ran past
                     // At a restart interval, the bit buffer is discarded to realign on a byte
-                    // boundary. The RSTn marker, which Fill stopped at, is skipped and the DC
-                    // predictors are zeroed, as restart markers require.
-                    if (_marker && _pos + 1 < _end && _d[_pos] == 0xFF && (_d[_pos + 1] & 0xF8) == 0xD0) { _pos += 2; _marker = false; }
+                    // boundary. The RSTn marker, where Fill stopped or where the interval's last
+                    // bytes ended before Fill reached it, is skipped and the DC predictors are
+                    // zeroed, as restart markers require.
+                    if (_pos + 1 < _end && _d[_pos] == 0xFF && (_d[_pos + 1] & 0xF8) == 0xD0) { _pos += 2; _marker = false; }
                     foreach (var sc in scomps) sc.Pred = 0;
                     rstCount = 0;
                 }
