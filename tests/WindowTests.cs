@@ -276,6 +276,43 @@ namespace MxScout.Tests
                 });
         }
 
+        [Fact]   // J22: Camera Settings keeps the edits the user keeps, asking once; a section picked during an apply waits for it
+        public void SettingsSectionsKeepEditsAndWaitForAnApply()
+        {
+            if (Directory.Exists(ConfigStore.Folder)) Directory.Delete(ConfigStore.Folder, true);
+            ConfigStore.Load();
+            using (var s = StandIn.Start("198.18.0.18", name: "Cam8"))
+                OnUi(() =>
+                {
+                    var f = new CameraSettingsForm(new ToolTip(), CamOf(s));
+                    f.Show();
+                    var sections = All(f).OfType<ListBox>().Single();
+                    Func<string, bool> says = t => All(f).OfType<Label>().Any(l => l.Text.StartsWith(t));
+                    WaitFor(() => says("4 settings in \"ethernet\""), 30, "the first section");
+                    sections.SelectedIndex = 1;
+                    WaitFor(() => says("1 settings in \"general\""), 30, "the general section");
+                    TextBox name() => All(f).OfType<TableLayoutPanel>().Single().Controls.OfType<TextBox>().Single();
+                    name().Text = "Renamed";
+
+                    // No to throwing the edit away; Yes to any question after it, until asked is -1
+                    int asked = 0;
+                    Reply(d => asked < 0 || d.Text == "Camera Settings" && Click(d, asked++ == 0 ? "No" : "Yes") && false);
+                    sections.SelectedIndex = 2;
+                    Pump(300);
+                    Assert.Equal((1, 1, "Renamed"), (asked, sections.SelectedIndex, name().Text));
+
+                    Reply(d => d.Text == "Apply Changes" && Click(d, "OK"));
+                    Assert.True(Click(f, "Apply 1 Change..."));
+                    sections.SelectedIndex = 2;     // while the apply runs
+                    Pump(300);
+                    Assert.Equal((1, 1), (asked, sections.SelectedIndex));
+                    WaitFor(() => says("✔ 1 setting(s) changed"), 60, "the apply");
+                    Assert.Equal((1, "Renamed"), (sections.SelectedIndex, name().Text));     // the camera's new value
+                    asked = -1;
+                    Pump(300);
+                });
+        }
+
         [Fact]   // J16: the editor takes a camera's own button in as a new one, edits it and saves the list
         public void SoftButtonEditorSavesTheButtonsAndTheSwitches()
         {

@@ -219,6 +219,9 @@ namespace MxScout.UI
                         _sections.Items.Add(CameraConfig.Friendly.TryGetValue(n, out f) ? f + "   (" + n + ")" : n);
                     }
                     Status(string.Format("{0} sections. Pick one on the left.", names.Count));
+                    // The list is in, so this job is done: the first section's read below is not turned away
+                    // as if an apply or restore were running (see LoadSelected).
+                    _busy = false;
                     if (_sections.Items.Count > 0) _sections.SelectedIndex = 0;
                 });
             });
@@ -232,15 +235,20 @@ namespace MxScout.UI
             // discard edits fires SelectedIndexChanged again; this check, the Changed test and the
             // IndexOf restore keep that from looping or asking twice.
             if (i < 0 || i >= _sectionNames.Count || i == _loadingIndex) return;
+            // While an apply, restore or download runs (busy, and no section read), the list goes
+            // back to the section on screen: only a section read gives way to a newer one.
+            if (_busy && _loadingIndex < 0) { _sections.SelectedIndex = _current == null ? -1 : _sectionNames.IndexOf(_current.Name); return; }
             if (_current != null && _current.Params.Any(p => p.Changed) &&
                 MessageBox.Show(this, "You changed settings in this section but didn't apply them. " +
                     "Throw those changes away?", "Camera Settings", MessageBoxButtons.YesNo, MessageBoxIcon.Question)
                 != DialogResult.Yes)
             {
                 // Puts the list back on the section whose edits were kept. The handler fires again
-                // with the old index, and because the edits are still unapplied the user is asked
-                // a second time.
-                _sections.SelectedIndex = _sectionNames.IndexOf(_current.Name);
+                // with the old index, which _loadingIndex holds meanwhile, so it returns at the
+                // check above without asking a second time.
+                int was = _loadingIndex;
+                _sections.SelectedIndex = _loadingIndex = _sectionNames.IndexOf(_current.Name);
+                _loadingIndex = was;
                 return;
             }
             string name = _sectionNames[i];
