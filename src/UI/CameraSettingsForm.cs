@@ -287,6 +287,8 @@ namespace MxScout.UI
             // disposed so its window handle is released.
             foreach (Control c in _form.Controls.Cast<Control>().ToList())
             {
+                // The shared tooltip lets go of the old labels and editors, or it keeps them alive.
+                foreach (Control x in c.Controls) _tips.SetToolTip(x, null);
                 _form.Controls.Remove(c);
                 c.Dispose();
             }
@@ -670,9 +672,11 @@ namespace MxScout.UI
             })
             {
                 if (ofd.ShowDialog(this) != DialogResult.OK) return;
-                // The file is read before the confirmation, so an unreadable file throws here and
-                // nothing is sent.
-                string cfg = File.ReadAllText(ofd.FileName, Encoding.GetEncoding("ISO-8859-1"));
+                // The file is read before the confirmation, so an unreadable file stops here with
+                // a message and nothing is sent.
+                string cfg;
+                try { cfg = File.ReadAllText(ofd.FileName, Encoding.GetEncoding("ISO-8859-1")); }
+                catch (Exception ex) { Status("Couldn't read the file: " + ex.Message, Icons.Bad); return; }
                 if (MessageBox.Show(this, "Replace ALL of " + _cam.Display + "'s settings with\n\n" +
                         ofd.FileName + "?\n\nA backup of the current configuration is saved first. " +
                         "If the file came from another camera, this camera will also take that camera's " +
@@ -680,7 +684,9 @@ namespace MxScout.UI
                         MessageBoxButtons.OKCancel, MessageBoxIcon.Warning) != DialogResult.OK) return;
                 string file = Path.GetFileName(ofd.FileName);
                 // _busy is held until the restore callback runs, so Run rejects other jobs while
-                // the whole configuration is being replaced.
+                // the whole configuration is being replaced. Like Apply, it quietly returns while
+                // another job runs.
+                if (_busy) return;
                 _busy = true;
                 CameraJobs.Restore(this, _cam, cfg, file, ok =>
                 {
