@@ -273,6 +273,18 @@ namespace MxScout.Tests
                     r = RunJob((o, done) => CameraJobs.Restore(o, cam, "just some text", "a wrong file", done));
                     Assert.Equal((false, "✔✔✖○○○"), r);
                     Assert.Equal("42", Quality(cam));
+
+                    // the history window closed while it still reads the camera to compare with now
+                    Exception lost = null;
+                    UnhandledExceptionEventHandler note = (o, e) => lost = (Exception)e.ExceptionObject;
+                    AppDomain.CurrentDomain.UnhandledException += note;
+                    var h = new ConfigHistoryForm(new ToolTip(), cam);
+                    h.Show();
+                    All(h).OfType<CheckBox>().Single().Checked = true;
+                    h.Close();
+                    Thread.Sleep(1500);             // the answer comes back to the closed window
+                    AppDomain.CurrentDomain.UnhandledException -= note;
+                    Assert.Null(lost);
                 });
         }
 

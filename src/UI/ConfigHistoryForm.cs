@@ -83,6 +83,10 @@ namespace MxScout.UI
             Load += (s, e) => { split.SplitterDistance = Dpi.S(560); Reload(); };
         }
 
+        /// <summary>Work finished on a background thread comes back through here. Once the window
+        /// is closed, BeginInvoke would throw on that thread, so the result is dropped.</summary>
+        private void UI(Action a) { try { if (!IsDisposed && IsHandleCreated) BeginInvoke(a); } catch { } }
+
         private ConfigVersion Selected
         {
             // Returns null when nothing is selected.
@@ -141,8 +145,8 @@ namespace MxScout.UI
                     {
                         string err; string cfg = CameraConfig.DownloadConfig(_cam, out err);
                         // The download runs on a worker thread, so results must be marshalled back
-                        // to the UI thread before touching controls.
-                        BeginInvoke((Action)(() =>
+                        // to the UI thread before touching controls (dropped if the window closed).
+                        UI((Action)(() =>
                         {
                             _live = cfg;
                             if (cfg == null) { _diff.Text = "Couldn't read the camera: " + err; _vsNow.Checked = false; return; }
@@ -205,7 +209,7 @@ namespace MxScout.UI
             {
                 string err;
                 ConfigVersion v = ConfigRepo.Snapshot(_cam, "backed up by hand", out err);
-                BeginInvoke((Action)(() =>
+                UI((Action)(() =>
                 {
                     _now.Enabled = true;
                     // Backing up means the camera was just read again, so the cached live settings
@@ -229,7 +233,7 @@ namespace MxScout.UI
                 return;
             string cfg = File.ReadAllText(v.File, Encoding.GetEncoding("ISO-8859-1"));
             CameraJobs.Restore(this, _cam, cfg, string.Format("the version of {0:yyyy-MM-dd HH:mm}", v.When), ok =>
-                BeginInvoke((Action)(() => { _live = null; Reload(); })));
+                UI((Action)(() => { _live = null; Reload(); })));
         }
 
         private void SaveSelected()
