@@ -298,7 +298,8 @@ namespace MxScout.UI
                     _cam.User, _pass, 10000, 4 * 1024 * 1024);
                 if (!IsJpeg(hr)) return;
                 Bitmap bmp;
-                try { using (var ms = new MemoryStream(hr.Body)) bmp = new Bitmap(ms); }
+                // The stream stays open with the bitmap, which GDI+ may read again when it draws.
+                try { bmp = new Bitmap(new MemoryStream(hr.Body)); }
                 catch { return; }
                 BeginInvokeSafe(new Action(delegate
                 {
