@@ -126,13 +126,14 @@ namespace MxScout.UI
 
         /// <summary>The listed event's offset now: each event the camera stored since the listing moves
         /// it one further back, so it is looked for from its listed offset on by its label (the time and
-        /// name its evtinfo gives). -1 when the camera no longer stores it.</summary>
+        /// name its evtinfo gives). -1 when the camera no longer stores it. An event listed without
+        /// details (its label is just its number) can only be taken at its listed offset.</summary>
         int Locate(int off, string label)
         {
             for (int o = off; ; o++)
             {
                 var mi = CameraApi.Get(_cam.Host, _cam.Port, EventPath(o, "&output=evtinfo"), _cam.User, _pass, 6000, 4 * 1024 * 1024);
-                if (!mi.Ok || string.IsNullOrEmpty(mi.Text)) return -1;
+                if (!mi.Ok || string.IsNullOrEmpty(mi.Text)) return o == off && label == LabelFor("", off) ? off : -1;
                 if (LabelFor(CameraApi.HtmlToText(mi.Text).Trim(), o) == label) return o;
             }
         }
