@@ -331,9 +331,10 @@ namespace MxScout.UI
             var disc = _disc;
             new Thread(() =>
             {
-                // Any failure in the scan ends the run quietly; the button and status are still
-                // reset below.
-                try { disc.Run(ranges, ct); } catch { }
+                // Any failure in the scan ends the run; the button and status are still reset
+                // below, and the status says why it stopped.
+                string failed = null;
+                try { disc.Run(ranges, ct); } catch (Exception ex) { failed = ex.Message; }
                 UI(() =>
                 {
                     // _cts being null means "no scan running". The Scan button and ScanRemoteSite
@@ -344,7 +345,8 @@ namespace MxScout.UI
                     int n = _list.Items.Cast<ListViewItem>().Count(i => !((FoundDevice)i.Tag).IsRecording);
                     int rd = _list.Items.Cast<ListViewItem>().Count(i => ((FoundDevice)i.Tag).State == DeviceState.Ready);
                     int np = _list.Items.Cast<ListViewItem>().Count(i => ((FoundDevice)i.Tag).State == DeviceState.NeedsPassword);
-                    _status.Text = ct.IsCancellationRequested
+                    _status.Text = failed != null ? $"The scan stopped with an error ({failed}). {n} camera(s) found."
+                        : ct.IsCancellationRequested
                         ? $"Stopped. {n} camera(s) found."
                         : $"Done. {n} camera(s) found: {rd} ready" + (np > 0 ? $", {np} need a password (select them and click Set Password...)" : "") + ".";
                     _progress.Value = _progress.Maximum;
@@ -561,7 +563,7 @@ namespace MxScout.UI
                 case DeviceState.Ready:
                     _previewMsg.Visible = false;
                     if (sel.Snapshot != null)
-                        try { _preview.Image = new Bitmap(new MemoryStream(sel.Snapshot)); } catch { }
+                        try { var old = _preview.Image; _preview.Image = new Bitmap(new MemoryStream(sel.Snapshot)); if (old != null) old.Dispose(); } catch { }
                     // The preview uses a small, low-rate profile (4 fps, 640x480, quality 60) to
                     // keep network load low while scanning.
                     _previewStream = new LiveStream(sel.Ip, sel.Port, sel.User, sel.Password,
