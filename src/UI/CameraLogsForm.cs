@@ -214,7 +214,8 @@ namespace MxScout.UI
             void Hr(string t, Color c, bool bold = false)
             {
                 box.SelectionStart = box.TextLength; box.SelectionColor = c;
-                box.SelectionFont = new Font(box.Font, bold ? FontStyle.Bold : FontStyle.Regular);
+                // One bold font per page, kept with its box, instead of a new font every line.
+                box.SelectionFont = !bold ? box.Font : box.Tag as Font ?? (Font)(box.Tag = new Font(box.Font, FontStyle.Bold));
                 box.AppendText(t + "\n");
             }
 

@@ -117,7 +117,8 @@ namespace MxScout.UI
             {
                 int i = _saved.SelectedIndex - 1;
                 if (i < 0) return;
-                ConfigStore.Config.Settings.RemoteSites.RemoveAt(i);
+                // The stored list may hold rows the combo leaves out, so the row is found by its text.
+                ConfigStore.Config.Settings.RemoteSites.Remove(string.Join("|", _sites[i]));
                 ConfigStore.NotifyChanged("settings");
                 // After a removal the list is rebuilt and the free-entry row is selected.
                 LoadSaved(-1);
