@@ -78,7 +78,7 @@ namespace MxScout.Tests
             return m;
         }
 
-        static object Call(object o, string method, params object[] args) =>
+        internal static object Call(object o, string method, params object[] args) =>
             o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
 
         /// <summary>A settings file with the given cameras in one layout, then the main window on it.</summary>
@@ -162,6 +162,15 @@ namespace MxScout.Tests
 
                     Assert.True(grid.AddCamera(cfg.Cameras[0].Id));
                     Assert.Equal(new[] { cfg.Cameras[0].Id }, yard.CameraIds);
+                    // a flow layout whose list still starts with a deleted camera's id: removing the
+                    // second tile removes that tile's camera
+                    var later = new Camera { Name = "Later", Host = "198.18.0.19" };
+                    cfg.Cameras.Add(later);
+                    yard.CameraIds.Insert(0, "deleted");
+                    Assert.True(grid.AddCamera(later.Id));
+                    grid.RemoveTileCamera(grid.Tiles.Single(t => t.Camera == later));
+                    Assert.Equal(new[] { "deleted", cfg.Cameras[0].Id }, yard.CameraIds);
+                    yard.CameraIds.RemoveAt(0); cfg.Cameras.Remove(later);
                     int room = 0;   // width to spare past the prompt: under Mono this dialog of Wide rows once opened 24 px wide
                     Reply(d =>
                     {
@@ -193,11 +202,15 @@ namespace MxScout.Tests
                     Assert.Equal((GridMode.Fixed, 2, 2), (copy.Grid, copy.Columns, copy.Rows));
 
                     tree.SelectedNode = Node(site);
+                    var told = grid.ActiveTile;
+                    Assert.NotNull(told);
+                    grid.ActiveChanged += t => told = t;
                     Reply(d => d.Text == "Delete" && Click(d, "Yes"));
                     Menu(f, "Layout", "Delete").PerformClick();
                     Pump(100);
                     Assert.Equal(new[] { front }, cfg.Layouts);
                     Assert.Null(grid.Layout);
+                    Assert.Null(told);              // the grid's listeners heard that its active tile went
                 });
         }
 

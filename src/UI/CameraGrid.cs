@@ -129,6 +129,8 @@ namespace MxScout.UI
         {
             // Decide which camera goes into each slot.
             var want = new List<Camera>();
+            // A flow grid's tile keeps the index of its camera's id, so a removal or a swap edits that id.
+            List<int> idSlots = null;
             var cfg = ConfigStore.Config;
             if (Layout != null)
             {
@@ -142,7 +144,11 @@ namespace MxScout.UI
                     while (want.Count < slots) want.Add(null);
                     if (want.Count > slots) want.RemoveRange(slots, want.Count - slots);
                 }
-                else want.RemoveAll(c => c == null);
+                else
+                {
+                    idSlots = Enumerable.Range(0, want.Count).Where(i => want[i] != null).ToList();
+                    want.RemoveAll(c => c == null);
+                }
             }
             else if (SingleCamera != null) want.Add(SingleCamera);
             var blocked = new string[Math.Max(0, want.Count)];
@@ -172,7 +178,7 @@ namespace MxScout.UI
                 else
                     tile = unused.FirstOrDefault(t => t.Camera == null);
                 if (tile != null) unused.Remove(tile); else tile = NewTile();
-                tile.Slot = i;
+                tile.Slot = idSlots?[i] ?? i;
                 // ModeFor compares the tile's current camera with the new one, so it must run
                 // before SetCamera replaces it.
                 var mode = ModeFor(tile, cam);
@@ -190,14 +196,15 @@ namespace MxScout.UI
             _tiles.Clear();
             _tiles.AddRange(newList);
 
-            // Clears references to tiles that were disposed above, so the active, selected and
-            // maximized tiles are always tiles still in the grid.
-            if (_active != null && !_tiles.Contains(_active)) _active = null;
+            // Clears references to tiles that were disposed above, so the selected and maximized
+            // tiles are always tiles still in the grid. An active tile that went is replaced
+            // through SetActive below, so the listeners hear of it.
+            bool activeGone = _active != null && !_tiles.Contains(_active);
             _sel.RemoveAll(x => !_tiles.Contains(x));
             if (_maximized != null && !_tiles.Contains(_maximized)) _maximized = null;
             // When nothing is active, the first tile with a camera becomes active, or the first
             // tile if none has a camera.
-            if (_active == null && _tiles.Count > 0)
+            if ((_active == null || activeGone) && _tiles.Count > 0)
                 SetActive(_tiles.FirstOrDefault(t => t.Camera != null) ?? _tiles[0]);
             else if (_tiles.Count == 0) SetActive(null);
 
@@ -445,8 +452,8 @@ namespace MxScout.UI
                 : "Pick a layout or a camera on the left.\n\nNo cameras yet? Click \"Scan for Cameras\" on the toolbar.";
             using (Font f = new Font("Segoe UI", Dpi.Pt(11f)))
             using (var b = new SolidBrush(Color.FromArgb(150, 155, 165)))
-                e.Graphics.DrawString(msg, f, b, ClientRectangle,
-                    new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+            using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                e.Graphics.DrawString(msg, f, b, ClientRectangle, sf);
         }
 
         // ----- right-click -----
