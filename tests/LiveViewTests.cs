@@ -49,6 +49,21 @@ namespace MxScout.Tests
                 }
         }
 
+        [Fact]  // J14/J15: a click or wheel turn on a live tile asks where on the picture it was while new frames replace it
+        public void LiveTile_PicturePointWhileFramesArrive()
+        {
+            using (var s = StandIn.Start("198.18.0.15"))
+            using (var tile = new MxScout.UI.CameraTile())
+            {
+                tile.UpdateProfile(1);
+                tile.SetCamera(new Camera { Host = s.Ip, Port = s.Port, User = "admin", PasswordProtected = Secrets.Protect("meinsm") }, ViewMode.Live);
+                var sw = Stopwatch.StartNew();
+                // each frame disposes the one before it; the mouse handlers ask all the while
+                while (sw.ElapsedMilliseconds < 5000) tile.PicturePoint(new Point(2, 2));
+                Assert.NotEqual(DateTime.MinValue, tile.PictureTime);
+            }
+        }
+
         /// <summary>Keeps everything LiveAudio plays.</summary>
         class Capture : IAudioSink
         {

@@ -395,15 +395,17 @@ namespace MxScout.UI
         /// nothing when the point is on the bars around it or there is no picture yet.</summary>
         public System.Drawing.PointF? PicturePoint(Point p)
         {
-            Bitmap bmp; System.Drawing.RectangleF region;
-            lock (_imgLock) { bmp = _img; region = _imgRegion; }
+            // The size is read under the lock, so an incoming frame cannot dispose the bitmap first.
+            Bitmap bmp; int bw, bh;
+            lock (_imgLock) { bmp = _img; bw = bmp?.Width ?? 0; bh = bmp?.Height ?? 0; }
             if (bmp == null) return null;
             Rectangle area = PictureArea(Width, Height);
-            Rectangle r = Fit(bmp.Width, bmp.Height, area.Width, area.Height, ConfigStore.Config.Settings.KeepAspect);
+            Rectangle r = Fit(bw, bh, area.Width, area.Height, ConfigStore.Config.Settings.KeepAspect);
             r.Offset(area.X, area.Y);
             if (!r.Contains(p)) return null;
-            // The point is mapped within the region the shown bitmap holds, so it stays correct
-            // while the bitmap is a zoomed cut.
+            // The point is mapped within the zoom region the paint shows in r, which is not the
+            // bitmap's own region while no newer frame has been cut for the current zoom.
+            var region = ZoomRegion(DZoom, DCx, DCy);
             float sx = (float)(p.X - r.X) / r.Width, sy = (float)(p.Y - r.Y) / r.Height;   // 0..1 within the shown picture
             return new System.Drawing.PointF(region.X + sx * region.Width, region.Y + sy * region.Height);
         }
@@ -451,6 +453,8 @@ namespace MxScout.UI
             if (disposing)
             {
                 StopSources();
+                // The live sound source goes with the tile, as SetCamera drops it on a swap.
+                if (_liveAudio != null) { _liveAudio.Detach(); _liveAudio = null; }
                 // The picture is disposed only when the tile owns it. A borrowed bitmap is left to
                 // its source.
                 lock (_imgLock) { if (_ownsImg && _img != null) _img.Dispose(); _img = null; }
@@ -535,6 +539,9 @@ namespace MxScout.UI
                 }
             else
             {
+                // The speaker's hit area is reset on every paint. While no speaker is drawn, also
+                // with the names switched off, the click tests against an empty rectangle never match.
+                _speakerRect = RectangleF.Empty;
                 // camera name — on a bar of its own above the picture
                 if (s.ShowNames)
                 {
@@ -552,9 +559,6 @@ namespace MxScout.UI
                     // the speaker: muted, available, or making a sound
                     float speakerH = bar * 0.62f;
                     float firstX = rc.Width - ls.Width - (10 * dpi) - speakerH;
-                    // The speaker's hit area is reset on every paint. While no speaker is drawn,
-                    // the click tests against an empty rectangle never match.
-                    _speakerRect = RectangleF.Empty;
                     // The speaker shows only for the tile the form made audible, or for a muted
                     // camera so the mute stays visible.
                     if (Audible || Camera.AudioMuted)
