@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Drawing;
+using System.Windows.Forms;
 using MxScout.Core;
 using MxScout.UI;
 using Xunit;
@@ -122,6 +124,44 @@ namespace MxScout.Tests
 
                 Assert.StartsWith("ERR", Ptz.Send(cam, "bogus=1"));      // a 200 answer with an ERR line
                 Assert.Contains("isn't allowed to use PTZ", Ptz.ZoomStep(Cam(s, "admin", "wrong"), true, 1));
+
+                WindowTests.OnUi(() =>
+                {
+                    var f = new Form { ClientSize = new Size(420, 700) };
+                    var tile = new CameraTile { Bounds = new Rectangle(0, 0, 400, 320) };
+                    var ptz = new PtzPanel(new ToolTip(), () => tile);
+                    f.Controls.Add(tile); f.Controls.Add(ptz);
+                    f.Show();
+                    tile.UpdateProfile(1);
+                    tile.SetCamera(cam, ViewMode.Live);
+                    WindowTests.WaitFor(() => tile.PictureTime > DateTime.MinValue, 20, "a picture");
+                    // In MxScout zoom on a picture that is no longer refreshed: the middle of the
+                    // tile is the middle of the zoomed view
+                    tile.StopSources();
+                    tile.SetDigitalZoom(2, 0.25f, 0.25f);
+                    var mid = tile.PicturePoint(new Point(200, 160 + CameraTile.NameBarHeight / 2)).Value;
+                    Assert.InRange(mid.X, 0.24f, 0.26f);
+                    Assert.InRange(mid.Y, 0.24f, 0.26f);
+
+                    // a camera preset saved while the camera is slow to say where it looks, and the
+                    // window closed meanwhile: its late answer is dropped
+                    var slow = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                    slow.Start();
+                    var away = new Camera { Name = "Slow", Host = "127.0.0.1", Port = ((System.Net.IPEndPoint)slow.LocalEndpoint).Port, User = "admin", PasswordProtected = Secrets.Protect("meinsm") };
+                    tile.SetCamera(away, ViewMode.Live);
+                    ptz.Bind(tile);
+                    Exception lost = null;
+                    UnhandledExceptionEventHandler seen = (o, e) => { if (e.ExceptionObject.ToString().Contains(nameof(PtzPanel))) lost = (Exception)e.ExceptionObject; };
+                    AppDomain.CurrentDomain.UnhandledException += seen;
+                    WindowTests.Call(ptz, "SavePreset", 1);
+                    Assert.Contains(WindowTests.All(ptz).OfType<Label>(), l => l.Text.StartsWith("Asking the camera"));
+                    f.Close(); f.Dispose();
+                    slow.Stop();                                           // the query now fails at once
+                    System.Threading.Thread.Sleep(2000);
+                    AppDomain.CurrentDomain.UnhandledException -= seen;
+                    Assert.Null(lost);
+                    Assert.Null(Ptz.Find(away, 1, "camera"));
+                });
             }
         }
 

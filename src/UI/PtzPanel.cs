@@ -28,6 +28,8 @@ namespace MxScout.UI
         int _busy;                                    // collision protection for the BACKGROUND command (two clicks against one camera -> 'Device or resource busy')
         CameraTile _tile;
         int _bodyH;
+        Font _bold;                                   // a set preset's font, made once
+        ContextMenuStrip _presetMenu;                 // the last preset menu, disposed when the next one opens
 
         public PtzPanel(ToolTip tips, Func<CameraTile> active)
         {
@@ -197,7 +199,7 @@ namespace MxScout.UI
                 bool has = cam != null && Ptz.Find(cam, i + 1, kind) != null;
                 // Presets are looked up by number and kind, so camera and local presets for the
                 // same number are separate.
-                _presets[i].Font = new Font(Font, has ? FontStyle.Bold : FontStyle.Regular);
+                _presets[i].Font = has ? (_bold ??= new Font(Font, FontStyle.Bold)) : Font;
                 _presets[i].BackColor = has ? Color.FromArgb(220, 235, 255) : SystemColors.Control;
                 _tips.SetToolTip(_presets[i], (has ? string.Format("Preset {0}: click to go there.", i + 1) : string.Format("Preset {0} is empty.", i + 1)) + "\nRight-click to save the current view here (or clear it).\n(" + (kind == "camera" ? "Camera vPTZ" : "In MxScout") + " presets for this camera.)");
             }
@@ -354,7 +356,9 @@ namespace MxScout.UI
         {
             var cam = _tile?.Camera; if (cam == null) return;
             string kind = CameraMode ? "camera" : "local";
-            var menu = new ContextMenuStrip { Items = {
+            // Each right-click makes a new menu; the one before is done by now and is let go here.
+            _presetMenu?.Dispose();
+            var menu = _presetMenu = new ContextMenuStrip { Items = {
                 { $"Save the current view as preset {n}", null, (s, e) => SavePreset(n) },
             }};
             menu.Items.Add($"Clear preset {n}", null, (s, e) => { Ptz.Clear(cam, n, kind); RefreshPresets(); Say($"Preset {n} cleared."); }).Enabled = Ptz.Find(cam, n, kind) != null;
@@ -371,12 +375,15 @@ namespace MxScout.UI
                 // The query runs off the UI thread. q holds at least three values, and err is read
                 // only when q is null.
                 string err; int[] q = Ptz.Query(cam, out err);
-                BeginInvoke((Action)(() =>
+                // BeginInvoke throws once the panel's handle is gone (the window was closed
+                // meanwhile), and that is swallowed as in OnCamera.
+                try { BeginInvoke((Action)(() =>
                 {
                     if (q == null) { Say("Couldn't save: the camera didn't report its position" + (err.Length > 0 ? " (" + err + ")" : "") + ". Use In MxScout presets instead."); return; }
                     Ptz.Save(cam, new Ptz.Preset { Number = n, Kind = "camera", A = q[0], B = q[1], C = q[2] });
                     RefreshPresets(); Say($"Saved as preset {n} (zoom {q[0] / 1000.0:0.0}x).");
-                }));
+                })); }
+                catch { }
             }) { IsBackground = true }.Start();
         }
     }
