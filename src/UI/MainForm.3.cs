@@ -118,9 +118,13 @@ namespace MxScout.UI
             return m;
         }
 
+        ContextMenuStrip _tileMenu;     // the last tile menu, disposed when the next one opens
+
         private void ShowTileMenu(CameraTile tile, Point p)
         {
-            var m = new ContextMenuStrip();
+            // Each right-click makes a new menu; the one before is done by now and is let go here.
+            _tileMenu?.Dispose();
+            var m = _tileMenu = new ContextMenuStrip();
             m.Opening += (s0, e0) => Tidy(m.Items);
             if (tile.Camera != null)
             {
@@ -327,8 +331,10 @@ namespace MxScout.UI
             var m = Regex.Match(ans, @"(\d+)\s*[xX*]\s*(\d+)");
             // When the input does not parse, the dialog closes without changing the grid.
             if (!m.Success) return;
-            // Each side is clamped to the range 1 to 12. For example, "20x0" becomes 12 x 1.
-            SetGrid(GridMode.Fixed, Math.Max(1, Math.Min(12, int.Parse(m.Groups[1].Value))), Math.Max(1, Math.Min(12, int.Parse(m.Groups[2].Value))));
+            // Each side is clamped to the range 1 to 12. For example, "20x0" becomes 12 x 1; a digit
+            // run too long for an int counts as more than 12.
+            int Side(string v) => Math.Max(1, Math.Min(12, int.TryParse(v, out int c) ? c : 12));
+            SetGrid(GridMode.Fixed, Side(m.Groups[1].Value), Side(m.Groups[2].Value));
         }
 
         private void UpdateGridButtons()

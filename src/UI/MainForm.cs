@@ -466,6 +466,7 @@ namespace MxScout.UI
                 // it. So separators never lead, trail or pile up next to each other.
                 if (it is ToolStripSeparator sep) { sep.Available = false; if (anyAbove) pending = sep; continue; }
                 if (!it.Available) continue;
+                var before = pending;
                 // Only the last separator seen since the previous visible item is restored. Two
                 // separators in a row therefore show as one.
                 if (pending != null) { pending.Available = true; pending = null; }   // only when something follows it
@@ -478,6 +479,8 @@ namespace MxScout.UI
                     if (!m.DropDownItems.Cast<ToolStripItem>().Any(i => i.Available && i is not ToolStripSeparator))
                     {
                         m.Available = false;
+                        // The separator restored for this submenu waits again for a visible item.
+                        if (before != null) { before.Available = false; pending = before; }
                         // Hiding this submenu may leave nothing visible above a later separator,
                         // so anyAbove is worked out again from the items before it.
                         anyAbove = items.Cast<ToolStripItem>().Any(i => i != m && i.Available && i is not ToolStripSeparator && items.IndexOf(i) < items.IndexOf(m));
