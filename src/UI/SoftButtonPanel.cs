@@ -282,9 +282,13 @@ namespace MxScout.UI
             }) { IsBackground = true, Name = "Softbutton" }.Start();
         }
 
+        private ContextMenuStrip _buttonMenu;     // the last button menu, disposed when the next one opens
+
         private void ButtonMenu(SoftButton b, Control at)
         {
-            var m = new ContextMenuStrip();
+            // Each right-click makes a new menu; the one before is done by now and is let go here.
+            _buttonMenu?.Dispose();
+            var m = _buttonMenu = new ContextMenuStrip();
             if (b.FromCamera)
             {
                 m.Items.Add("Copy into MxScout's buttons (to change it)...", null,
@@ -316,11 +320,13 @@ namespace MxScout.UI
     {
         public Color Tint = SystemColors.Control;
         private bool _hot, _down;
+        /// <summary>One font for every button: a control's Dispose doesn't release a font it was given.</summary>
+        private static readonly Font ButtonFont = new Font("Segoe UI", Dpi.Pt(9F));
         public GradientButton()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.Selectable
                      | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            Font = new Font("Segoe UI", Dpi.Pt(9F));
+            Font = ButtonFont;
             Cursor = Cursors.Hand;
         }
         protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); _hot = true; Invalidate(); }
@@ -416,7 +422,7 @@ namespace MxScout.UI
                 if (it is ToolStripControlHost h)
                 {
                     var c = h.Control;
-                    c.MouseMove += (s, e) => Track(strip, h.Bounds, h.ToolTipText);
+                    c.MouseMove += (s, e) => Track(strip, h.Bounds, string.IsNullOrEmpty(h.ToolTipText) ? c.Text : h.ToolTipText);
                     c.MouseLeave += (s, e) => Hide();
                     c.MouseDown += (s, e) => Hide();
                 }
