@@ -240,7 +240,8 @@ namespace MxScout.UI
             // The signature covers every field shown in a row or tooltip plus the last recordings
             // scan time; if it and the row count are unchanged, only online icons are refreshed
             // instead of rebuilding the list, which keeps selection and scroll position.
-            string sig = string.Join("\n", cams.Select(c => c.Id + "|" + c.Display + "|" + c.Host + "|" + c.Model + "|" + c.Kind + "|" + c.Mac + "|" + c.RecordingFolder + "|" + c.PlaybackVia)) + "|" + RecordingLibrary.LastScan.Ticks;
+            string sig = string.Join("\n", cams.Select(c => c.Id + "|" + c.Display + "|" + c.Host + "|" + c.Port + "|" + c.Model + "|" + c.Firmware + "|" + c.Kind + "|" + c.Mac + "|" + c.RecordingFolder + "|" + c.PlaybackVia
+                + "|" + c.ClipFiles.Count + "|" + c.SourcePath)) + "|" + RecordingLibrary.LastScan.Ticks;
             if (sig == _knownSig && _known.Items.Count == cams.Count)
             {
                 foreach (ListViewItem item in _known.Items)
@@ -401,10 +402,11 @@ namespace MxScout.UI
 
         private void Tree_DragDrop(object sender, DragEventArgs e)
         {
-            if (!Users.Check(Perm.EditLayouts, "change a layout by dragging")) return;
             if (_dropTarget != null) _dropTarget.BackColor = Color.Empty;
             TreeNode target = _dropTarget;
             _dropTarget = null;
+            // The highlight is cleared above even for a user who may not drop.
+            if (!Users.Check(Perm.EditLayouts, "change a layout by dragging")) return;
             var cfg = ConfigStore.Config;
             if (e.Data.GetDataPresent("MxScout.NavNode"))
             {
