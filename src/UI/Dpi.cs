@@ -33,7 +33,7 @@ namespace MxScout.UI
                     // screen's DPI is used.
                     if (!string.IsNullOrEmpty(env) && float.TryParse(env, System.Globalization.NumberStyles.Float,
                             System.Globalization.CultureInfo.InvariantCulture, out asked) && asked > .5f)
-                        f = asked;
+                    { f = asked; _asked = true; }
                     else
                         using (var g = Graphics.FromHwnd(IntPtr.Zero))
                             // At 100% the value is 1, to the bit.
@@ -60,9 +60,13 @@ namespace MxScout.UI
             string env = Environment.GetEnvironmentVariable("MXSCOUT_DPI_SCALE");
             // The variable is read again on every call, not cached, so points are scaled only
             // while it is set. Screen DPI alone never scales them, because points already follow
-            // it.
-            return string.IsNullOrEmpty(env) ? pt : pt * Factor;
+            // it; nor does a value Factor ignored and replaced by the screen's DPI.
+            float f = Factor;
+            return string.IsNullOrEmpty(env) || !_asked ? pt : pt * f;
         }
+
+        /// <summary>True when Factor was taken from MXSCOUT_DPI_SCALE rather than the screen.</summary>
+        private static bool _asked;
 
         /// <summary>
         /// -1 stands for "not worked out yet". Any real factor is clamped to at least 1, so it can

@@ -49,6 +49,8 @@ namespace MxScout.UI
             // moved.
             t.Tick += (s, e) => RefreshCoverage(true);
             t.Start();
+            // The timer goes with the control, or it would keep fetching for a closed window.
+            Disposed += (s, e) => t.Dispose();
         }
 
         /// <summary>Highlight only the loaded camera's recording on the main bar; show all of them faintly below.</summary>
