@@ -17,6 +17,9 @@ namespace StandInCamera
     {
         static long _frames;
         public static long Frames => Interlocked.Read(ref _frames);
+        // libgdiplus draws text through pango, which is not safe to use from two threads at once (the
+        // camera crashed now and then at its first pictures), so pictures are drawn one at a time.
+        static readonly object Drawing = new object();
         static readonly ImageCodecInfo JpegCodec = ImageCodecInfo.GetImageEncoders().First(c => c.MimeType == "image/jpeg");
 
         public static long NowMicros() => (DateTime.UtcNow.Ticks - 621355968000000000L) / 10;
@@ -42,6 +45,7 @@ namespace StandInCamera
             if (string.IsNullOrEmpty(mode)) mode = Camera.Get("vptzcontrol", "view_mode");
             if (mode == "normal") mode = "";
             var now = DateTime.Now;
+            lock (Drawing)
             using (var bmp = new Bitmap(w, h, PixelFormat.Format24bppRgb))
             using (var g = Graphics.FromImage(bmp))
             {
