@@ -112,7 +112,7 @@ namespace MxScout.Core
                     // CDN, which would otherwise keep serving the old version for
                     // a while after a new one is published.
                     var req = (HttpWebRequest)WebRequest.Create(JsonUrl + "?t=" + DateTime.UtcNow.Ticks);
-                    req.UserAgent = "MxScout/1.17.0";
+                    req.UserAgent = "MxScout/" + Program.Version;
                     req.Timeout = 15000;
                     using (var resp = req.GetResponse())
                     using (var s = resp.GetResponseStream())
@@ -120,7 +120,7 @@ namespace MxScout.Core
                         var info = (UpdateInfo)new DataContractJsonSerializer(typeof(UpdateInfo)).ReadObject(s);
                         LastError = "";
                         // only ever offer a download we can trust is real
-                        if (info != null && IsNewer(info.Version, "1.17.0") &&
+                        if (info != null && IsNewer(info.Version, Program.Version) &&
                             (info.Url.StartsWith("https://") || Testing))
                             found = info;
                     }
@@ -186,7 +186,7 @@ namespace MxScout.Core
                 // keeps its own copy of the file
                 string u = info.Url + (info.Url.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks;
                 var req = (HttpWebRequest)WebRequest.Create(u);
-                req.UserAgent = "MxScout/1.17.0";
+                req.UserAgent = "MxScout/" + Program.Version;
                 req.Timeout = 30000;
                 req.ReadWriteTimeout = 60000; // a stalled mid-stream transfer fails instead of hanging
                 using (var resp = req.GetResponse())
@@ -335,7 +335,7 @@ namespace MxScout.Core
             // A fresh query makes a CDN fetch the current file instead of a cached one.
             url = url + (url.Contains("?") ? "&" : "?") + "t=" + DateTime.UtcNow.Ticks; // past the CDN
             var req = (HttpWebRequest)WebRequest.Create(url);
-            req.UserAgent = "MxScout/1.17.0";
+            req.UserAgent = "MxScout/" + Program.Version;
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
             using (var resp = req.GetResponse())
