@@ -378,20 +378,20 @@ namespace MxScout.Core
                     if (BackupFile.Length == 0) return "Couldn't back up the camera's settings first, so nothing was changed: " + savedWhere;
                     Log("Backup saved: " + BackupFile);
 
-                    string cfg = CameraConfig.DownloadConfig(cam, out string dllErr);
-                    if (cfg == null) return dllErr;
-                    var plan = Readdress.Plan(cfg, CamIp, NewIp, NewMask, NewGateway, out string why1);
-                    if (plan == null) return why1;
+                    string cfg = CameraConfig.DownloadConfig(cam, out string downloadErr);
+                    if (cfg == null) return downloadErr;
+                    var plan = Readdress.Plan(cfg, CamIp, NewIp, NewMask, NewGateway, out string why);
+                    if (plan == null) return why;
                     Step(4, plan.Count + " setting(s) to change");
                     foreach (var p in plan) Log("Will change " + p);
                     if (!Confirm(plan)) return "Cancelled - nothing was changed.";
 
                     // last look right before writing: another's edit since the download means this
                     // plan (and its "now-value -> new" change rows) would clobber theirs.
-                    var cfg2 = CameraConfig.DownloadConfig(cam, out _);
+                    var cfgNow = CameraConfig.DownloadConfig(cam, out _);
                     // If the second download fails, the check is skipped and writing goes ahead.
                     // Only the first 8 differences are shown.
-                    var diff = cfg2 == null ? new System.Collections.Generic.List<string>() : ChangeGuard.Differences(cfg, cfg2);
+                    var diff = cfgNow == null ? new System.Collections.Generic.List<string>() : ChangeGuard.Differences(cfg, cfgNow);
                     if (diff.Count > 0) return "Someone else changed the camera's settings in the meantime, so nothing was written:\n   "
                         + string.Join("\n   ", diff.Take(8)) + "\nTry again in a moment.";
 
