@@ -199,17 +199,17 @@ namespace MxScout.Core
                         if (textual && !chunkedOut && (clen < 0 || clen < 8 * 1024 * 1024) && HeaderValue(respHead, "content-encoding").Length == 0)
                         {
                             // small text page: rewrite the whole thing, honest Content-Length
-                            var body2 = new MemoryStream();
-                            body2.Write(extra, 0, extra.Length);
+                            var page = new MemoryStream();
+                            page.Write(extra, 0, extra.Length);
                             int m;
                             // Buffering stops once 8 MiB is held. Anything the camera sends after
                             // that is not forwarded.
-                            while (body2.Length < 8 * 1024 * 1024 && (m = camStream.Read(body, 0, body.Length)) > 0)
-                                body2.Write(body, 0, m);
+                            while (page.Length < 8 * 1024 * 1024 && (m = camStream.Read(body, 0, body.Length)) > 0)
+                                page.Write(body, 0, m);
                             var enc = Encoding.GetEncoding("ISO-8859-1");
                             // Latin-1 again, so non-ASCII bytes (UTF-8 text included) survive the
                             // string round trip while only ASCII addresses change.
-                            var text = RewriteText(enc.GetString(body2.ToArray()));
+                            var text = RewriteText(enc.GetString(page.ToArray()));
                             var rewritten = enc.GetBytes(text);
                             respHead = SetHeader(respHead, "Content-Length", rewritten.Length.ToString());
                             var hb = enc.GetBytes(respHead + "\r\n\r\n");
@@ -219,8 +219,8 @@ namespace MxScout.Core
                             return;
                         }
                         // pass through as-is (large files, anything chunked or compressed)
-                        var flush = Encoding.GetEncoding("ISO-8859-1").GetBytes(respHead + "\r\n\r\n");
-                        browser.Write(flush, 0, flush.Length);
+                        var headBytes = Encoding.GetEncoding("ISO-8859-1").GetBytes(respHead + "\r\n\r\n");
+                        browser.Write(headBytes, 0, headBytes.Length);
                         if (extra.Length > 0) browser.Write(extra, 0, extra.Length);
                         int n2;
                         // Streams until the camera closes (it was asked to close) or the proxy is
@@ -314,13 +314,13 @@ namespace MxScout.Core
         {
             extra = new byte[0];
             var ms = new MemoryStream();
-            var one = new byte[8192];
+            var buf = new byte[8192];
             // A head of 64 KiB or more is given up on (null) rather than buffered without bound.
             while (ms.Length < 64 * 1024)
             {
-                int n = s.Read(one, 0, one.Length);
+                int n = s.Read(buf, 0, buf.Length);
                 if (n <= 0) return null;
-                ms.Write(one, 0, n);
+                ms.Write(buf, 0, n);
                 var total = ms.GetBuffer();
                 // The scan restarts from the start after each read, so a terminator split across
                 // two reads is still found.
