@@ -115,7 +115,7 @@ public static class Ptz
         {
             var p = line.Split('|');
             if (p.Length >= 5 && int.TryParse(p[0], out int n))
-                list.Add(new Preset { Number = n, Kind = p[1], A = D(p[2]), B = D(p[3]), C = D(p[4]) });
+                list.Add(new Preset { Number = n, Kind = p[1], A = ToDouble(p[2]), B = ToDouble(p[3]), C = ToDouble(p[4]) });
         }
         return list;
     }
@@ -123,7 +123,7 @@ public static class Ptz
     /// <summary>
     /// Unparseable preset values read as 0 instead of dropping the whole preset.
     /// </summary>
-    static double D(string s) { return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0; }
+    static double ToDouble(string s) { return double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? v : 0; }
 
     public static Preset Find(Camera cam, int n, string kind)
         => Presets(cam).FirstOrDefault(p => p.Number == n && p.Kind == kind);
