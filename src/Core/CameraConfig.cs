@@ -162,7 +162,7 @@ public static class CameraConfig
     public static ConfigSection ParseSection(string section, string text)
     {
         var cs = new ConfigSection { Name = section, RawText = text };
-        var by = new Dictionary<string, ConfigParam>();
+        var byName = new Dictionary<string, ConfigParam>();
 
         // Carriage returns are dropped first so CRLF and LF replies split the same way.
         foreach (string raw in text.Replace("\r", "").Split('\n'))
@@ -183,13 +183,13 @@ public static class CameraConfig
                 ConfigParam pp;
                 // Label, heading and help lines only attach to a parameter already defined above
                 // them; ones naming an unknown or later parameter are ignored.
-                if (m.Success && by.TryGetValue(m.Groups[2].Value, out pp))
+                if (m.Success && byName.TryGetValue(m.Groups[2].Value, out pp))
                 {
                     char kind = m.Groups[1].Value[0];
-                    string text2 = Unq(m.Groups[3].Value);
+                    string quoted = Unq(m.Groups[3].Value);
                     if (kind == 'P')
                     {
-                        pp.Label = HtmlToPlain(text2);
+                        pp.Label = HtmlToPlain(quoted);
                         var labels = Regex.Matches(m.Groups[4].Value, @"""((?:[^""\\]|\\.)*)""")
                                           .Cast<Match>().Select(x => HtmlToPlain(Unq(x.Groups[1].Value))).ToList();
                         // Labels are replaced only when at least one is given, so a #-P line with
@@ -197,9 +197,9 @@ public static class CameraConfig
                         if (labels.Count > 0) pp.ChoiceLabels = labels;
                     }
                     else if (kind == 'H')
-                        pp.Heading = HtmlToPlain(text2);
+                        pp.Heading = HtmlToPlain(quoted);
                     else
-                        pp.Help = HtmlToPlain(text2);
+                        pp.Help = HtmlToPlain(quoted);
                 }
                 continue;
             }
@@ -220,8 +220,8 @@ public static class CameraConfig
             ParseSpec(p);
             // ParseSpec runs before this check, but a duplicate is discarded, so the first
             // definition wins in both value and kind.
-            if (by.ContainsKey(p.Name)) continue;    // keep the first definition
-            by[p.Name] = p;
+            if (byName.ContainsKey(p.Name)) continue;    // keep the first definition
+            byName[p.Name] = p;
             cs.Params.Add(p);
         }
         return cs;
