@@ -40,10 +40,10 @@ namespace MxScout.Core
 				return (true, "Settings stored; the camera is restarting.");
 			}
 			var pw = Secrets.Unprotect(cam.PasswordProtected);
-			var action = (a.Admin ? "/admin/rcontrol" : "/control/rcontrol") + "?action=" + Uri.EscapeDataString(a.Action) + (a.Extra ?? "");
+			var path = (a.Admin ? "/admin/rcontrol" : "/control/rcontrol") + "?action=" + Uri.EscapeDataString(a.Action) + (a.Extra ?? "");
 			// The file-server test gets 30 s because the camera itself waits on the server; the
 			// other actions get 10 s.
-			return Interpret(CameraApi.Get(cam.Host, cam.Port, action, cam.User, pw, a.Action == "test_fileserver" ? 30000 : 10000, 4 * 1024 * 1024), a.Admin);
+			return Interpret(CameraApi.Get(cam.Host, cam.Port, path, cam.User, pw, a.Action == "test_fileserver" ? 30000 : 10000, 4 * 1024 * 1024), a.Admin);
 		}
 
 		/// <summary>Which action names the camera lists (an empty set when it gave no answer).</summary>
