@@ -653,28 +653,28 @@ namespace MxScout.Core
             try
             {
                 var row = new byte[bd.Stride];
-                var y0 = _comps[0];
+                var yc = _comps[0];
                 var cb = _comps.Length >= 3 ? _comps[1] : null; var cr = _comps.Length >= 3 ? _comps[2] : null;
                 // ch and cv are the luma pixels per chroma sample. For 4:2:0, both are 2.
                 int ch = cb != null ? _hmax / cb.H : 1, cv = cb != null ? _vmax / cb.V : 1;
                 for (int o = 0; o < outH; o++)
                 {
-                    int yb = o * step; int dimark = yb * y0.Stride;
+                    int yb = o * step; int yRow = yb * yc.Stride;
                     int cbase = cb != null ? yb / cv * cb.Stride : 0;
                     int j = 0; int o3 = 0;
                     for (; j < outW; j++, o3 += 3)
                     {
                         // Nearest sampling: every step-th luma pixel, and the chroma pixel
                         // covering it.
-                        int step_id = j * step; int inrow = dimark + step_id;
-                        int yy = y0.Plane[inrow];
+                        int sx = j * step; int inrow = yRow + sx;
+                        int yy = yc.Plane[inrow];
                         if (cb != null)
                         {
-                            int opi = cbase + step_id / ch; int c_x = cb.Plane[opi] - 128, opp = cr.Plane[opi] - 128;
+                            int ci = cbase + sx / ch; int cbv = cb.Plane[ci] - 128, crv = cr.Plane[ci] - 128;
                             // Byte 0 takes the Cb term (1.772 × 65536 = 116130) and byte 2 the Cr
                             // term (1.402 × 65536 = 91881). Format24bppRgb keeps pixels in memory
                             // as B, G, R, so the bytes here are blue, green, red.
-                            row[o3] = Clamp(yy + (116130 * c_x >> 16)); row[o3 + 1] = Clamp(yy - ((22554 * c_x + 46802 * opp) >> 16)); row[o3 + 2] = Clamp(yy + (91881 * opp >> 16));
+                            row[o3] = Clamp(yy + (116130 * cbv >> 16)); row[o3 + 1] = Clamp(yy - ((22554 * cbv + 46802 * crv) >> 16)); row[o3 + 2] = Clamp(yy + (91881 * crv >> 16));
                         }
                         else row[o3] = row[o3 + 1] = row[o3 + 2] = (byte)yy;
                     }
@@ -749,12 +749,12 @@ namespace MxScout.Core
                     int yv = yp[roff + j];
                     if (cbp != null)
                     {
-                        int opi = cbase + j / ch, opp0 = cbp[opi] - 128, opp1 = crp[opi] - 128;
+                        int ci = cbase + j / ch, cbv = cbp[ci] - 128, crv = crp[ci] - 128;
                         // Same BGR byte order and 16.16 constants as ToBitmap. For example, Y=100,
                         // Cb−128=10 and Cr−128=0 gives B = 100 + (1161300 >> 16) = 117.
-                        rgbBuf[oidx] = Clamp(yv + (116130 * opp0 >> 16));
-                        rgbBuf[oidx + 1] = Clamp(yv - ((22554 * opp0 + 46802 * opp1) >> 16));
-                        rgbBuf[oidx + 2] = Clamp(yv + (91881 * opp1 >> 16));
+                        rgbBuf[oidx] = Clamp(yv + (116130 * cbv >> 16));
+                        rgbBuf[oidx + 1] = Clamp(yv - ((22554 * cbv + 46802 * crv) >> 16));
+                        rgbBuf[oidx + 2] = Clamp(yv + (91881 * crv >> 16));
                     }
                     else rgbBuf[oidx] = rgbBuf[oidx + 1] = rgbBuf[oidx + 2] = (byte)yv;
                 }
