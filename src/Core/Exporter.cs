@@ -216,11 +216,11 @@ namespace MxScout.Core
                 // An ffmpeg in the older cache folder (newest first):
                 try
                 {
-                    string cache0 = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MXG Scout");
-                    if (Directory.Exists(cache0))
+                    string oldCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MXG Scout");
+                    if (Directory.Exists(oldCache))
                     {
                         // Among several copies, the one most recently written wins.
-                        string pick = Directory.GetFiles(cache0, "ffmpeg*.exe").OrderByDescending(File.GetLastWriteTime).FirstOrDefault();
+                        string pick = Directory.GetFiles(oldCache, "ffmpeg*.exe").OrderByDescending(File.GetLastWriteTime).FirstOrDefault();
                         if (pick != null) return _ff = pick;
                     }
                 }

@@ -217,10 +217,10 @@ namespace MxScout.Core
             new System.Threading.Thread(delegate()
             {
                 // Any exception counts as not reachable.
-                bool it = false;
-                try { it = Directory.Exists(folder); } catch { }
+                bool exists = false;
+                try { exists = Directory.Exists(folder); } catch { }
                 // Stored with a fresh time, so this answer holds for the next 60 seconds.
-                lock (_reach) _reach[folder] = new KeyValuePair<DateTime, bool>(DateTime.Now, it);
+                lock (_reach) _reach[folder] = new KeyValuePair<DateTime, bool>(DateTime.Now, exists);
             })
             { IsBackground = true, Name = "Check folder" }.Start();
             // May still be the old or assumed answer if the background check has not finished.

@@ -173,7 +173,7 @@ namespace MxScout.Core
 		}
 
 		/// <summary>Loose clip files, ordered by their start time.</summary>
-		public static FoundDevice ClipsSource(string name, string from, List<string> files)
+		public static FoundDevice ClipsSource(string name, string sourcePath, List<string> files)
 		{
 			// Files that yield no clip minute are dropped; the range runs from the earliest start
 			// to the latest end, because clips may overlap or be out of order.
@@ -181,7 +181,7 @@ namespace MxScout.Core
 			if (clips.Count == 0) { return null; }
 			var d = new FoundDevice
 			{
-				State = DeviceState.Recording, SourceKind = "clips", SourcePath = from, ClipFiles = clips.Select(x => x.Path).ToList(),
+				State = DeviceState.Recording, SourceKind = "clips", SourcePath = sourcePath, ClipFiles = clips.Select(x => x.Path).ToList(),
 				Name = name, Ip = "", Model = clips.Count == 1 ? "MXG clip" : clips.Count + " MXG clips",
 				RecFirst = clips[0].Start, RecLast = clips.Max(x => x.End)
 			};
@@ -253,8 +253,8 @@ namespace MxScout.Core
 				var p = f.RecordingFolder.TrimEnd('\\', '/');
 				if (liveFolders.Contains(p))
 				{
-					var back = live.FirstOrDefault(c => SamePath(RecordingLibrary.MatchFolder(c)?.Folder, p));
-					if (back != null) // the live camera takes the folder entry's places in the views
+					var liveCam = live.FirstOrDefault(c => SamePath(RecordingLibrary.MatchFolder(c)?.Folder, p));
+					if (liveCam != null) // the live camera takes the folder entry's places in the views
 					{
 						foreach (var node in cfg.AllNodes().Where(n => !n.IsFolder))
 						{
@@ -265,8 +265,8 @@ namespace MxScout.Core
 								// When the view already shows the live camera, a fixed grid keeps
 								// the slot as an empty entry so the other tiles don't shift; other
 								// grids drop the duplicate.
-								if (node.CameraIds.Contains(back.Id)) { if (node.Grid == GridMode.Fixed) { node.CameraIds[i] = ""; } else { node.CameraIds.RemoveAt(i); } }
-								else { node.CameraIds[i] = back.Id; }
+								if (node.CameraIds.Contains(liveCam.Id)) { if (node.Grid == GridMode.Fixed) { node.CameraIds[i] = ""; } else { node.CameraIds.RemoveAt(i); } }
+								else { node.CameraIds[i] = liveCam.Id; }
 							}
 						}
 						cfg.Cameras.Remove(f); changed = true;
