@@ -209,7 +209,7 @@ public class LiveAudio : IAudioSource
                 ? "can't get sound: " + Status
                 : "connected, but no sound received yet (does the camera have a microphone, and is it switched on in the camera's Audio settings?)");
         // The counts are in samples at 8000 per second, so 16000 waiting samples show as 2000 ms.
-        return _cam.Display + " live microphone - " + $"received {_received / 8000.0:0.0} s of sound, {_res.Count * 1000 / 8000} ms waiting"
+        return _cam.Display + " live microphone - " + $"received {_received / (double)Sound.Rate:0.0} s of sound, {_res.Count * 1000 / Sound.Rate} ms waiting"
             + (_filling ? ", filling before playing" : ", playing") + (HasSound ? "" : " - nothing new for 3+ s");
     }
 

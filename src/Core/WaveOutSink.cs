@@ -144,7 +144,7 @@ namespace MxScout.Core
                     for (int i = 0; i < NBuf; i++)
                         if (_inUse[i] && !Done(i)) samples += _len[i];
                     // Samples to milliseconds at 8000 Hz: 640 samples give 80 ms.
-                    return samples * 1000 / 8000;
+                    return samples * 1000 / Sound.Rate;
                 }
             }
         }
