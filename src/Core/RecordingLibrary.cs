@@ -58,10 +58,10 @@ namespace MxScout.Core
             // result or the new one, never half a scan.
             List<ArchiveCamera> found = new List<ArchiveCamera>();
             System.Text.StringBuilder problems = new System.Text.StringBuilder();
-            var settings = ConfigStore.Config.Settings.RecordingLocations;
+            var locations = ConfigStore.Config.Settings.RecordingLocations;
             // Iterates over a copy, so the settings list can change while a slow share is being
             // scanned.
-            foreach (var loc in System.Linq.Enumerable.ToList(settings))
+            foreach (var loc in System.Linq.Enumerable.ToList(locations))
             {
                 // A blank location is skipped silently, with no line in LastError.
                 if (string.IsNullOrWhiteSpace(loc.Path)) continue;
@@ -72,20 +72,20 @@ namespace MxScout.Core
                     ShareLogin.Connect(loc);
                     // DirectoryInfo, not Directory.Exists: it also knows the folder isn't THERE - a
                     // share that is merely switched off is not "empty"
-                    DirectoryInfo path = new DirectoryInfo(loc.Path);
+                    DirectoryInfo dir = new DirectoryInfo(loc.Path);
                     // A missing folder adds a line to LastError and the scan moves on to the next
                     // location.
-                    if (!path.Exists)
+                    if (!dir.Exists)
                     {
                         problems.AppendLine("Can't open " + loc.Path);
                         continue;
                     }
                     // A location that is itself a camera folder is taken as one camera and not
                     // searched below.
-                    if (LooksLikeCameraFolder(path))        // this is itself a camera folder
-                        found.Add(MakeCam(path));
+                    if (LooksLikeCameraFolder(dir))        // this is itself a camera folder
+                        found.Add(MakeCam(dir));
                     else
-                        FindCameraFolders(path, found, 0);
+                        FindCameraFolders(dir, found, 0);
                 }
                 catch (Exception ex) { problems.AppendLine(loc.Path + ": " + ex.Message); }
             }
