@@ -20,7 +20,7 @@ public partial class MainForm : Form
     {
         if (cam.IsRecordingOnly)
         {
-            m.Items.Add((ToolStripItem)MI("Show Files in Explorer", "folder", Keys.None, (s, e) => ShowRecordingFiles(cam),
+            m.Items.Add(MI("Show Files in Explorer", "folder", Keys.None, (s, e) => ShowRecordingFiles(cam),
                 "Opens the folder these recordings are in, in Windows Explorer."));
             m.Items.Add(MI("Play Back", "playback", Keys.None, (s, e) =>
             {
@@ -30,13 +30,13 @@ public partial class MainForm : Form
                 // current position already lies over recorded minutes.
                 JumpToRecordings(true);
             }, "Shows these recordings on their own and jumps the timeline to them."));
-            m.Items.Add((ToolStripItem)new ToolStripSeparator());
+            m.Items.Add(new ToolStripSeparator());
             return;
         }
-        m.Items.Add((ToolStripItem)MI("Open Camera Interface", "web", Keys.None, (s, e) => OpenDirect(cam),
+        m.Items.Add(MI("Open Camera Interface", "web", Keys.None, (s, e) => OpenDirect(cam),
             "Opens the camera's own web interface in your browser at the camera's address (" + cam.Host +
             "). The browser asks for the camera's user and password the first time - let the browser remember it and you won't be asked again."));
-        m.Items.Add((ToolStripItem)MI("Open Camera Interface (auto login through MxScout)", null, Keys.None, (s, e) => OpenInterface(cam),
+        m.Items.Add(MI("Open Camera Interface (auto login through MxScout)", null, Keys.None, (s, e) => OpenInterface(cam),
             "Opens the camera's interface already logged in, with no password to type. MxScout does the login for you through a relay on this PC, so the browser shows a 127.0.0.1 address instead of the camera's. Works only while MxScout is running."));
         m.Items.Add(MI("Camera Settings...", "settings", Keys.None,
             (s, e) => { using var f = new CameraSettingsForm(_tips, cam); f.ShowDialog(this); },
@@ -60,20 +60,20 @@ public partial class MainForm : Form
         foreach (var a in CameraActions.Menu)
         {
             // A null entry in CameraActions.Menu marks a separator, not an action.
-            if (a == null) { cammenu.DropDownItems.Add((ToolStripItem)new ToolStripSeparator()); continue; }
+            if (a == null) { cammenu.DropDownItems.Add(new ToolStripSeparator()); continue; }
             // The loop variable is copied so each click handler captures its own action.
             var act = a;
-            cammenu.DropDownItems.Add((ToolStripItem)MI(a.Label, null, Keys.None,
+            cammenu.DropDownItems.Add(MI(a.Label, null, Keys.None,
                 (s, e) => RunCameraAction(cam, act), a.Tip));
         }
-        cammenu.DropDownItems.Add((ToolStripItem)new ToolStripSeparator());
-        cammenu.DropDownItems.Add((ToolStripItem)MI("Save Support Report...", null, Keys.None,
+        cammenu.DropDownItems.Add(new ToolStripSeparator());
+        cammenu.DropDownItems.Add(MI("Save Support Report...", null, Keys.None,
             (s, e) => SaveSupportReport(cam),
             "Downloads the camera's support report (report.dmp) - the file MOBOTIX support asks for when something is wrong. Needs an admin login; can take a minute."));
         // Available is used rather than Visible, so the whole submenu is left out of layout unless
         // the user may press soft buttons or change the configuration.
         cammenu.Available = Users.Can(Perm.SoftButtons) || Users.Can(Perm.CameraConfig);
-        m.Items.Add((ToolStripItem)cammenu);
+        m.Items.Add(cammenu);
         var view = new ToolStripMenuItem("View Mode (180/360 cameras)")
         {
             ToolTipText = "For MOBOTIX hemispheric cameras (Q, D, C, i models): let the camera unroll the fisheye picture into panorama, surround and other views."
@@ -95,11 +95,11 @@ public partial class MainForm : Form
             // A camera with no DisplayMode set counts as the empty mode, so the "normal" entry is
             // checked.
             item.Checked = (cam.DisplayMode ?? "") == m2;
-            view.DropDownItems.Add((ToolStripItem)item);
+            view.DropDownItems.Add(item);
         }
         view.Available = Users.Can(Perm.EditLayouts);
-        m.Items.Add((ToolStripItem)view);
-        m.Items.Add((ToolStripItem)new ToolStripSeparator());
+        m.Items.Add(view);
+        m.Items.Add(new ToolStripSeparator());
     }
     /// <summary>
     /// save=true stores the settings permanently before restarting. save=false only restarts. Both

@@ -19,18 +19,18 @@ namespace MxScout.UI
             // Only folders count as a target. When the node is a layout or a camera, new items go
             // into the nearest enclosing folder instead.
             if (folder != null && !folder.IsFolder) folder = null;
-            m.Items.Add(MI("New Layout here...", "newlayout", Keys.None, (EventHandler)delegate (object s, EventArgs e) { NewLayout(folder ?? ParentFolderOf(node)); }));
-            m.Items.Add(MI("New Folder here...", "newfolder", Keys.None, (EventHandler)delegate (object s, EventArgs e) { NewFolder(folder ?? ParentFolderOf(node)); }));
+            m.Items.Add(MI("New Layout here...", "newlayout", Keys.None, delegate (object s, EventArgs e) { NewLayout(folder ?? ParentFolderOf(node)); }));
+            m.Items.Add(MI("New Folder here...", "newfolder", Keys.None, delegate (object s, EventArgs e) { NewFolder(folder ?? ParentFolderOf(node)); }));
             var nn = node?.Tag as NavNode;
             if (nn != null)
             {
                 m.Items.Add(new ToolStripSeparator());
-                m.Items.Add(MI("Rename  (F2)", "rename", Keys.None, (EventHandler)delegate (object s, EventArgs e) { node.BeginEdit(); }));
-                m.Items.Add(MI("Delete", "delete", Keys.None, (EventHandler)delegate (object s, EventArgs e) { DeleteSelectedNode(); }));
+                m.Items.Add(MI("Rename  (F2)", "rename", Keys.None, delegate (object s, EventArgs e) { node.BeginEdit(); }));
+                m.Items.Add(MI("Delete", "delete", Keys.None, delegate (object s, EventArgs e) { DeleteSelectedNode(); }));
                 if (!nn.IsFolder)
                 {
                     m.Items.Add(new ToolStripSeparator());
-                    m.Items.Add(MI("Duplicate Layout", null, Keys.None, (EventHandler)delegate (object s, EventArgs e)
+                    m.Items.Add(MI("Duplicate Layout", null, Keys.None, delegate (object s, EventArgs e)
                     {
                         // CameraIds is copied into a new list, so later edits to either layout do
                         // not affect the other.
@@ -40,7 +40,7 @@ namespace MxScout.UI
                         var parentList = ConfigStore.Config.ParentListOf(nn) ?? ConfigStore.Config.Layouts;
                         parentList.Insert(parentList.IndexOf(nn) + 1, copy); ConfigStore.NotifyChanged("layouts"); RebuildTree();
                     }));
-                    m.Items.Add(MI("Play Back This Layout", "playback", Keys.None, (EventHandler)delegate (object s, EventArgs e) { _tree.SelectedNode = node; _grid.SelectAll(); SetMode(ViewMode.Playback); }));
+                    m.Items.Add(MI("Play Back This Layout", "playback", Keys.None, delegate (object s, EventArgs e) { _tree.SelectedNode = node; _grid.SelectAll(); SetMode(ViewMode.Playback); }));
                 }
             }
             else
@@ -55,7 +55,7 @@ namespace MxScout.UI
                     if (lay != null)
                     {
                         m.Items.Add(new ToolStripSeparator());
-                        m.Items.Add(MI("Remove from \"" + lay.Name + "\"", "delete", Keys.None, (EventHandler)delegate (object s, EventArgs e) {
+                        m.Items.Add(MI("Remove from \"" + lay.Name + "\"", "delete", Keys.None, delegate (object s, EventArgs e) {
                             int i = lay.CameraIds.IndexOf(cam.Id);
                             if (i >= 0)
                             {
@@ -66,7 +66,7 @@ namespace MxScout.UI
                             ConfigStore.NotifyChanged("layouts"); RebuildTree(); if (_grid.Layout == lay) _grid.Rebuild();
                         }));
                         AddCameraTools(m, cam);
-                        m.Items.Add(MI("Camera Properties...", "settings", Keys.None, (EventHandler)delegate (object s, EventArgs e) { ShowCameraProps(cam); }));
+                        m.Items.Add(MI("Camera Properties...", "settings", Keys.None, delegate (object s, EventArgs e) { ShowCameraProps(cam); }));
                     }
                 }
             }
@@ -89,20 +89,20 @@ namespace MxScout.UI
             {
                 // With several cameras selected, only the first is shown, and the tools and
                 // properties use it too. Passwords and layout actions apply to all of them.
-                m.Items.Add(MI("Show " + (cams.Count == 1 ? "This Camera" : "First Camera"), "camera", Keys.None, (EventHandler)delegate (object s, EventArgs e) { ShowSingleCamera(cams[0]); }));
-                if (_grid.Layout != null) m.Items.Add(MI("Add to Layout \"" + _grid.Layout.Name + "\"", "layout", Keys.None, (EventHandler)delegate (object s, EventArgs e) { foreach (var c in cams) _grid.AddCamera(c.Id); }));
-                m.Items.Add(MI("New Layout with " + (cams.Count == 1 ? "This Camera" : $"These {cams.Count} Cameras") + "...", "newlayout", Keys.None, (EventHandler)delegate (object s, EventArgs e) { NewLayout(null, cams); }));
+                m.Items.Add(MI("Show " + (cams.Count == 1 ? "This Camera" : "First Camera"), "camera", Keys.None, delegate (object s, EventArgs e) { ShowSingleCamera(cams[0]); }));
+                if (_grid.Layout != null) m.Items.Add(MI("Add to Layout \"" + _grid.Layout.Name + "\"", "layout", Keys.None, delegate (object s, EventArgs e) { foreach (var c in cams) _grid.AddCamera(c.Id); }));
+                m.Items.Add(MI("New Layout with " + (cams.Count == 1 ? "This Camera" : $"These {cams.Count} Cameras") + "...", "newlayout", Keys.None, delegate (object s, EventArgs e) { NewLayout(null, cams); }));
                 m.Items.Add(new ToolStripSeparator());
                 AddCameraTools(m, cams[0]);
-                m.Items.Add(MI("Camera Properties...", "settings", Keys.None, (EventHandler)delegate (object s, EventArgs e) { ShowCameraProps(cams[0]); }));
-                m.Items.Add(MI("User && Password...", "password", Keys.None, (EventHandler)delegate (object s, EventArgs e) { SetPasswords(cams); }));
+                m.Items.Add(MI("Camera Properties...", "settings", Keys.None, delegate (object s, EventArgs e) { ShowCameraProps(cams[0]); }));
+                m.Items.Add(MI("User && Password...", "password", Keys.None, delegate (object s, EventArgs e) { SetPasswords(cams); }));
                 m.Items.Add(new ToolStripSeparator());
-                m.Items.Add(MI("Remove from MxScout...", "delete", Keys.None, (EventHandler)delegate (object s, EventArgs e) { RemoveSelectedCameras(); }));
+                m.Items.Add(MI("Remove from MxScout...", "delete", Keys.None, delegate (object s, EventArgs e) { RemoveSelectedCameras(); }));
             }
             else
             {
-                m.Items.Add(MI("Scan for Cameras...", "scan", Keys.None, (EventHandler)delegate (object s, EventArgs e) { ShowScan(); }));
-                m.Items.Add(MI("Add Camera by Address...", "addcam", Keys.None, (EventHandler)delegate (object s, EventArgs e) { AddCameraByAddress(); }));
+                m.Items.Add(MI("Scan for Cameras...", "scan", Keys.None, delegate (object s, EventArgs e) { ShowScan(); }));
+                m.Items.Add(MI("Add Camera by Address...", "addcam", Keys.None, delegate (object s, EventArgs e) { AddCameraByAddress(); }));
             }
             return m;
         }
@@ -111,10 +111,10 @@ namespace MxScout.UI
         {
             var m = new ContextMenuStrip();
             m.Opening += (s0, e0) => Tidy(m.Items);
-            m.Items.Add(MI("Auto Grid", "gridauto", Keys.None, (EventHandler)delegate (object s, EventArgs e) { SetGrid(GridMode.Auto, 0, 0); }));
-            m.Items.Add(MI("2 x 2", "grid2", Keys.None, (EventHandler)delegate (object s, EventArgs e) { SetGrid(GridMode.Fixed, 2, 2); }));
-            m.Items.Add(MI("3 x 3", "grid3", Keys.None, (EventHandler)delegate (object s, EventArgs e) { SetGrid(GridMode.Fixed, 3, 3); }));
-            m.Items.Add(MI("4 x 4", "grid4", Keys.None, (EventHandler)delegate (object s, EventArgs e) { SetGrid(GridMode.Fixed, 4, 4); }));
+            m.Items.Add(MI("Auto Grid", "gridauto", Keys.None, delegate (object s, EventArgs e) { SetGrid(GridMode.Auto, 0, 0); }));
+            m.Items.Add(MI("2 x 2", "grid2", Keys.None, delegate (object s, EventArgs e) { SetGrid(GridMode.Fixed, 2, 2); }));
+            m.Items.Add(MI("3 x 3", "grid3", Keys.None, delegate (object s, EventArgs e) { SetGrid(GridMode.Fixed, 3, 3); }));
+            m.Items.Add(MI("4 x 4", "grid4", Keys.None, delegate (object s, EventArgs e) { SetGrid(GridMode.Fixed, 4, 4); }));
             return m;
         }
 
@@ -129,19 +129,19 @@ namespace MxScout.UI
             if (tile.Camera != null)
             {
                 var cam = tile.Camera;
-                m.Items.Add(MI(_grid.MaximizedTile == tile ? "Back to the Grid  (Esc)" : "Show Full Size  (double-click)", "fullscreen", Keys.None, (EventHandler)delegate (object s, EventArgs e) { _grid.ToggleMaximize(tile); }));
-                if (tile.Mode == ViewMode.Live) m.Items.Add(MI("Instant Replay (1 minute ago)", "replay", Keys.None, (EventHandler)delegate (object s, EventArgs e) { _grid.SetActive(tile); InstantReplay(60); }));
-                else m.Items.Add(MI("Export This Camera...", "export", Keys.None, (EventHandler)delegate (object s, EventArgs e) { ShowExport(cam); }));
-                m.Items.Add(MI("Return to Home View  (Home)", null, Keys.None, (EventHandler)delegate (object s, EventArgs e) { _ptz.HomeFor(tile); }, "Back to the camera's normal full picture: MxScout's zoom off, and the camera's own zoom (vPTZ) back to 1x and centered."));
-                m.Items.Add(MI("Save Snapshot", "snapshot", Keys.None, (EventHandler)delegate (object s, EventArgs e) { Snapshot(tile); }));
-                m.Items.Add(MI("Copy Picture", null, Keys.None, (EventHandler)delegate (object s, EventArgs e) { var bmp = tile.CopyPicture(); if (bmp != null) Clipboard.SetImage(bmp); }));
+                m.Items.Add(MI(_grid.MaximizedTile == tile ? "Back to the Grid  (Esc)" : "Show Full Size  (double-click)", "fullscreen", Keys.None, delegate (object s, EventArgs e) { _grid.ToggleMaximize(tile); }));
+                if (tile.Mode == ViewMode.Live) m.Items.Add(MI("Instant Replay (1 minute ago)", "replay", Keys.None, delegate (object s, EventArgs e) { _grid.SetActive(tile); InstantReplay(60); }));
+                else m.Items.Add(MI("Export This Camera...", "export", Keys.None, delegate (object s, EventArgs e) { ShowExport(cam); }));
+                m.Items.Add(MI("Return to Home View  (Home)", null, Keys.None, delegate (object s, EventArgs e) { _ptz.HomeFor(tile); }, "Back to the camera's normal full picture: MxScout's zoom off, and the camera's own zoom (vPTZ) back to 1x and centered."));
+                m.Items.Add(MI("Save Snapshot", "snapshot", Keys.None, delegate (object s, EventArgs e) { Snapshot(tile); }));
+                m.Items.Add(MI("Copy Picture", null, Keys.None, delegate (object s, EventArgs e) { var bmp = tile.CopyPicture(); if (bmp != null) Clipboard.SetImage(bmp); }));
                 m.Items.Add(new ToolStripSeparator());
                 AddCameraTools(m, cam);
-                m.Items.Add(MI("Camera Properties...", "settings", Keys.None, (EventHandler)delegate (object s, EventArgs e) { ShowCameraProps(cam); }));
+                m.Items.Add(MI("Camera Properties...", "settings", Keys.None, delegate (object s, EventArgs e) { ShowCameraProps(cam); }));
                 if (_grid.Layout != null)
                 {
                     m.Items.Add(new ToolStripSeparator());
-                    m.Items.Add(MI("Remove from \"" + _grid.Layout.Name + "\"", "delete", Keys.None, (EventHandler)delegate (object s, EventArgs e) { _grid.RemoveTileCamera(tile); }));
+                    m.Items.Add(MI("Remove from \"" + _grid.Layout.Name + "\"", "delete", Keys.None, delegate (object s, EventArgs e) { _grid.RemoveTileCamera(tile); }));
                 }
             }
             else m.Items.Add(new ToolStripMenuItem("Drag a camera here from VIDEO SOURCES") { Enabled = false });

@@ -169,7 +169,7 @@ namespace MxScout.UI
             // A camera appears under every layout that holds it, so its selection is keyed as
             // camera id plus parent layout id, e.g. "c7|L2", to reselect the same row after the
             // rebuild.
-            string selCam = (_tree.SelectedNode?.Tag as Camera) is Camera sc ? sc.Id + "|" + (_tree.SelectedNode.Parent?.Tag as NavNode)?.Id : null;
+            string selCam = _tree.SelectedNode?.Tag is Camera sc ? sc.Id + "|" + (_tree.SelectedNode.Parent?.Tag as NavNode)?.Id : null;
             _tree.BeginUpdate();
             _tree.Nodes.Clear();
             TreeNode toSelect = null;
