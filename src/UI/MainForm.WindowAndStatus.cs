@@ -14,10 +14,10 @@ namespace MxScout.UI
             // No version seen and no cameras means a first run. Notes are then skipped unless the
             // program was just updated.
             bool virgin = string.IsNullOrEmpty(a.LastVersionSeen) && a.Cameras.Count == 0;
-            if (a.LastVersionSeen != "1.17.0") {
+            if (a.LastVersionSeen != Program.Version) {
                 // The version is recorded before the notes show, so they appear only once per
                 // version.
-                a.LastVersionSeen = "1.17.0"; ConfigStore.ScheduleSave();
+                a.LastVersionSeen = Program.Version; ConfigStore.ScheduleSave();
                 if (!virgin || Program.JustUpdated)
                     BeginInvoke(new Action(ShowNotes));
             }
@@ -115,7 +115,7 @@ namespace MxScout.UI
                 L.Columns + " x " + L.Rows + " grid") + ")" :
                 _grid.SingleCamera != null ? _grid.SingleCamera.Display : "";
             string cam = a?.Camera != null ? a.Camera.Display + " (" + a.Camera.Host + ")" : "";
-            string title = "MxScout 1.17.0" + (layout.Length > 0 ? " - " + layout : "") +
+            string title = "MxScout " + Program.Version + (layout.Length > 0 ? " - " + layout : "") +
                 (cam.Length > 0 && L != null ? " - " + cam : "") +
                 (_mode == ViewMode.Playback
                     ? (_grid.PlaybackCount == _grid.Tiles.Count(
