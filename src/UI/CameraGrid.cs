@@ -474,14 +474,14 @@ namespace MxScout.UI
 
         static string CameraIdFrom(IDataObject d)
         {
-            if (!d.GetDataPresent("MxScout.CameraId")) return null;
-            return d.GetData("MxScout.CameraId") as string;
+            if (!d.GetDataPresent(CameraTile.DragFormatCamera)) return null;
+            return d.GetData(CameraTile.DragFormatCamera) as string;
         }
 
         void Tile_DragOver(object sender, DragEventArgs e)
         {
             var tile = (CameraTile)sender;
-            bool swap = e.Data.GetDataPresent("MxScout.Tile");
+            bool swap = e.Data.GetDataPresent(CameraTile.DragFormatTile);
             // drops need edit permission and a camera id
             if (!CanEdit || CameraIdFrom(e.Data) == null) { e.Effect = DragDropEffects.None; return; }
             // Dragging one tile onto another swaps them (Move). Dragging a camera from elsewhere
@@ -499,7 +499,7 @@ namespace MxScout.UI
             if (camId == null) return;
             var ids = Layout.CameraIds;
             int from;
-            if (e.Data.GetDataPresent("MxScout.Tile") && int.TryParse(e.Data.GetData("MxScout.Tile") as string, out from))
+            if (e.Data.GetDataPresent(CameraTile.DragFormatTile) && int.TryParse(e.Data.GetData(CameraTile.DragFormatTile) as string, out from))
             {
                 int to = tile.Slot;
                 if (from == to) return;
@@ -534,7 +534,7 @@ namespace MxScout.UI
         {
             base.OnDragOver(e);
             // Tile swaps only make sense onto a tile, so the background accepts only new cameras.
-            e.Effect = (CanEdit && CameraIdFrom(e.Data) != null && !e.Data.GetDataPresent("MxScout.Tile"))
+            e.Effect = (CanEdit && CameraIdFrom(e.Data) != null && !e.Data.GetDataPresent(CameraTile.DragFormatTile))
                 ? DragDropEffects.Copy : DragDropEffects.None;
         }
 
@@ -544,7 +544,7 @@ namespace MxScout.UI
         {
             base.OnDragDrop(e);
             string camId = CameraIdFrom(e.Data);
-            if (!CanEdit || camId == null || e.Data.GetDataPresent("MxScout.Tile")) return;
+            if (!CanEdit || camId == null || e.Data.GetDataPresent(CameraTile.DragFormatTile)) return;
             AddCamera(camId);
         }
 

@@ -120,7 +120,7 @@ namespace MxScout.UI
                 // The first id is also stored alone so targets that read only "MxScout.CameraId"
                 // still get one camera; the full comma-joined list rides alongside for
                 // multi-camera drops.
-                d.SetData("MxScout.CameraId", cams[0].Id);
+                d.SetData(CameraTile.DragFormatCamera, cams[0].Id);
                 d.SetData("MxScout.CameraIds", string.Join(",", cams.Select(c => c.Id)));
                 _known.DoDragDrop(d, DragDropEffects.Copy);
             };
@@ -361,7 +361,7 @@ namespace MxScout.UI
             var node = (TreeNode)e.Item;
             var data = new DataObject();
             if (node.Tag is NavNode n) data.SetData("MxScout.NavNode", n.Id);
-            else if (node.Tag is Camera c) data.SetData("MxScout.CameraId", c.Id);
+            else if (node.Tag is Camera c) data.SetData(CameraTile.DragFormatCamera, c.Id);
             _tree.DoDragDrop(data, DragDropEffects.Copy | DragDropEffects.Move);
         }
 
@@ -383,7 +383,7 @@ namespace MxScout.UI
                 // branch from the tree.
                 e.Effect = n != null && !ReferenceEquals(dest, n) && !IsInside(dest, n) ? DragDropEffects.Move : DragDropEffects.None;
             }
-            else if (e.Data.GetDataPresent("MxScout.CameraId"))
+            else if (e.Data.GetDataPresent(CameraTile.DragFormatCamera))
             {
                 // Dropping on a camera row targets the layout it sits under; folders are refused.
                 var dest = (target?.Tag as NavNode) ?? target?.Parent?.Tag as NavNode;
@@ -430,7 +430,7 @@ namespace MxScout.UI
                 ConfigStore.NotifyChanged("layouts");
                 RebuildTree();
             }
-            else if (e.Data.GetDataPresent("MxScout.CameraId"))
+            else if (e.Data.GetDataPresent(CameraTile.DragFormatCamera))
             {
                 // Dropping cameras onto a layout in the tree adds them to it.
                 var layout = (target?.Tag as NavNode) ?? target?.Parent?.Tag as NavNode;
@@ -448,7 +448,7 @@ namespace MxScout.UI
         {
             if (d.GetDataPresent("MxScout.CameraIds"))
                 return ((string)d.GetData("MxScout.CameraIds")).Split(',').Where(x => x.Length > 0).ToList();
-            return d.GetData("MxScout.CameraId") is string s ? new List<string> { s } : new List<string>();
+            return d.GetData(CameraTile.DragFormatCamera) is string s ? new List<string> { s } : new List<string>();
         }
 
         private void AddExtraDroppedCameras(IDataObject d)
