@@ -82,19 +82,19 @@ public partial class MainForm : Form
         {
             // An empty mode string stands for the normal, unrolled-off view. The status text shows
             // "normal" in that case.
-            var m2 = mode.Mode;
+            var displayMode = mode.Mode;
             var item = MI(mode.Label, null, Keys.None, (s, e) =>
             {
-                cam.DisplayMode = m2;
+                cam.DisplayMode = displayMode;
                 // The cameras config is marked changed so the new DisplayMode is saved. The grid
                 // is then rebuilt so the tiles pick up the new view.
                 ConfigStore.NotifyChanged("cameras");
                 _grid.Rebuild();
-                _stCamera.Text = cam.Display + ": view mode " + (m2.Length == 0 ? "normal" : mode.Label) + ".";
+                _stCamera.Text = cam.Display + ": view mode " + (displayMode.Length == 0 ? "normal" : mode.Label) + ".";
             }, mode.Tip);
             // A camera with no DisplayMode set counts as the empty mode, so the "normal" entry is
             // checked.
-            item.Checked = (cam.DisplayMode ?? "") == m2;
+            item.Checked = (cam.DisplayMode ?? "") == displayMode;
             view.DropDownItems.Add(item);
         }
         view.Available = Users.Can(Perm.EditLayouts);

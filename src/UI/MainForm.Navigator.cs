@@ -278,11 +278,11 @@ namespace MxScout.UI
                     // Clip sources show a count in the address column: "(clip)" for one file, "(3
                     // clips)" for three.
                     string kind = c.Kind == "clips" ? (c.ClipFiles.Count == 1 ? "(clip)" : $"({c.ClipFiles.Count} clips)") : "(recordings)";
-                    var item0 = new ListViewItem(new[] { c.Display, kind, c.Model }) { Tag = c, ImageKey = "film" };
-                    item0.ToolTipText = c.Display + "   - recordings, no live camera\n" + c.SourcePath +
+                    var recordingsItem = new ListViewItem(new[] { c.Display, kind, c.Model }) { Tag = c, ImageKey = "film" };
+                    recordingsItem.ToolTipText = c.Display + "   - recordings, no live camera\n" + c.SourcePath +
                         "\n\nPlays in Playback mode (F6). Click to show it.  Drag onto the grid or a layout.  Right-click for more.";
-                    if (selIds.Contains(c.Id)) item0.Selected = true;
-                    _known.Items.Add(item0);
+                    if (selIds.Contains(c.Id)) recordingsItem.Selected = true;
+                    _known.Items.Add(recordingsItem);
                     continue;
                 }
                 bool? online = CameraWatcher.IsOnline(c);

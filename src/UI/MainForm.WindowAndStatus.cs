@@ -13,12 +13,12 @@ namespace MxScout.UI
             AppConfig a = ConfigStore.Config;
             // No version seen and no cameras means a first run. Notes are then skipped unless the
             // program was just updated.
-            bool virgin = string.IsNullOrEmpty(a.LastVersionSeen) && a.Cameras.Count == 0;
+            bool firstRun = string.IsNullOrEmpty(a.LastVersionSeen) && a.Cameras.Count == 0;
             if (a.LastVersionSeen != Program.Version) {
                 // The version is recorded before the notes show, so they appear only once per
                 // version.
                 a.LastVersionSeen = Program.Version; ConfigStore.ScheduleSave();
-                if (!virgin || Program.JustUpdated)
+                if (!firstRun || Program.JustUpdated)
                     BeginInvoke(new Action(ShowNotes));
             }
         }

@@ -112,12 +112,12 @@ namespace MxScout.UI
             {
                 string pw = Secrets.Unprotect(cam.PasswordProtected);
                 string hit = null;
-                foreach (var reqp in tries)
+                foreach (var path in tries)
                 {
                     // Only to confirm the address is live on this firmware - the page itself opens
                     // in the browser.
-                    if (CameraApi.Get(cam.Host, cam.Port, reqp, cam.User, pw, 6000, 64 * 1024).Ok)
-                    { hit = reqp; break; }
+                    if (CameraApi.Get(cam.Host, cam.Port, path, cam.User, pw, 6000, 64 * 1024).Ok)
+                    { hit = path; break; }
                 }
                 OnUi(() =>
                 {
