@@ -133,21 +133,21 @@ namespace MxScout.UI
                         // The newest block's last minute gives the most recent recorded picture.
                         var mins = a.MinutesOf(blocks[blocks.Count - 1]);
                         if (mins.Count == 0) return;
-                        var first = mins[mins.Count - 1];
-                        byte[] jpg = ArchiveCamera.ReadSnapshot(first, false);
+                        var newest = mins[mins.Count - 1];
+                        byte[] jpg = ArchiveCamera.ReadSnapshot(newest, false);
                         // Without a snapshot, pull the first picture out of that minute's data instead.
                         // Cap the read so it stays cheap for a long minute.
                         if (jpg == null)
                         {
                             byte[] data;
-                            if (first.IsFile)
+                            if (newest.IsFile)
                             {
                                 // ReadWrite sharing lets the file be opened while the recorder may
                                 // still be writing to it.
-                                using (System.IO.FileStream fs = new System.IO.FileStream(first.Path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                                using (System.IO.FileStream fs = new System.IO.FileStream(newest.Path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
                                 { data = new byte[(int)Math.Min(fs.Length, 2L * 1024 * 1024)]; fs.Read(data, 0, data.Length); }
                             }
-                            else data = ArchiveCamera.ReadMinuteBytes(first);
+                            else data = ArchiveCamera.ReadMinuteBytes(newest);
                             jpg = RecordingSources.FirstPicture(data);
                         }
                         // The tile may have moved on to another camera or to playback while the
@@ -155,7 +155,7 @@ namespace MxScout.UI
                         if (jpg == null || me != Camera || Mode != ViewMode.Live) return;
                         // The tile owns this bitmap, so SetPicture may dispose it when it is
                         // replaced.
-                        SetPicture(new Bitmap(new System.IO.MemoryStream(jpg)), true, first.Start);
+                        SetPicture(new Bitmap(new System.IO.MemoryStream(jpg)), true, newest.Start);
                     }
                     catch { }
                 }) { IsBackground = true, Name = "Still " + me.Display }.Start();
@@ -317,18 +317,18 @@ namespace MxScout.UI
                 catch { return b; }
             }
 
-            Rectangle mine = Fit(b.Width, b.Height, area.Width, area.Height, ConfigStore.Config.Settings.KeepAspect);
+            Rectangle fitted = Fit(b.Width, b.Height, area.Width, area.Height, ConfigStore.Config.Settings.KeepAspect);
             // only the downsizing is worth the copy
-            if (mine.Width >= b.Width && mine.Height >= b.Height) return b;
+            if (fitted.Width >= b.Width && fitted.Height >= b.Height) return b;
             try
             {
-                var smaller = new Bitmap(mine.Width, mine.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                var smaller = new Bitmap(fitted.Width, fitted.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
                 smaller.SetResolution(96, 96);
                 using (Graphics g = Graphics.FromImage(smaller))
                 {
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.Bilinear;
                     g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
-                    g.DrawImage(b, 0, 0, mine.Width, mine.Height);
+                    g.DrawImage(b, 0, 0, fitted.Width, fitted.Height);
                 }
                 if (owns) b.Dispose();
                 ownsResult = true;
@@ -607,8 +607,8 @@ namespace MxScout.UI
                     {
                         var hs = g.MeasureString("⌂ Home", hf);
                         // below the tape icon when that is showing
-                        int hyy = (s.ShowNames ? NameBarHeight : 0) + Dpi.S(6) + (Mode == ViewMode.Playback ? Dpi.S(28) : 0);
-                        _homeRect = new Rectangle(rc.Width - (int)hs.Width - Dpi.S(20), hyy, (int)hs.Width + Dpi.S(12), (int)hs.Height + Dpi.S(6));
+                        int homeY = (s.ShowNames ? NameBarHeight : 0) + Dpi.S(6) + (Mode == ViewMode.Playback ? Dpi.S(28) : 0);
+                        _homeRect = new Rectangle(rc.Width - (int)hs.Width - Dpi.S(20), homeY, (int)hs.Width + Dpi.S(12), (int)hs.Height + Dpi.S(6));
                         using (var hb = new SolidBrush(Color.FromArgb(_homeHot ? 235 : 190, 0x00, 0x66, 0xB2)))
                             g.FillRectangle(hb, _homeRect);
                         using (var hp = new Pen(Color.FromArgb(220, 255, 255, 255)))
