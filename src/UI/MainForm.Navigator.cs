@@ -120,7 +120,7 @@ namespace MxScout.UI
                 // The first id is also stored alone so targets that read only "MxScout.CameraId"
                 // still get one camera; the full comma-joined list rides alongside for
                 // multi-camera drops.
-                d.SetData("MxScout.CameraId", cams[0].Id);
+                d.SetData(CameraTile.DragFormatCamera, cams[0].Id);
                 d.SetData("MxScout.CameraIds", string.Join(",", cams.Select(c => c.Id)));
                 _known.DoDragDrop(d, DragDropEffects.Copy);
             };
@@ -169,7 +169,7 @@ namespace MxScout.UI
             // A camera appears under every layout that holds it, so its selection is keyed as
             // camera id plus parent layout id, e.g. "c7|L2", to reselect the same row after the
             // rebuild.
-            string selCam = (_tree.SelectedNode?.Tag as Camera) is Camera sc ? sc.Id + "|" + (_tree.SelectedNode.Parent?.Tag as NavNode)?.Id : null;
+            string selCam = _tree.SelectedNode?.Tag is Camera sc ? sc.Id + "|" + (_tree.SelectedNode.Parent?.Tag as NavNode)?.Id : null;
             _tree.BeginUpdate();
             _tree.Nodes.Clear();
             TreeNode toSelect = null;
@@ -278,11 +278,11 @@ namespace MxScout.UI
                     // Clip sources show a count in the address column: "(clip)" for one file, "(3
                     // clips)" for three.
                     string kind = c.Kind == "clips" ? (c.ClipFiles.Count == 1 ? "(clip)" : $"({c.ClipFiles.Count} clips)") : "(recordings)";
-                    var item0 = new ListViewItem(new[] { c.Display, kind, c.Model }) { Tag = c, ImageKey = "film" };
-                    item0.ToolTipText = c.Display + "   - recordings, no live camera\n" + c.SourcePath +
+                    var recordingsItem = new ListViewItem(new[] { c.Display, kind, c.Model }) { Tag = c, ImageKey = "film" };
+                    recordingsItem.ToolTipText = c.Display + "   - recordings, no live camera\n" + c.SourcePath +
                         "\n\nPlays in Playback mode (F6). Click to show it.  Drag onto the grid or a layout.  Right-click for more.";
-                    if (selIds.Contains(c.Id)) item0.Selected = true;
-                    _known.Items.Add(item0);
+                    if (selIds.Contains(c.Id)) recordingsItem.Selected = true;
+                    _known.Items.Add(recordingsItem);
                     continue;
                 }
                 bool? online = CameraWatcher.IsOnline(c);
@@ -361,7 +361,7 @@ namespace MxScout.UI
             var node = (TreeNode)e.Item;
             var data = new DataObject();
             if (node.Tag is NavNode n) data.SetData("MxScout.NavNode", n.Id);
-            else if (node.Tag is Camera c) data.SetData("MxScout.CameraId", c.Id);
+            else if (node.Tag is Camera c) data.SetData(CameraTile.DragFormatCamera, c.Id);
             _tree.DoDragDrop(data, DragDropEffects.Copy | DragDropEffects.Move);
         }
 
@@ -383,7 +383,7 @@ namespace MxScout.UI
                 // branch from the tree.
                 e.Effect = n != null && !ReferenceEquals(dest, n) && !IsInside(dest, n) ? DragDropEffects.Move : DragDropEffects.None;
             }
-            else if (e.Data.GetDataPresent("MxScout.CameraId"))
+            else if (e.Data.GetDataPresent(CameraTile.DragFormatCamera))
             {
                 // Dropping on a camera row targets the layout it sits under; folders are refused.
                 var dest = (target?.Tag as NavNode) ?? target?.Parent?.Tag as NavNode;
@@ -430,7 +430,7 @@ namespace MxScout.UI
                 ConfigStore.NotifyChanged("layouts");
                 RebuildTree();
             }
-            else if (e.Data.GetDataPresent("MxScout.CameraId"))
+            else if (e.Data.GetDataPresent(CameraTile.DragFormatCamera))
             {
                 // Dropping cameras onto a layout in the tree adds them to it.
                 var layout = (target?.Tag as NavNode) ?? target?.Parent?.Tag as NavNode;
@@ -448,7 +448,7 @@ namespace MxScout.UI
         {
             if (d.GetDataPresent("MxScout.CameraIds"))
                 return ((string)d.GetData("MxScout.CameraIds")).Split(',').Where(x => x.Length > 0).ToList();
-            return d.GetData("MxScout.CameraId") is string s ? new List<string> { s } : new List<string>();
+            return d.GetData(CameraTile.DragFormatCamera) is string s ? new List<string> { s } : new List<string>();
         }
 
         private void AddExtraDroppedCameras(IDataObject d)
