@@ -481,9 +481,9 @@ namespace MxScout.UI
                 sp.Start(0, "");
                 // A null from Begin means the guard refused, and no step after it writes anything.
                 // The using block disposes the guard on every exit path below.
-                using (IDisposable busy = GuardUi.Begin(sp.Asker, _cam, "change settings"))
+                using (IDisposable hold = GuardUi.Begin(sp.Asker, _cam, "change settings"))
                 {
-                    if (busy == null)
+                    if (hold == null)
                     {
                         sp.Fail(0, "Stopped - nothing was changed.");
                         sp.Finish(false, "Nothing was changed.");
