@@ -352,8 +352,8 @@ namespace MxScout.UI
                     Name = a.Display,
                     Host = a.ErdIp.Length > 0 ? a.ErdIp : a.FactoryIp,
                     Mac = a.Mac,
-                    User = "admin",
-                    PasswordProtected = Secrets.Protect("meinsm")
+                    User = Discovery.FactoryUser,
+                    PasswordProtected = Secrets.Protect(Discovery.FactoryPassword)
                 });
             // Camera changes go out as "cameras", not "settings", so listeners for the camera list
             // pick up the additions.
