@@ -136,7 +136,6 @@ namespace MxScout.UI
                 .Where(b => cam.IsLive || SoftButtons.Kind(b.Command) == "mx").ToList();
             foreach (var b in shown)
             {
-                SoftButton sb = b;
                 string label = (b.FromCamera ? "• " : "") + b.Name;
                 var btn = new GradientButton
                 {
@@ -144,8 +143,8 @@ namespace MxScout.UI
                     Width = w, Height = Dpi.S(27), Tint = SoftButtons.ParseColor(b.Color),
                     Margin = new Padding(0, 0, 0, Dpi.S(3))
                 };
-                btn.Click += (s2, e2) => { if (!(e2 is MouseEventArgs me) || me.Button == MouseButtons.Left) RunButton(sb); };   // a right-click opens the menu only
-                btn.MouseUp += (s2, e2) => { if (e2.Button == MouseButtons.Right) ButtonMenu(sb, btn); };
+                btn.Click += (s2, e2) => { if (!(e2 is MouseEventArgs me) || me.Button == MouseButtons.Left) RunButton(b); };   // a right-click opens the menu only
+                btn.MouseUp += (s2, e2) => { if (e2.Button == MouseButtons.Right) ButtonMenu(b, btn); };
                 _tips.SetToolTip(btn, b.Name + "\n" + SoftButtons.Describe(b.Command) + (b.Confirm ? "\n(asks before running)" : "") +
                     (b.FromCamera ? "\n\n• = one of the camera's OWN softbuttons (defined in its Admin Menu > Softbuttons)."
                      : b.CameraId.Length > 0 ? "\n\nOnly on this camera." : "\n\nOn every camera.") + "\nRight-click to edit.");
@@ -276,8 +275,7 @@ namespace MxScout.UI
             {
                 bool ok; string note;
                 (ok, note) = SoftButtons.Run(cam, b);
-                string ans = note;
-                try { BeginInvoke((Action)(() => Say((ok ? "✔ " : "✖ ") + b.Name + ": " + ans))); }
+                try { BeginInvoke((Action)(() => Say((ok ? "✔ " : "✖ ") + b.Name + ": " + note))); }
                 catch { }
             }) { IsBackground = true, Name = "Softbutton" }.Start();
         }
