@@ -180,7 +180,7 @@ namespace MxScout.UI
                     catch { break; }
                     got++;
                     string label = LabelFor(info, off);
-                    BeginInvokeSafe(new Action(delegate
+                    BeginInvokeSafe(delegate
                     {
                         // A newer load has already cleared the list, so this thumbnail has no home
                         // and is freed here instead of being added.
@@ -190,9 +190,9 @@ namespace MxScout.UI
                         // the offset it was listed at, where later requests look for it (Locate).
                         _list.Items.Add(new ListViewItem(label, _thumbs.Images.Count - 1) { Tag = off, ToolTipText = info });
                         _status.Text = string.Format("Reading events... {0}", _list.Items.Count);
-                    }));
+                    });
                 }
-                BeginInvokeSafe(new Action(delegate
+                BeginInvokeSafe(delegate
                 {
                     if (gen != _loadGen) return;
                     if (got == 0)
@@ -213,7 +213,7 @@ namespace MxScout.UI
                     // PlayFirst only applies to the first page, and it is cleared before playing
                     // so that a later Refresh doesn't start playback again.
                     if (PlayFirst && got > 0 && first == 0) { PlayFirst = false; Play(); }
-                }));
+                });
             }) { IsBackground = true, Name = "Events " + _cam.Host }.Start();
         }
 
@@ -302,7 +302,7 @@ namespace MxScout.UI
                 // The stream stays open with the bitmap, which GDI+ may read again when it draws.
                 try { bmp = new Bitmap(new MemoryStream(hr.Body)); }
                 catch { return; }
-                BeginInvokeSafe(new Action(delegate
+                BeginInvokeSafe(delegate
                 {
                     // The picture is dropped if the user has moved on or playback has taken over
                     // the picture box. Playback owns _pic while the timer runs.
@@ -312,7 +312,7 @@ namespace MxScout.UI
                     // The old image is freed only after the box holds the new one, so the box
                     // never paints a disposed bitmap.
                     if (old != null) old.Dispose();
-                }));
+                });
             }) { IsBackground = true }.Start();
         }
 
@@ -352,7 +352,7 @@ namespace MxScout.UI
                 byte[] bytes = FetchClip(o, label, out why);
                 MxpegClip clip = null;
                 if (bytes != null) { try { clip = new MxpegClip(bytes, bytes.Length); } catch { } }
-                BeginInvokeSafe(new Action(delegate
+                BeginInvokeSafe(delegate
                 {
                     // This re-enables Play on every outcome, because it was disabled while
                     // downloading.
@@ -366,7 +366,7 @@ namespace MxScout.UI
                     // The duration shows as at least 1 s, so very short clips don't read "0 s".
                     _status.Text = string.Format("Playing: {0} pictures, {1:0} s.", clip.FrameCount, Math.Max(1, clip.Index.Duration));
                     StartTimer();
-                }));
+                });
             }) { IsBackground = true }.Start();
         }
 
@@ -463,7 +463,7 @@ namespace MxScout.UI
                                 File.WriteAllBytes(tmp, bytes);
                                 Exporter.Mp4FromMxgFile(tmp, 10, target, withSound, _cam.Display,
                                     delegate(double p, string s)
-                                    { BeginInvokeSafe(new Action(delegate { _status.Text = string.Format("Making MP4... {0:0}%", p * 100); })); },
+                                    { BeginInvokeSafe(delegate { _status.Text = string.Format("Making MP4... {0:0}%", p * 100); }); },
                                     CancellationToken.None);
                             }
                             finally { try { File.Delete(tmp); } catch { } }
@@ -471,7 +471,7 @@ namespace MxScout.UI
                         result = "Saved " + Path.GetFileName(target);
                     }
                     catch (Exception ex) { result = "Couldn't save the event: " + ex.Message; }
-                    BeginInvokeSafe(new Action(delegate { _status.Text = result; UpdateButtons(); }));
+                    BeginInvokeSafe(delegate { _status.Text = result; UpdateButtons(); });
                 }) { IsBackground = true }.Start();
             }
         }
