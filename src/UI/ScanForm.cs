@@ -168,16 +168,16 @@ namespace MxScout.UI
 
             split.Panel1.Controls.Add(_list);
 
-            var right2 = new Panel { Dock = DockStyle.Fill, Padding = Dpi.Pad(6) };
+            var previewSide = new Panel { Dock = DockStyle.Fill, Padding = Dpi.Pad(6) };
             var pic = new Panel { Dock = DockStyle.Fill };
             pic.Controls.Add(_preview);
             pic.Controls.Add(_previewMsg);
-            right2.Controls.Add(pic);
-            right2.Controls.Add(_previewInfo);
-            right2.Controls.Add(_previewTitle);
+            previewSide.Controls.Add(pic);
+            previewSide.Controls.Add(_previewInfo);
+            previewSide.Controls.Add(_previewTitle);
             _previewTitle.Text = "Preview";
             _tips.SetToolTip(_preview, "Live picture of the selected camera.\nIt only appears once MxScout has a working login for the camera.");
-            split.Panel2.Controls.Add(right2);
+            split.Panel2.Controls.Add(previewSide);
 
             // ---- buttons ----
             var btnRow = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = Dpi.Pad(8, 8, 8, 6) };
