@@ -235,7 +235,7 @@ namespace MxScout.UI {
         public AboutForm() : base("About MxScout") {
             // The About dialog only needs OK, so Cancel is hidden.
             CancelBtn.Visible = false;
-            var title = new Label { Text = "MxScout 1.17.0", Font = new Font("Segoe UI", Dpi.Pt(16), FontStyle.Bold), AutoSize = true, ForeColor = Icons.Accent };
+            var title = new Label { Text = "MxScout " + Program.Version, Font = new Font("Segoe UI", Dpi.Pt(16), FontStyle.Bold), AutoSize = true, ForeColor = Icons.Accent };
             Wide(title);
             Wide(new Label {
                 AutoSize = true, MaximumSize = Dpi.Sz(520, 0),
