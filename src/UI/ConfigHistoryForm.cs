@@ -146,14 +146,14 @@ namespace MxScout.UI
                         string err; string cfg = CameraConfig.DownloadConfig(_cam, out err);
                         // The download runs on a worker thread, so results must be marshalled back
                         // to the UI thread before touching controls (dropped if the window closed).
-                        UI((Action)(() =>
+                        UI(() =>
                         {
                             _live = cfg;
                             if (cfg == null) { _diff.Text = "Couldn't read the camera: " + err; _vsNow.Checked = false; return; }
                             // This runs again with _live filled in, against whichever version is
                             // selected at that moment.
                             ShowDiff();
-                        }));
+                        });
                     }) { IsBackground = true }.Start();
                     return;
                 }
@@ -209,7 +209,7 @@ namespace MxScout.UI
             {
                 string err;
                 ConfigVersion v = ConfigRepo.Snapshot(_cam, "backed up by hand", out err);
-                UI((Action)(() =>
+                UI(() =>
                 {
                     _now.Enabled = true;
                     // Backing up means the camera was just read again, so the cached live settings
@@ -219,7 +219,7 @@ namespace MxScout.UI
                     _status.Text = v == null ? "Backup failed: " + err
                         : (v.NewVersion ? string.Format("New version saved ({0} setting(s) changed).", v.Changes)
                                         : "Saved - nothing changed since the last version.");
-                }));
+                });
             }) { IsBackground = true }.Start();
         }
 
@@ -233,7 +233,7 @@ namespace MxScout.UI
                 return;
             string cfg = File.ReadAllText(v.File, Encoding.GetEncoding("ISO-8859-1"));
             CameraJobs.Restore(this, _cam, cfg, string.Format("the version of {0:yyyy-MM-dd HH:mm}", v.When), ok =>
-                UI((Action)(() => { _live = null; Reload(); })));
+                UI(() => { _live = null; Reload(); }));
         }
 
         private void SaveSelected()
