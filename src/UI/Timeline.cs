@@ -229,10 +229,9 @@ namespace MxScout.UI
             {
                 g.DrawLine(pen, 0, yr, Width, yr);
                 var step = TickStep(Span);
-                var t0 = Start;
                 // First tick strictly after Start, aligned to whole multiples of the step. With a
                 // 5 min step and Start at 10:22:40, the first tick is 10:25.
-                var t = new DateTime((t0.Ticks / step.Ticks + 1) * step.Ticks);
+                var t = new DateTime((Start.Ticks / step.Ticks + 1) * step.Ticks);
                 while (t < End)
                 {
                     float x = X(t);
