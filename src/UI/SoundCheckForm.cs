@@ -15,7 +15,7 @@ namespace MxScout.UI
         /// The Windows Forms timer ticks on the UI thread every half second, so the tick can update
         /// _info directly.
         /// </summary>
-        private readonly Timer _t = new Timer { Interval = 500 };
+        private readonly Timer _timer = new Timer { Interval = 500 };
 
         public SoundCheckForm(ToolTip tips)
         {
@@ -55,7 +55,7 @@ namespace MxScout.UI
                 string err = Sound.Reopen();
                 MessageBox.Show(this, err.Length == 0 ? "Sound device reconnected." : "Couldn't open the sound device: " + err, Text);
             };
-            _t.Tick += (s, e) =>
+            _timer.Tick += (s, e) =>
             {
                 // Line breaks are converted to CRLF because a multiline TextBox shows bare LF
                 // badly. The text is set only when it changes, so the caret and scroll position
@@ -65,9 +65,9 @@ namespace MxScout.UI
             };
             // Polling starts only once the window is shown, and the first text is filled in
             // straight away instead of after the first half-second tick.
-            Shown += (s, e) => { _t.Start(); _info.Text = Sound.Describe().Replace("\n", "\r\n"); };
+            Shown += (s, e) => { _timer.Start(); _info.Text = Sound.Describe().Replace("\n", "\r\n"); };
             // Disposing the timer on close stops further ticks against a closed form.
-            FormClosed += (s, e) => _t.Dispose();
+            FormClosed += (s, e) => _timer.Dispose();
         }
     }
 }
