@@ -211,7 +211,7 @@ namespace MxScout.UI
             errors = msgs.Count(m => m.Level == MsgLevel.Error);
             warnings = msgs.Count(m => m.Level == MsgLevel.Warning);
             Color ColorOf(MsgLevel l) => l == MsgLevel.Error ? Icons.Bad : l == MsgLevel.Warning ? Color.FromArgb(190, 120, 0) : l == MsgLevel.Ok ? Color.FromArgb(30, 130, 50) : Color.FromArgb(40, 40, 40);
-            void Hr(string t, Color c, bool bold = false)
+            void AddLine(string t, Color c, bool bold = false)
             {
                 box.SelectionStart = box.TextLength; box.SelectionColor = c;
                 // One bold font per page, kept with its box, instead of a new font every line.
@@ -226,22 +226,22 @@ namespace MxScout.UI
                                .Select(g => g.Last())            // the latest occurrence, so the date/time shown is the last time it happened
                                .ToList();
             if (problems.Count == 0)
-                Hr("No errors or warnings in the camera's system messages.", ColorOf(MsgLevel.Ok), true);
+                AddLine("No errors or warnings in the camera's system messages.", ColorOf(MsgLevel.Ok), true);
             else
             {
-                Hr((problems.Count == 1 ? "1 problem needs attention:" : problems.Count + " problems need attention:"), Color.Black, true);
+                AddLine((problems.Count == 1 ? "1 problem needs attention:" : problems.Count + " problems need attention:"), Color.Black, true);
                 foreach (var p in problems)
                 {
-                    Hr("  " + p.Date + " " + p.Time + "  " + p.Service + ": " + p.Text, ColorOf(p.Level), true);
+                    AddLine("  " + p.Date + " " + p.Time + "  " + p.Service + ": " + p.Text, ColorOf(p.Level), true);
                     if (p.Advice.Length > 0)
                         foreach (var w in Wrap("What it means: " + p.Advice, 100))
-                            Hr("    " + w, Color.FromArgb(60, 60, 60));
+                            AddLine("    " + w, Color.FromArgb(60, 60, 60));
                 }
             }
-            Hr("", Color.Black);
-            Hr(string.Format("{0,-10}  {1,-8}  {2,-9}  {3,-16}  {4}", "Date", "Time", "Service", "Program", "Message"), Color.DimGray, true);
+            AddLine("", Color.Black);
+            AddLine(string.Format("{0,-10}  {1,-8}  {2,-9}  {3,-16}  {4}", "Date", "Time", "Service", "Program", "Message"), Color.DimGray, true);
             foreach (var m in msgs)
-                Hr(string.Format("{0,-10}  {1,-8}  {2,-9}  {3,-16}  {4}", m.Date, m.Time, m.Service, m.Process, m.Text), ColorOf(m.Level));
+                AddLine(string.Format("{0,-10}  {1,-8}  {2,-9}  {3,-16}  {4}", m.Date, m.Time, m.Service, m.Process, m.Text), ColorOf(m.Level));
         }
 
         private static System.Collections.Generic.IEnumerable<string> Wrap(string text, int width)
