@@ -29,11 +29,11 @@ namespace MxScout.UI
             ("Recordings List", new[] { "/control/event.jpg?output=alarmlist&length=20&source=auto" }),
         };
 
+        private readonly Camera _cam;
         /// <summary>
         /// Zero when no read is in flight, one while a read runs; shared between the UI thread and
         /// the reader thread, so it is only touched through Interlocked.
         /// </summary>
-        private readonly Camera _cam;
         private int _busy;
         private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
         private readonly Label _status = new Label { AutoSize = true, Padding = Dpi.Pad(0, 6, 0, 0) };

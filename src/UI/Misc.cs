@@ -219,8 +219,8 @@ namespace MxScout.UI {
             _cam.Port = (int)_port.Value;
             _cam.User = _user.Text.Trim();
             _cam.PasswordProtected = Secrets.Protect(_pass.Text);
-            // An empty string stands for Automatic. This is the same mapping that line 99 reads
-            // back into the selected index.
+            // An empty string stands for Automatic. This is the same mapping that the constructor
+            // reads back into the selected index.
             _cam.PlaybackVia = _via.SelectedIndex == 1 ? "files" : (_via.SelectedIndex == 2 ? "camera" : "");
             // A manual flag with an empty box is saved as automatic.
             _cam.RecordingFolderManual = _recManual && _rec.Text.Trim().Length > 0;

@@ -16,12 +16,12 @@ namespace MxScout.UI
     /// </summary>
     public class SetAddressForm : Form
     {
+        readonly FoundDevice _dev;
+        readonly List<NetworkChoice> _nets;
         /// <summary>
         /// Devices already seen on the network, so that suggesting a free address skips them even
         /// if they don't answer right now.
         /// </summary>
-        readonly FoundDevice _dev;
-        readonly List<NetworkChoice> _nets;
         readonly HashSet<string> _inUse;
         readonly ComboBox _adapter = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = Dpi.S(380) };
         readonly TextBox _ip = new TextBox { Width = Dpi.S(150) };
