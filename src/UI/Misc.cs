@@ -219,8 +219,8 @@ namespace MxScout.UI {
             _cam.Port = (int)_port.Value;
             _cam.User = _user.Text.Trim();
             _cam.PasswordProtected = Secrets.Protect(_pass.Text);
-            // An empty string stands for Automatic. This is the same mapping that line 99 reads
-            // back into the selected index.
+            // An empty string stands for Automatic. This is the same mapping that the constructor
+            // reads back into the selected index.
             _cam.PlaybackVia = _via.SelectedIndex == 1 ? "files" : (_via.SelectedIndex == 2 ? "camera" : "");
             // A manual flag with an empty box is saved as automatic.
             _cam.RecordingFolderManual = _recManual && _rec.Text.Trim().Length > 0;
@@ -235,7 +235,7 @@ namespace MxScout.UI {
         public AboutForm() : base("About MxScout") {
             // The About dialog only needs OK, so Cancel is hidden.
             CancelBtn.Visible = false;
-            var title = new Label { Text = "MxScout 1.17.0", Font = new Font("Segoe UI", Dpi.Pt(16), FontStyle.Bold), AutoSize = true, ForeColor = Icons.Accent };
+            var title = new Label { Text = "MxScout " + Program.Version, Font = new Font("Segoe UI", Dpi.Pt(16), FontStyle.Bold), AutoSize = true, ForeColor = Icons.Accent };
             Wide(title);
             Wide(new Label {
                 AutoSize = true, MaximumSize = Dpi.Sz(520, 0),
