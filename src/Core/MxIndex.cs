@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace MxScout.Core
 {
-    // MxFrame (Player.cs) is one JPEG frame inside an MXF movie: Offset/Length point into the
+    // MxFrame (DeviceState.cs) is one JPEG frame inside an MXF movie: Offset/Length point into the
     // original MXF byte array, Ts in microseconds (-1 if unknown), Key when it carries DQT and SOF.
     // MxAudio (Audio.cs) locates one audio block the same way.
 
