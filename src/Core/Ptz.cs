@@ -13,7 +13,7 @@ public static class Ptz
     public class Preset
     {
         public int Number;
-        public string Kind = "camera";   // "camera" (vPTZ zoom/pan) or "image" (MxScout zoom/pan)
+        public string Kind = "camera";   // "camera" (vPTZ zoom/pan) or "local" (MxScout zoom/pan)
         public double A, B, C;           // camera: zoom, panX, panY - image: zoom, panX(0-1), panY(0-1)
     }
 

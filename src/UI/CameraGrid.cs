@@ -152,7 +152,7 @@ namespace MxScout.UI
             }
             else if (SingleCamera != null) want.Add(SingleCamera);
             var blocked = new string[Math.Max(0, want.Count)];
-            for (int i = 0; i < want.Count && i < want.Count; i++)
+            for (int i = 0; i < want.Count; i++)
                 if (want[i] != null)
                 {
                     // When users are disabled the reason is empty and nothing is blocked. The

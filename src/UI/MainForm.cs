@@ -130,7 +130,7 @@ namespace MxScout.UI
         }
         ViewMode _mode => _grid.AnyPlayback ? ViewMode.Playback : ViewMode.Live;
 
-        // --- Skeleton (themed panels, ribbon, shortcuts) ---
+        // --- Skeleton (themed panels, menu and toolbar, shortcuts) ---
         readonly ToolTip _tips = new ToolTip { AutoPopDelay = 30000, InitialDelay = 500, ReshowDelay = 100, ShowAlways = true, UseAnimation = false, UseFading = false };
         readonly MenuStrip _menu = new MenuStrip();
         readonly ToolStrip _tool = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, ImageScalingSize = Dpi.Sz(24, 24), Padding = Dpi.Pad(4, 2, 4, 2) };
