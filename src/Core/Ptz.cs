@@ -14,7 +14,7 @@ public static class Ptz
     {
         public int Number;
         public string Kind = "camera";   // "camera" (vPTZ zoom/pan) or "local" (MxScout zoom/pan)
-        public double A, B, C;           // camera: zoom, panX, panY - image: zoom, panX(0-1), panY(0-1)
+        public double A, B, C;           // camera: zoom, panX, panY - local: zoom, panX(0-1), panY(0-1)
     }
 
     /// <summary>Run one click.cgi query, e.g. "moverel&x=0&y=-30" or "query". Returns "" when it went
