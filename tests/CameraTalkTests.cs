@@ -149,6 +149,7 @@ namespace MxScout.Tests
                     slow.Start();
                     var away = new Camera { Name = "Slow", Host = "127.0.0.1", Port = ((System.Net.IPEndPoint)slow.LocalEndpoint).Port, User = "admin", PasswordProtected = Secrets.Protect("meinsm") };
                     tile.SetCamera(away, ViewMode.Live);
+                    ConfigStore.Config.Settings.PtzMode = "";             // camera vPTZ, whatever a window of an earlier test chose
                     ptz.Bind(tile);
                     Exception lost = null;
                     UnhandledExceptionEventHandler seen = (o, e) => { if (e.ExceptionObject.ToString().Contains(nameof(PtzPanel))) lost = (Exception)e.ExceptionObject; };
